@@ -1,0 +1,15 @@
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic
+{
+    public class LoginCertificateContractLogic : EmpowerLoginActionContractLogic<LoginCertificateContract, CertificateLoginAction> {
+        public LoginCertificateContractLogic(LoginCertificateContract contract) : base(contract) {
+        }
+
+        protected override void SetLoginActionData(CertificateLoginAction action, LoginCertificateContract contract)
+        {
+            action.SetCertificateThumbprint(contract.Thumbprint);
+        }
+    }
+}

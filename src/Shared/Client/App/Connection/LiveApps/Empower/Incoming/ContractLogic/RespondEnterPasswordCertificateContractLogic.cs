@@ -1,0 +1,10 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic
+{
+    public class RespondEnterPasswordCertificateContractLogic : EmpowerDefaultUserActionContractLogic {
+        public RespondEnterPasswordCertificateContractLogic(RespondGenericContract contract) : base(
+            contract) {
+        }
+    }
+}

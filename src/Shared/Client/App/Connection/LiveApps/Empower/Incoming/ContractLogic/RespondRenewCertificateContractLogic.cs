@@ -1,0 +1,9 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic
+{
+    public class RespondRenewCertificateContractLogic :  EmpowerDefaultUserActionContractLogic {
+        public RespondRenewCertificateContractLogic(RespondGenericContract contract) : base(contract) {
+        }
+    }
+}

@@ -1,0 +1,7 @@
+using System.Runtime.Serialization;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts {
+    [DataContract]
+    public class LoginContract {
+    }
+}

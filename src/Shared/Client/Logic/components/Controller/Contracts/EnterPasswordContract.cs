@@ -1,0 +1,29 @@
+using System.Runtime.Serialization;
+
+namespace Shared.Client.Logic.Components.Controller.Contracts
+{
+    [DataContract]
+    public class EnterPasswordContract
+    {
+        [DataMember(Name = "samlResponse", EmitDefaultValue = false)]
+        public string SamlResponse { get; set; }
+
+        [DataMember(Name = "password", EmitDefaultValue = false)]
+        public string Password { get; set; }
+
+        [DataMember(Name = "signedData", EmitDefaultValue = false)]
+        public SignedData SignedData { get; set; }
+
+        [DataMember(Name = "claimSuffix")]
+        public string ClaimSuffix { get; set; }
+
+        [DataMember(Name = "providerId", EmitDefaultValue = false)]
+        public string ProviderId { get; set; }
+
+        public override string ToString()
+        {
+            return "ClaimSuffix: " + ClaimSuffix +
+                   ", ProviderId: " + ProviderId;
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using System.Runtime.Serialization;
+
+using Newtonsoft.Json;
+
+using Shared.Base.Exceptions;
+using Shared.Utility.Json;
+
+namespace Shared.Client.Logic.Components.Controller.Contracts.Error
+{
+    public class OnBoardingRestErrorContract : RestErrorContract
+    {
+        [DataMember(Name = "otpRequired")]
+        public bool OtpRequired { get; set; }
+
+        [DataMember(Name = "otpMessage")]
+        public string OtpMessage { get; set; }
+
+        [DataMember(Name = "username")]
+        public string Username { get; set; }
+    }
+}

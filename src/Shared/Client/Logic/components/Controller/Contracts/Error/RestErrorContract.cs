@@ -1,0 +1,18 @@
+using System.Runtime.Serialization;
+
+using Newtonsoft.Json;
+
+using Shared.Base.Exceptions;
+
+namespace Shared.Client.Logic.Components.Controller.Contracts.Error
+{
+    [DataContract]
+    public class RestErrorContract
+    {
+        [DataMember(Name = "id")]
+        public string Id { get; set; }
+
+        [DataMember(Name = "message")]
+        public string Message { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+using System.Runtime.Serialization;
+
+namespace Shared.Client.Logic.Components.Controller.Contracts
+{
+    [DataContract]
+    public class OtpInitializeRequestContract
+    {
+        [DataMember(Name = "userPassword", EmitDefaultValue = true)]
+        public string UserPassword { get; set; }
+
+        [DataMember(Name = "providerId")]
+        public string ProviderId { get; set; }
+    }
+}

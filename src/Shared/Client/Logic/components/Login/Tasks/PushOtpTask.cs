@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+
+namespace Shared.Client.Logic.Components.Login.Tasks
+{
+    public class PushOtpTask
+    {
+        public Task Task { get; set; }
+        public bool Canceled = false;
+        public bool HasResult = false;
+    }
+}

@@ -1,0 +1,19 @@
+namespace Shared.Client.Logic.Components.Ui
+{
+    public static class ConnectionStatusExtensions
+    {
+        public static bool IsLoggedIn(this ConnectionStatus connectionStatus)
+        {
+            return connectionStatus == ConnectionStatus.Connected
+                   || connectionStatus == ConnectionStatus.Connecting
+                   || connectionStatus == ConnectionStatus.NoneConnected
+                   || connectionStatus == ConnectionStatus.PartiallyConnected;
+        }
+
+        public static bool IsDisconnected(this ConnectionStatus connectionStatus)
+        {
+            return connectionStatus == ConnectionStatus.Disconnected ||
+                   connectionStatus == ConnectionStatus.Disconnecting;
+        }
+    }
+}

@@ -1,0 +1,24 @@
+namespace Shared.Client.Logic.Components.Ui.ProviderActions
+{
+    using Shared.Client.Logic.Components.UserAction.Types;
+    using Utility.Json;
+
+    public class EnterPasswordCredentialsAction : UserAction
+    {
+        public RemedyProperties RemedyProperties { get; }
+
+        public string Password { get; set; }
+
+        public EnterPasswordCredentialsAction(string id, string message, RemedyProperties remedyProperties) : base(id, message, remedyProperties.DisplayName)
+        {
+            RemedyProperties = remedyProperties;
+        }
+
+        public override string ToString()
+        {
+            return $"RemedyProperties: {RemedyProperties}, Message: {Message}, Password: {Password}";
+        }
+
+        public override string Type => "enterPasswordCredentials";
+    }
+}

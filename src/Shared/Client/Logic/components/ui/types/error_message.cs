@@ -1,0 +1,37 @@
+namespace Shared.Client.Logic.Components.Ui.Types
+{
+    using System.Collections.Generic;
+    using System.Linq;
+
+    public class ErrorMessage
+    {
+        public ErrorMessage(string message = "")
+        {
+            Message = message;
+        }
+
+        public string Message { get; }
+
+        public static bool HasError(ErrorMessage errorMessage)
+        {
+            return !string.IsNullOrEmpty(errorMessage?.Message);
+        }
+
+        public static List<ErrorMessage> CreateErrorMessagesList(params ErrorMessage[] errorMessages)
+        {
+            return CreateErrorMessagesList(errorMessages.ToList());
+        }
+
+        public static List<ErrorMessage> CreateErrorMessagesList(List<ErrorMessage> errors)
+        {
+            return errors?.Where(HasError).ToList();
+        }
+
+        public override string ToString()
+        {
+            if (!string.IsNullOrEmpty(Message))
+                return Message;
+            return "";
+        }
+    }
+}

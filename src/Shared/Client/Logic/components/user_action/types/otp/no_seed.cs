@@ -1,0 +1,16 @@
+namespace Shared.Client.Logic.Components.UserAction.Types.Otp
+{
+    using Ui.ProviderActions;
+
+    public class NoSeed : IOtpSeed
+    {
+        public void InitializeAction(OtpAction action, OtpRemedyHandler handler)
+        {
+            handler.RequestNewInput(action);
+        }
+
+        public void DefaultActionData(OnBoardingOtpAction action)
+        {
+        }
+    }
+}

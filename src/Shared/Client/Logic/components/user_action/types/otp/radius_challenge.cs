@@ -1,0 +1,38 @@
+namespace Shared.Client.Logic.Components.UserAction.Types.Otp
+{
+    public class RadiusChallenge : OtpSeedWithTimeout
+    {
+        public const string RadiusMessagePlaceholder = "%RADIUS_MESSAGE%";
+
+        private string ResponseMessage { get; }
+
+        public string State { get; }
+
+        public RadiusChallenge(string responseMessage, string state, int timeout)
+        {
+            ResponseMessage = responseMessage;
+            State = state;
+            Timeout = timeout;
+        }
+
+        public override void InitializeAction(Ui.ProviderActions.OtpAction action, OtpRemedyHandler handler)
+        {
+            action.RadiusState = State;
+            action.Timeout = Timeout;
+            handler.RequestNewInput(action);
+        }
+
+        public override void DefaultActionData(Ui.ProviderActions.OnBoardingOtpAction action)
+        {
+        }
+
+        public static string ReplaceRadiusMessagePlaceholder(string message, IOtpSeed seed)
+        {
+            return message.Replace(
+                RadiusMessagePlaceholder,
+                (seed as RadiusChallenge)?.ResponseMessage?.Replace("\r\n", "<br/>")
+                    .Replace("\n", "<br/>")
+                    .Replace("\r", "<br/>") ?? string.Empty);
+        }
+    }
+}

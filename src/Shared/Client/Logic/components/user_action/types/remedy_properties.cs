@@ -1,0 +1,32 @@
+namespace Shared.Client.Logic.Components.UserAction.Types
+{
+    using System;
+
+    public class RemedyProperties
+    {
+        public string ClaimSuffix { get; }
+
+        public Guid ProviderId { get; }
+
+        public string DisplayName { get; }
+
+        public RemedyProperties(string claimSuffix, Guid providerId, string displayName = null)
+        {
+            ClaimSuffix = claimSuffix;
+            ProviderId = providerId;
+            DisplayName = displayName;
+        }
+
+        public RemedyProperties(string claimsSuffix, string providerId, string displayName = null)
+        {
+            ClaimSuffix = claimsSuffix;
+            ProviderId = providerId == null ? Guid.Empty : new Guid(providerId);
+            DisplayName = displayName;
+        }
+
+        public override string ToString()
+        {
+            return $"ClaimSuffix {ClaimSuffix}, ProviderId {ProviderId}, EntitlementName {DisplayName}";
+        }
+    }
+}

@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+
+namespace Shared.Client.Types
+{
+    public class BiDirectionalDictionary<TObject> : IDisposable
+    {
+        private readonly Dictionary<string, TObject> _idToTObject;
+        private readonly Dictionary<TObject, string> _tObjectoId;
+
+        public BiDirectionalDictionary()
+        {
+            _idToTObject = new Dictionary<string, TObject>();
+            _tObjectoId = new Dictionary<TObject, string>();
+        }
+
+        public void Dispose()
+        {
+            Clear();
+        }
+
+        public void Clear()
+        {
+            _idToTObject.Clear();
+            _tObjectoId.Clear();
+        }
+
+        public bool GetObjectFromId(string id, out TObject tobject)
+        {
+            tobject = default;
+            if (_idToTObject.ContainsKey(id))
+            {
+                tobject = _idToTObject[id];
+                return true;
+            }
+            return false;
+        }
+
+        public bool GetIdFromObject(TObject tobject, out string id)
+        {
+            id = null;
+            if (_tObjectoId.ContainsKey(tobject))
+            {
+                id = _tObjectoId[tobject];
+                return true;
+            }
+            return false;
+        }
+
+        public void AddObject(TObject tobject, string id)
+        {
+            lock (_idToTObject)
+            {
+                if (IdExists(id))
+                    return;
+                _idToTObject.Add(id, tobject);
+                _tObjectoId.Add(tobject, id);
+            }
+        }
+
+        public void DeleteObject(TObject tobject)
+        {
+            if (_tObjectoId.ContainsKey(tobject))
+            {
+                var id = _tObjectoId[tobject];
+                _idToTObject.Remove(id);
+                _tObjectoId.Remove(tobject);
+            }
+        }
+
+        public void DeleteObject(string id)
+        {
+            if (_idToTObject.ContainsKey(id))
+            {
+                var tobject = _idToTObject[id];
+                _idToTObject.Remove(id);
+                _tObjectoId.Remove(tobject);
+            }
+        }
+
+        public void ReplaceObject(TObject tobject, string id)
+        {
+            var tobject2 = _idToTObject[id];
+            _idToTObject.Remove(id);
+            _tObjectoId.Remove(tobject2);
+            _idToTObject.Add(id, tobject);
+            _tObjectoId.Add(tobject, id);
+        }
+
+        public bool IdExists(string id)
+        {
+            return (_idToTObject.ContainsKey(id));
+        }
+
+        public bool ObjectExists(TObject tobject)
+        {
+            return (_tObjectoId.ContainsKey(tobject));
+        }
+    }
+}

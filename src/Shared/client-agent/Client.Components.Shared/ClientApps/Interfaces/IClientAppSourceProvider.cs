@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+using Shared.Client.Logic.Components.ClientApps.Types;
+
+namespace Shared.Client.Logic.Components.ClientApps.Interfaces
+{
+    public interface IClientAppSourceProvider
+    {
+        string Id { get; }
+        bool SourceChanged { get; }
+        bool IsOnline { get; }
+        List<ClientApp> ConsumeClientApps();
+    }
+}

@@ -1,0 +1,9 @@
+namespace Shared.Client.Logic.Components.ClientApps.Types
+{
+    public enum ClientAppStatus
+    {
+        Available,
+        Remedy,
+        Blocked
+    }
+}

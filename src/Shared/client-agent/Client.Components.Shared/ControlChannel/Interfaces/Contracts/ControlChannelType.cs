@@ -1,0 +1,15 @@
+namespace Shared.Client.Logic.Components.ControlChannel.Interfaces
+{
+    public enum ControlChannelType
+    {
+        DisplayMessage,
+        Otp,
+        OtpWithError,
+        OtpWithSeed,
+        Reason,
+        RenewPassword,
+        Renewal,
+        Revocation,
+        SessionRemoved
+    }
+}

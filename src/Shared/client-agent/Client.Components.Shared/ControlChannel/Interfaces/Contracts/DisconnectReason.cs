@@ -1,0 +1,9 @@
+namespace Shared.Client.Logic.Components.ControlChannel.Interfaces
+{
+    public enum DisconnectReason
+    {
+        General = 0,
+        ApiIncompatible,
+        InternalServerError
+    }
+}

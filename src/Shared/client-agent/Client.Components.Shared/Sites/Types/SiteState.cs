@@ -1,0 +1,9 @@
+namespace Shared.Client.Logic.Components.Sites.Types
+{
+    public enum SiteState
+    {
+        Disconnected,
+        Connected,
+        Up
+    }
+}

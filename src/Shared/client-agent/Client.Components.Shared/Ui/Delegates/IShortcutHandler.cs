@@ -1,0 +1,7 @@
+namespace Shared.Client.Logic.Components.Ui.Interfaces
+{
+    public interface IShortcutHandler
+    {
+        bool HandleUrl(string url);
+    }
+}

@@ -1,0 +1,11 @@
+namespace Shared.Client.Logic.Components.ClientApps.Types {
+    public struct StoredClientApp {
+        public bool Connected { get; }
+        public ClientApp ClientApp { get; }
+
+        public StoredClientApp(bool connected, ClientApp clientApp) {
+            Connected = connected;
+            ClientApp = clientApp;
+        }
+    }
+}

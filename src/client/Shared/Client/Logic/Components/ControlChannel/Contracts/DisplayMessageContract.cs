@@ -1,0 +1,9 @@
+using System.Runtime.Serialization;
+
+namespace Shared.Client.Logic.Components.ControlChannel.Contracts
+{
+    [DataContract]
+    public class DisplayMessageContract : RemedyContract
+    {
+    }
+}

@@ -1,0 +1,14 @@
+using System.Runtime.Serialization;
+
+namespace Shared.Client.Logic.Components.ControlChannel.Contracts
+{
+    [DataContract]
+    public class PasswordAuthenticationContract : RemedyContract
+    {
+        [DataMember(Name = "claimSuffix")]
+        public string ClaimSuffix { get; set; }
+
+        [DataMember(Name = "providerId")]
+        public string ProviderId { get; set; }
+    }
+}

@@ -1,0 +1,16 @@
+using System;
+
+namespace Shared.Client.Logic.Components.ControlChannel.Types
+{
+    public class AsyncRequestResult<T>
+    {
+        public readonly Exception Exception;
+        public readonly T Result;
+
+        public AsyncRequestResult(T result, Exception exception)
+        {
+            Result = result;
+            Exception = exception;
+        }
+    }
+}

@@ -1,0 +1,22 @@
+using Shared.Client.Resources;
+
+namespace Shared.Client.Logic.Components.Controller
+{
+    public static class ControllerOtp
+    {
+        public static string GetOtpErrorMessage(bool isPush, bool isFIDO2, bool isGlobal)
+        {
+            var message = DisplayMessages.InvalidOtp;
+            if (!isGlobal)
+            {
+                message = DisplayMessages.InternalError;
+            }
+            else if (isPush || isFIDO2)
+            {
+                message = DisplayMessages.AdditionalAuthenticationFailed;
+            }
+
+            return message;
+        }
+    }
+}

@@ -1,0 +1,26 @@
+using System.Runtime.Serialization;
+
+namespace Shared.Service.Configurator.Contracts
+{
+    [DataContract]
+    public class ConfigurationContract
+    {
+        [DataMember(Name = "username")]
+        public string Username { get; set; }
+
+        [DataMember(Name = "password")]
+        public string Password { get; set; }
+
+        [DataMember(Name = "controllerurl")]
+        public string ControllerUrl { get; set; }
+
+        [DataMember(Name = "authenticationCertificateName")]
+        public string AuthenticationCertificatePath { get; set; }
+
+        [DataMember(Name = "authenticationCertificatePassword")]
+        public string AuthenticationCertificatePassword { get; set; }
+
+        [DataMember(Name = "localComputerCertificateName")]
+        public string LocalComputerCertificateName { get; set; }
+    }
+}

@@ -1,0 +1,22 @@
+using System;
+using Shared.Client.Resources;
+using Shared.Openssl.Exceptions;
+
+namespace Shared.Openssl
+{
+    internal static class SslErrorCodeExtension
+    {
+        public static Exception ToException(this SslErrorCode errorCode)
+        {
+            switch (errorCode)
+            {
+                case SslErrorCode.ERR_CONNECT_CLIENT_CERT_ERROR:
+                case SslErrorCode.ERR_CONNECT_CA_CERT_ERROR:
+                    return new CertificateInvalidException(I18NHelper.Localize("Exception.InvalidCert"));
+                case SslErrorCode.ERR_CONNECT_NAME_ERROR:
+                    return new CertificateHostnameNotMatchedException();
+            }
+            return new OpenSslConnectException(I18NHelper.Localize("Exception.ConnectionFail"));
+        }
+    }
+}
