@@ -1,13 +1,11 @@
 using System;
 using System.IO;
 using Shared.Base.Types;
-using Shared.Client.Containers;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Exceptions;
-using Shared.Client.Logic.Helpers;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
@@ -186,7 +184,7 @@ namespace Shared.Client.Logic.Components.Controller
             if (ShouldInitialize())
             {
                 Log.Info("Initializing controller client.");
-                _controllerApi.ReinitializeFetcher(controllerUrl);
+                _controllerApi.ReinitializeFetcher(controllerUrl, Factory.ControllerFetcherFactory.SupportedApi);
                 return;
             }
             else if (ShouldRefreshClaimsToken(_identityProvider))

@@ -189,7 +189,7 @@ namespace Shared.Proxy
     }
 
 
-    public void SetSiteStatus(string site, string gatewayId, string gatewayHost, string gatewayIp, VpnSiteStatus status, SslErrorCode error, int protocolVersion)
+    public void SetSiteStatus(string site, string gatewayId, string gatewayHost, string gatewayIp, VpnSiteStatus status, SslErrorCode error, int protocolVersion = 0)
     {
       if (_vpnDeployment == null)
         return;

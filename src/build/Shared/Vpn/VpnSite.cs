@@ -103,7 +103,7 @@ namespace Shared.Vpn
 
             try
             {
-                Url.DNSLookup.Resolve(host, 10, out var result);
+                Utility.Url.DNSLookup.Resolve(host, 10, out var result);
                 var rnd = new Random();
                 return result.AddressList[rnd.Next(0, result.AddressList.Length)].ToString();
             }

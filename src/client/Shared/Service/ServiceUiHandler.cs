@@ -7,12 +7,10 @@ using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
-using Shared.Client.Logic.Components.Ui.StaticActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Debug;
 using Shared.Service.Exceptions;
 using Shared.Service.Interfaces;
-using Shared.Util.Events;
 
 namespace Shared.Service
 {

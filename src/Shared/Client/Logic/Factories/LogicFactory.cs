@@ -90,7 +90,7 @@ namespace Shared.Client.Logic
                 TimeoutSettings.RunScriptTimeout,
                 TimeoutSettings.DeviceClaimsUpdateInterval,
                 clientType);
-            _certificateProvider = new CertificateProvider(appConfig.SecureStorage, _tokenProvider);
+            _certificateProvider = new Provider.CertificateProvider(appConfig.SecureStorage, _tokenProvider);
             var deviceInfo = appConfig.SystemInformationProvider.DeviceInfo;
             var controllerApi = new ControllerApi(SecureStorage, _certificateProvider, _tokenProvider,
                     untrustedClaimsHandler, deviceInfo, TimeoutSettings.ConnectionTimeout);

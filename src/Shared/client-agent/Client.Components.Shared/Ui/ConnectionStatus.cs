@@ -7,6 +7,9 @@ namespace Shared.Client.Logic.Components.Ui
         PartiallyConnected,
         NoneConnected,
         Connected,
-        Disconnecting
+        Disconnecting,
+        NotConnected = NoneConnected,
+        Partial = PartiallyConnected,
+        Disconnected = Idle
     }
 }

@@ -16,7 +16,7 @@ namespace Shared.Client.Logic.Components.Ui
     public interface IAction
     {
         ActionState State { get; }
-        event Action OnStateUpdated;
+        event System.Action OnStateUpdated;
         event OnUserInputDelegate OnUserInput;
         event OnCancelDelegate OnCancel;
         void Activate();

@@ -9,7 +9,7 @@ namespace Shared.Client.Logic.Components.ClientApps {
     using App.Connection.LiveApps.Empower.Types;
     using Tokens;
     using Debug;
-    using Extensions;
+    using Shared.Extensions;
 
     public class ClientAppSynchronizer {
         private readonly IActionCenterProvider _actionCenter;

@@ -11,6 +11,8 @@ using Shared.Http.Header;
 
 namespace Shared.Client.Service
 {
+    public delegate void SamlTokenReceived(SamlTokenContract contract);
+
     public class SamlTokenContract
     {
         public string SAMLResponse { get; set; }

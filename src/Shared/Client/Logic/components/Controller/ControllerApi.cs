@@ -15,7 +15,6 @@ using Shared.Client.Resources;
 using Shared.Debug;
 using Shared.Http;
 using Shared.Http.Exceptions;
-using Shared.Client.Logic.Config;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.Controller.Contracts.Error;
 using Shared.Extensions;

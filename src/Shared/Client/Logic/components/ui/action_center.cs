@@ -10,7 +10,7 @@ namespace Shared.Client.Logic.Components.Ui
     using ClientApps.Types;
     using Controller.Contracts;
     using DeviceClaims;
-    using Extensions;
+    using Shared.Extensions;
     using Interfaces;
     using ProviderActions;
     using Profile;

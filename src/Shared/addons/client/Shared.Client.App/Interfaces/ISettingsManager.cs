@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Shared.Base.Extensions;
 
 namespace Shared.Client.App.Interfaces
 {

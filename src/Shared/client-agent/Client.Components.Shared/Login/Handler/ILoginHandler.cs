@@ -9,7 +9,8 @@ namespace Shared.Client.Logic.Components.Login.Handler
         NeedsProcessing,
         Login,
         OnBoardingOtp,
-        LoggingIn
+        LoggingIn,
+        None
     }
 
     public interface ILoginHandler

@@ -4,6 +4,7 @@ namespace Shared.Client.Logic.Components.Sites.Types
     {
         Disconnected,
         Connected,
-        Up
+        Up,
+        Down = Disconnected
     }
 }

@@ -13,7 +13,6 @@ using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.Provider.Contracts;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Spa;
-using Shared.Client.Support.Interface;
 using Shared.Client.Tokens;
 using Shared.Debug;
 using Shared.Extensions;

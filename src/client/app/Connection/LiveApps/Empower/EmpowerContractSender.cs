@@ -11,8 +11,8 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
 {
     public class EmpowerContractSender
     {
-        private readonly JsonRpc _jsonRpc;
-        public EmpowerContractSender(JsonRpc jsonRpc)
+        private readonly StreamJsonRpc.JsonRpc _jsonRpc;
+        public EmpowerContractSender(StreamJsonRpc.JsonRpc jsonRpc)
         {
             _jsonRpc = jsonRpc;
         }

@@ -14,7 +14,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
         public bool IsMainConnection { get; }
         public object JsonRpcService { get; }
         
-        private readonly JsonRpc _jsonRpc;
+        private readonly StreamJsonRpc.JsonRpc _jsonRpc;
         private readonly EmpowerIncomingContractLogic _incomingContractLogic;
         private readonly EmpowerOutgoingContractLogic _outgoingContractLogic;
         private readonly EmpowerActionCenter _empowerActionCenter;
@@ -31,7 +31,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
             
             var rpcStream = communication.AsStream("EmpowerRpc");
             var handler = new NewLineDelimitedMessageHandler(rpcStream, rpcStream, new JsonMessageFormatter());
-            _jsonRpc = new JsonRpc(handler, JsonRpcService);
+            _jsonRpc = new StreamJsonRpc.JsonRpc(handler, JsonRpcService);
             _jsonRpc.Disconnected += JsonRpcOnDisconnected;
 
             EmpowerContractSender sender = new EmpowerContractSender(_jsonRpc);

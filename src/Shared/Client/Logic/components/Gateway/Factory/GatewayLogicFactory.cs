@@ -1,5 +1,4 @@
 using Shared.Base.Stream.Interfaces;
-using Shared.Base.Utils;
 using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.ControlChannel.Factory;
 using Shared.Client.Logic.Components.Gateway.Interfaces;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Shared.Client.App.Interfaces;
-using Shared.Client.IO.Providers;
 using Shared.Client.Logic.Components.Controller.Interfaces;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;

@@ -1,6 +1,5 @@
 using System.Runtime.Serialization;
 using Shared.Debug;
-using Shared.Json;
 
 namespace Shared.Client.Logic.Components.Sites.Types
 {

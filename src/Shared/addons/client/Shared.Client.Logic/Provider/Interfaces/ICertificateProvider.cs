@@ -7,6 +7,7 @@ using Shared.Client.Tokens;
 namespace Shared.Client.Logic.Provider.Interfaces
 {
     public delegate void CaCertificateInfoUpdated();
+    public delegate void VpnCertificateInfoUpdated();
 
     public enum CertificationForceUpdate
     {

@@ -4,6 +4,7 @@ namespace Shared.Client.Logic.Components.ControlChannel.Interfaces
     {
         General = 0,
         ApiIncompatible,
-        InternalServerError
+        InternalServerError,
+        NormalClientDisconnect
     }
 }

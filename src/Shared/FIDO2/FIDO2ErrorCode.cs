@@ -1,0 +1,22 @@
+namespace Shared.FIDO2
+{
+    public enum FIDO2ErrorCode
+    {
+        NO_ERROR,
+        PIN_INVALID,
+        USER_CANCELLED,
+        FIDO_ERR_TX,
+        FIDO_ERR_RX,
+        FIDO_ERR_INVALID_CREDENTIAL,
+        FIDO_ERR_NO_CREDENTIALS,
+        FIDO_ERR_NOT_ALLOWED,
+        FIDO_ERR_PIN_REQUIRED,
+        FIDO_ERR_PIN_INVALID,
+        FIDO_ERR_PIN_BLOCKED,
+        FIDO_ERR_PIN_AUTH_INVALID,
+        FIDO_ERR_PIN_AUTH_BLOCKED,
+        FIDO_ERR_OPERATION_DENIED,
+        FIDO_ERR_USER_ACTION_TIMEOUT,
+        FIDO_ERR_ACTION_TIMEOUT
+    }
+}

@@ -1,0 +1,10 @@
+namespace Shared.Http
+{
+    public enum HttpMethod
+    {
+        Get,
+        Put,
+        Delete,
+        Post
+    }
+}
