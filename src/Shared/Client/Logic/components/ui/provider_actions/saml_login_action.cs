@@ -1,0 +1,7 @@
+namespace Shared.Client.Logic.Components.Ui.ProviderActions
+{
+    public class SamlLoginAction : LoginAction
+    {
+        public bool LoginInProgress { get; set; }
+    }
+}
