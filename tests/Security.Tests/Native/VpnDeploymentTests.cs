@@ -1,0 +1,42 @@
+using System.Collections.Generic;
+using Shared.Client.Logic.Components.Sites.Types;
+using Shared.Client.Spa;
+using Shared.Utility.Json;
+using Shared.Vpn;
+using Xunit;
+using Gateway = Shared.Client.Logic.Components.Gateway.Types.Gateway;
+
+namespace Security.Tests.Native
+{
+    public class VpnDeploymentTests
+    {
+        [Fact]
+        public void SiteConfigReadsBackAsVpnDeployment()
+        {
+            var spa = new SpaConfigWithMode { Mode = "UDP-TCP", Name = "site-1", Key = "a2V5" };
+            var site = new Site("Site 1", "s1", "10.10.0.1", null,
+                new List<Gateway> { new Gateway("gw-1", "127.0.0.1:8443", "tcp", 100), new Gateway("gw-2", "[::1]:9443", "tcp", 50) },
+                true, new List<string> { "10.1.0.0/16" }, new List<string> { "10.1.2.0/24" }, spa);
+            var siteConfig = new SiteConfig(new List<Site> { site })
+            {
+                DnsServers = new List<string> { "10.1.0.53" },
+                DnsSearchDomains = new List<string> { "corp.example" }
+            };
+
+            var deployment = Serializer.ToObject<VpnDeployment>(Serializer.ToJson(siteConfig));
+
+            var vpnSite = Assert.Single(deployment.Sites);
+            Assert.Equal("Site 1", vpnSite.Name);
+            Assert.Equal("10.10.0.1", vpnSite.Ip4);
+            Assert.Equal(new[] { "10.1.0.0/16" }, vpnSite.Routes);
+            Assert.Equal(new[] { "10.1.2.0/24" }, vpnSite.ExcludedRoutes);
+            Assert.True(vpnSite.EntitlementBasedRouting);
+            Assert.Equal(spa, vpnSite.SpaConfigWithMode);
+            Assert.Equal(("gw-1", "127.0.0.1", 8443, "tcp", 100),
+                (vpnSite.Gateways[0].Id, vpnSite.Gateways[0].Hostname, vpnSite.Gateways[0].Port, vpnSite.Gateways[0].Protocol, vpnSite.Gateways[0].Weight));
+            Assert.Equal(("::1", 9443), (vpnSite.Gateways[1].Hostname, vpnSite.Gateways[1].Port));
+            Assert.Equal(new[] { "10.1.0.53" }, deployment.DnsServers);
+            Assert.Equal(new[] { "corp.example" }, deployment.SearchDomains);
+        }
+    }
+}
