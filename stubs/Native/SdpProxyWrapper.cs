@@ -1,7 +1,8 @@
 // Stand-in for the native SDP proxy engine of the Lite mode (sdp_proxy_*). It keeps the gateways, routes and DNS
 // settings it is given and serves, on 127.0.0.1 at the first free port of the PAC port range, a PAC script (any GET
 // path) that sends the routes' and DNS search domains' traffic to the proxy listen host:port and everything else to
-// the former PAC script, the default proxy or DIRECT; the PAC URL is reported through the PAC callback whenever a
+// the former PAC script, the default proxy or DIRECT (its first line, a comment, lists the DNS servers and search
+// domains); the PAC URL, http://<PAC listen host>:<port>/proxy.pac, is reported through the PAC callback whenever a
 // gateway is added. It reads each added gateway's tunnel (an OpenSslWrapper handle) with shim_read_packet, hands each
 // control packet to the gateway's VpnCtrlCallback in unmanaged memory of the packet's exact length, and calls its
 // VpnCloseCallback when the tunnel ends unless the gateway was deleted. It carries no application traffic: IP
@@ -206,7 +207,6 @@ namespace Shared.Proxy
             private readonly List<string> _dnsServers = new List<string>();
             private readonly List<string> _searchDomains = new List<string>();
             private readonly CancellationTokenSource _stop = new CancellationTokenSource();
-            private string _dnsRewriter;
             private long _lastId;
             private TcpListener _pacListener;
             private string _pacUrl;
@@ -266,7 +266,6 @@ namespace Shared.Proxy
                     _routes.Clear();
                     _dnsServers.Clear();
                     _searchDomains.Clear();
-                    _dnsRewriter = null;
                 }
                 removed.ForEach(StopReader);
                 Write(Debug.LogLevel.Info, "Reset: all gateways, routes and DNS settings removed");
@@ -342,10 +341,6 @@ namespace Shared.Proxy
 
             public void SetupDnsRewriter(string dnsServers, string searchDomains)
             {
-                lock (_lock)
-                {
-                    _dnsRewriter = dnsServers + ";" + searchDomains;
-                }
                 Write(Debug.LogLevel.Info, $"DNS rewriter: servers '{dnsServers}', search domains '{searchDomains}'");
             }
 
@@ -418,6 +413,7 @@ namespace Shared.Proxy
                 var script = new StringBuilder();
                 lock (_lock)
                 {
+                    script.Append($"// SDP proxy: DNS servers {string.Join(",", _dnsServers)}; search domains {string.Join(",", _searchDomains)}\n");
                     string fallback;
                     if (!string.IsNullOrEmpty(CurrentPacScript))
                     {
