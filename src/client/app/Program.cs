@@ -1,0 +1,115 @@
+using System;
+using System.IO;
+using Shared.Client.App.Configuration;
+using Shared.Client.App.Interfaces;
+using Shared.Client.DeviceClaims;
+using Shared.Client.Logic;
+using Shared.Client.Logic.Components.AutoUpdate;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Service;
+using Shared.Debug;
+using Shared.FIDO2;
+using Shared.Proxy;
+
+namespace Shared.Client.App
+{
+    /// <summary>
+    /// Start options: MODE (client, service or proxy) and the folder and ports it uses.
+    /// </summary>
+    public class ProgramOptions
+    {
+        public string Mode { get; set; }
+        public string DataFolder { get; set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "security");
+        public int UiPort { get; set; } = 27100;
+        public int ConfigPort { get; set; } = 27101;
+        public int DriverPort { get; set; } = 27102;
+        public LogLevel LogLevel { get; set; } = LogLevel.Info;
+
+        public static ProgramOptions Parse(string[] args)
+        {
+            if (args.Length == 0 || (args.Length - 1) % 2 != 0)
+            {
+                return null;
+            }
+
+            var options = new ProgramOptions { Mode = args[0] };
+            for (var i = 1; i < args.Length; i += 2)
+            {
+                switch (args[i])
+                {
+                    case "--data": options.DataFolder = args[i + 1]; break;
+                    case "--ui-port": options.UiPort = int.Parse(args[i + 1]); break;
+                    case "--config-port": options.ConfigPort = int.Parse(args[i + 1]); break;
+                    case "--driver-port": options.DriverPort = int.Parse(args[i + 1]); break;
+                    case "--log-level": options.LogLevel = Enum.Parse<LogLevel>(args[i + 1], true); break;
+                    default: return null;
+                }
+            }
+
+            return options.Mode == "client" || options.Mode == "service" || options.Mode == "proxy" ? options : null;
+        }
+    }
+
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            var options = ProgramOptions.Parse(args);
+            if (options == null)
+            {
+                Console.Error.WriteLine("Usage: client|service|proxy [--data DIR] [--ui-port N] [--config-port N] [--driver-port N] [--log-level LEVEL]");
+                return 2;
+            }
+
+            Log.SetLevel(options.LogLevel);
+            if (options.Mode == "service")
+            {
+                using var service = CreateService(options);
+                service.StartService(true);
+            }
+            else
+            {
+                using var app = CreateApp(options);
+                app.RunUntilExit();
+            }
+
+            return 0;
+        }
+
+        /// <summary>
+        /// The desktop client (mode client) or the Lite client over the local proxy (mode proxy), served to the UI.
+        /// </summary>
+        public static App CreateApp(ProgramOptions options)
+        {
+            var lite = options.Mode == "proxy";
+            var clientType = lite ? ClientType.Lite : ClientType.Full;
+            var settings = new FileSettingsManager(options.DataFolder);
+            var appConfig = new AppConfiguration(settings, new FileSecureStorage(options.DataFolder))
+            {
+                DeviceScriptHandler = new ExecutableDeviceScriptHandler(settings),
+                FIDO2Communication = new FIDO2OverUSBCommunication()
+            };
+            var actionCenter = new ActionCenter(new OpenUrlShortcutHandler(), clientType);
+            var updateLogic = new OpenInstallerVersionUpdateLogic(settings);
+            var logicFactory = lite
+                ? LogicFactory.Proxy(appConfig, new ProxyVpnDriver(new ProxyVpnDevice(new NullProxyAutoConfig())), actionCenter, updateLogic)
+                : new LogicFactory(appConfig, new TcpTextCommunicationFactory(options.DriverPort), actionCenter, updateLogic, clientType);
+            return new App(logicFactory, new LocalServiceListenerFactory(options.UiPort, App.DefaultQuitOnConnectionLost, actionCenter));
+        }
+
+        /// <summary>
+        /// The headless service, configured over the configurator link.
+        /// </summary>
+        public static ServiceApp CreateService(ProgramOptions options)
+        {
+            var settings = new FileSettingsManager(options.DataFolder) { IsService = true, HasUserApproval = true };
+            var secureStorage = new FileSecureStorage(options.DataFolder);
+            var appConfig = new AppConfiguration(settings, secureStorage);
+            var actionCenter = new ActionCenter(new OpenUrlShortcutHandler(), ClientType.Headless);
+            var logicFactory = new LogicFactory(appConfig, new TcpTextCommunicationFactory(options.DriverPort), actionCenter,
+                new NullVersionUpdateLogic(), ClientType.Headless);
+            return new ServiceApp(actionCenter, new TcpServerCommunicationFactory(options.ConfigPort),
+                new FileConfiguratorManager(settings, secureStorage), appConfig.PlatformTools, logicFactory);
+        }
+    }
+}
