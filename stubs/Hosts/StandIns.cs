@@ -1,5 +1,6 @@
-// Starts the stand-ins for the client's outside parties (controller, identity-provider page) from hosts.json and a
-// state folder, and runs the console lines that steer them. Used by Program and, in-process, by tests.
+// Starts the stand-ins for the client's outside parties (controller, identity-provider page, gateways, VPN driver
+// daemon) from hosts.json and a state folder, and runs the console lines that steer them. Used by Program and,
+// in-process, by tests.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,19 +10,22 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using Newtonsoft.Json.Linq;
 using Shared.Client.Logic.Provider.Contracts;
 
 namespace Hosts
 {
-    public sealed class StandIns : IDisposable
+    public sealed partial class StandIns : IDisposable
     {
         private readonly List<IDisposable> _running = new List<IDisposable>();
         private readonly SortedDictionary<string, (string Usage, Func<string[], string> Run)> _commands =
             new SortedDictionary<string, (string, Func<string[], string>)>();
         private readonly Mfa _mfa;
         private readonly X509Certificate2 _serverCertificate;
+        private readonly List<Gateway> _gateways = new List<Gateway>();
+        private readonly List<ControlRequest> _received = new List<ControlRequest>();
 
-        private StandIns(string configPath, string stateDir, bool freePorts)
+        private StandIns(string configPath, string stateDir, bool freePorts, int driverPort)
         {
             Config = HostsConfig.Load(configPath);
             StateDir = Path.GetFullPath(stateDir ?? Path.Combine(Path.GetDirectoryName(Path.GetFullPath(configPath)), "state"));
@@ -54,7 +58,14 @@ namespace Hosts
             var controller = new Controller(Config, Ca, Tokens, _mfa, page);
             ControllerPort = Run(new HttpHost("controller", Config.ControllerPort, _serverCertificate, controller.Handle)).Port;
             ProfileUrls = Config.IdentityProviders.ToDictionary(provider => provider.Name, provider => ProfileUrl(provider.Name));
+            foreach (var site in Config.Sites)
+            {
+                _gateways.AddRange(site.Gateways.Select(gateway =>
+                    Run(new Gateway(site.Name, gateway, _serverCertificate, Ca, Tokens, Record))));
+            }
+            Driver = Run(new VpnDriverDaemon(freePorts ? FreePort() : driverPort));
             AddCommands();
+            AddGatewayCommands();
         }
 
         public HostsConfig Config { get; }
@@ -78,10 +89,36 @@ namespace Hosts
         public IReadOnlyDictionary<string, int> GatewayPorts =>
             Config.Sites.SelectMany(site => site.Gateways).ToDictionary(gateway => gateway.Name, gateway => gateway.Port);
 
-        /// <summary>Starts everything; freePorts = free loopback ports for every listener, SAML redirect URL and gateway.</summary>
-        public static StandIns Start(string configPath, string stateDir = null, bool freePorts = false)
+        /// <summary>The VPN driver daemon the client deploys its sites to.</summary>
+        public VpnDriverDaemon Driver { get; }
+
+        /// <summary>Port of the driver link (the client's --driver-port).</summary>
+        public int DriverPort => Driver.Port;
+
+        /// <summary>Starts everything; freePorts = free loopback ports for every listener, SAML redirect URL, gateway
+        /// and the driver daemon (else it listens on driverPort).</summary>
+        public static StandIns Start(string configPath, string stateDir = null, bool freePorts = false,
+            int driverPort = VpnDriverDaemon.DefaultPort)
         {
-            return new StandIns(configPath, stateDir, freePorts);
+            return new StandIns(configPath, stateDir, freePorts, driverPort);
+        }
+
+        /// <summary>Sends a control-channel notification (params = the named object) to every logged-in session at the
+        /// gateways of a site; token-renewal-notification and token-revocation without an id get the session's claims
+        /// token id. Returns the sessions reached as user@gateway.</summary>
+        public List<string> Notify(string site, string method, object parameters)
+        {
+            var named = parameters as JObject ?? JObject.Parse(Json.Write(parameters ?? new object()));
+            return _gateways.Where(gateway => gateway.Site == site).SelectMany(gateway => gateway.Notify(method, named)).ToList();
+        }
+
+        /// <summary>The login and update-tokens requests the gateways of a site received, oldest first.</summary>
+        public List<ControlRequest> Received(string site)
+        {
+            lock (_received)
+            {
+                return _received.Where(request => request.Site == site).ToList();
+            }
         }
 
         /// <summary>The .p12 file issued to a user of a certificate provider (password: the user's certificatePassword).</summary>
@@ -118,7 +155,7 @@ namespace Hosts
             {
                 return command.Run(words.Skip(1).ToArray());
             }
-            catch (IndexOutOfRangeException)
+            catch (Exception e) when (e is IndexOutOfRangeException || e is FormatException)
             {
                 return "Usage: " + command.Usage + "\n";
             }
@@ -139,7 +176,7 @@ namespace Hosts
 
         public void Dispose()
         {
-            _running.ForEach(running => running.Dispose());
+            Enumerable.Reverse(_running).ToList().ForEach(running => running.Dispose());
             _serverCertificate.Dispose();
         }
 
@@ -189,6 +226,7 @@ namespace Hosts
                 {
                     text.Append(string.Concat(site.Gateways.Select(gateway => $"gateway      127.0.0.1:{gateway.Port} {gateway.Name} (site {site.Name})\n")));
                 }
+                text.Append($"vpn driver   127.0.0.1:{DriverPort} (the client's --driver-port)\n");
                 return text.ToString();
             });
             AddCommand("urls — the profile URL of each identity provider", _ => string.Concat(
