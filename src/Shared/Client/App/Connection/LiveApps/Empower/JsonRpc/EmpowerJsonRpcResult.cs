@@ -37,12 +37,12 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.JsonRpc
 
 		public static EmpowerJsonRpcResult CreateError(int code, string error)
 		{
-			return new EmpowerJsonRpcResult(new RemoteInvocationException(error, code, null));
+			return new EmpowerJsonRpcResult(new RemoteInvocationException(error, code, (object) null));
 		}
 
 		public static EmpowerJsonRpcResult CreateErrorWithCustomMessage(string error)
 		{
-			return new EmpowerJsonRpcResult(new RemoteInvocationException(error, EmpowerJsonRpcReturnCodes.FunctionErrorReturnCode, null));
+			return new EmpowerJsonRpcResult(new RemoteInvocationException(error, EmpowerJsonRpcReturnCodes.FunctionErrorReturnCode, (object) null));
 		}
 	}
 }
