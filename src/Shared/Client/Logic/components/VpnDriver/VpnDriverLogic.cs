@@ -22,6 +22,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
         private readonly TimeoutIncreasing _reconnectTimeout;
         private readonly ISiteStatusProvider _siteStatusProvider;
         private SiteConfig _siteConfig;
+        private SiteConfig _synchronizedSiteConfig;
         private bool _connectFailed;
         private bool _fipsPending;
         private string _driverError;
@@ -80,9 +81,10 @@ namespace Shared.Client.Logic.Components.VpnDriver
                     _vpnDriver.GatewayDisconnected(disconnectedGateways);
                 }
 
-                if (_siteConfig != null && _vpnDriver.OutOfSync)
+                if (_siteConfig != null && (_siteConfig != _synchronizedSiteConfig || _vpnDriver.OutOfSync))
                 {
                     _vpnDriver.SynchronizeSiteConfig(_siteConfig);
+                    _synchronizedSiteConfig = _siteConfig;
                 }
 
                 _connectFailed = false;
