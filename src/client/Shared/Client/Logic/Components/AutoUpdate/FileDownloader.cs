@@ -9,7 +9,8 @@ namespace Shared.Client.Logic.Components.AutoUpdate {
     /// Simple file download from URL through HTTP client.
     /// </summary>
     public class FileDownloader {
-        private static readonly HttpClient Client = new HttpClient();
+        // Increases HttpClient size to ~150MB to avoid large pkg download exceptions.
+        private static readonly HttpClient Client = new HttpClient { MaxResponseContentBufferSize = 150000000 };
 
         private readonly string _downloadDestinationPath;
         private bool _downloading;
@@ -18,8 +19,6 @@ namespace Shared.Client.Logic.Components.AutoUpdate {
 
         public FileDownloader(string downloadDestinationPath) {
             _downloadDestinationPath = downloadDestinationPath;
-            // Increases HttpClient size to ~150MB to avoid large pkg download exceptions.
-            Client.MaxResponseContentBufferSize = 150000000;
         }
 
         public event FileDownloadCompleted OnDownloadCompleted;
