@@ -411,6 +411,7 @@ namespace Hosts
             var response = Serializer.ToObject<AuthenticationResponseContract>("{\"dnsServers\":[],\"dnsSearchDomains\":[]}");
             response.ClaimsToken = claims.Token;
             response.OnBoardingCookie = onBoardingCookie;
+            response.FipsEnabled = user.Fips;
             response.OnDemandClaims = scripts.Select(script => new OnDemandClaimContract
             {
                 Command = "runScript", ClaimName = script.Name, Parameters = new Dictionary<string, string> { ["name"] = script.Name }

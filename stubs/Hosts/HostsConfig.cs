@@ -109,6 +109,10 @@ namespace Hosts
         [DataMember(Name = "clientUpdate")]
         public bool ClientUpdate { get; set; }
 
+        /// <summary>The controller tells the client to run its VPN driver in FIPS mode.</summary>
+        [DataMember(Name = "fips")]
+        public bool Fips { get; set; }
+
         /// <summary>Device scripts sent with their checksums, each also asked for as a runScript on-demand claim.</summary>
         [DataMember(Name = "scripts")]
         public List<string> Scripts { get; set; } = new List<string>();

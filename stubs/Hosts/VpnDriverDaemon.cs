@@ -40,6 +40,9 @@ namespace Hosts
 
         public int Port { get; }
 
+        /// <summary>Whether a client asked for FIPS mode (enable-fips).</summary>
+        public bool FipsEnabled { get; private set; }
+
         /// <summary>Names of the sites of the current deployment.</summary>
         public List<string> DeployedSites
         {
@@ -370,6 +373,7 @@ namespace Hosts
             public bool EnableFips()
             {
                 Log.Info("driver: FIPS mode requested.");
+                _daemon.FipsEnabled = true;
                 return true;
             }
 
