@@ -65,7 +65,7 @@ namespace Shared.Service
         }
 
         [JsonRpcMethod("logout")]
-        protected abstract void Logout();
+        public abstract void Logout();
 
         [JsonRpcMethod("get-status")]
         public abstract StatusContract GetStatus();

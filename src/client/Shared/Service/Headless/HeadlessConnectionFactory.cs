@@ -31,7 +31,7 @@ namespace Shared.Service.Headless
             _serviceUiHandler = serviceUiHandler;
         }
 
-        protected override void Logout()
+        public override void Logout()
         {
             _serviceUiHandler.RequestLogout();
         }

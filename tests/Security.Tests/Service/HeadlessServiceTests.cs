@@ -1,0 +1,83 @@
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Security.Tests.EndToEnd;
+using StreamJsonRpc;
+using Xunit;
+
+namespace Security.Tests.Service
+{
+    /// <summary>
+    /// The headless service (mode service) configured and steered over the configurator link.
+    /// </summary>
+    public class HeadlessServiceTests
+    {
+        [Fact]
+        public void CredentialsConfigSignsInByItselfAndTheConfiguratorSteersIt()
+        {
+            using var client = new TestClient("service");
+            using var configurator = client.ConnectConfigurator();
+
+            var sent = Call(configurator, "send-config", new { username = "alice", password = "alice-pass", controllerurl = client.ProfileUrl("local") });
+            Assert.True((bool) sent["success"]);
+            WaitForStatus(configurator, "Connected");
+            Assert.Equal(new[] { "lab", "office" }, client.Hosts.Driver.DeployedSites.OrderBy(site => site));
+
+            var configs = Call(configurator, "get-config")["configs"].ToDictionary(config => (string) config["type"]);
+            Assert.Equal("127.0.0.1", (string) configs["controllerurl"]["value"]);
+            Assert.Equal("local", (string) configs["identityprovider"]["value"]);
+            Assert.Equal("Username is set to 'alice' and password exists", (string) configs["credentials"]["response"]);
+            Assert.False((bool) configs["authenticationcertificatepath"]["configured"]);
+
+            // request-reload signs in again with the stored configuration
+            var logins = Logins(client);
+            Assert.True((bool) Call(configurator, "request-reload")["success"]);
+            TestClient.WaitFor(() => Logins(client) > logins, 60);
+            WaitForStatus(configurator, "Connected");
+
+            // logout signs the service out: the driver loses its sites
+            configurator.InvokeAsync("logout").Wait();
+            TestClient.WaitFor(() => client.Hosts.Driver.DeployedSites.Count == 0, 60);
+
+            // remove-config forgets everything; the service cannot sign in again
+            Assert.True((bool) Call(configurator, "remove-config")["success"]);
+            Assert.All(Call(configurator, "get-config")["configs"], config => Assert.False((bool) config["configured"]));
+            Assert.NotEqual("Connected", (string) Call(configurator, "get-status")["status"]);
+        }
+
+        [Fact]
+        public void CertificateConfigSignsInByItself()
+        {
+            using var client = new TestClient("service");
+            using var configurator = client.ConnectConfigurator();
+
+            var sent = Call(configurator, "send-config", new
+            {
+                controllerurl = client.ProfileUrl("certificate"),
+                authenticationCertificateName = client.Hosts.UserCertificatePath("grace"),
+                authenticationCertificatePassword = "grace-p12"
+            });
+            Assert.True((bool) sent["success"]);
+            WaitForStatus(configurator, "Connected");
+            Assert.Equal(new[] { "lab" }, client.Hosts.Driver.DeployedSites);
+            var certificate = Call(configurator, "get-config")["configs"].Single(config => (string) config["type"] == "authenticationcertificatepath");
+            Assert.Contains("CN=grace", (string) certificate["value"]);
+        }
+
+        private static JToken Call(JsonRpc configurator, string method, object parameters = null)
+        {
+            return parameters == null
+                ? configurator.InvokeAsync<JToken>(method).Result
+                : configurator.InvokeWithParameterObjectAsync<JToken>(method, parameters).Result;
+        }
+
+        private static void WaitForStatus(JsonRpc configurator, string status)
+        {
+            TestClient.WaitFor(() => (string) Call(configurator, "get-status")["status"] == status, 90);
+        }
+
+        private static int Logins(TestClient client)
+        {
+            return client.Hosts.Received("lab").Count(request => request.Method == "login" && request.ErrorCode == null);
+        }
+    }
+}
