@@ -1,5 +1,4 @@
 using System.Linq;
-using Newtonsoft.Json.Linq;
 using Security.Tests.EndToEnd;
 using StreamJsonRpc;
 using Xunit;
@@ -15,14 +14,14 @@ namespace Security.Tests.Service
         public void CredentialsConfigSignsInByItselfAndTheConfiguratorSteersIt()
         {
             using var client = new TestClient("service");
-            using var configurator = client.ConnectConfigurator();
+            using var configurator = client.WaitForConfigurator();
 
-            var sent = Call(configurator, "send-config", new { username = "alice", password = "alice-pass", controllerurl = client.ProfileUrl("local") });
+            var sent = configurator.Call("send-config", new { username = "alice", password = "alice-pass", controllerurl = client.ProfileUrl("local") });
             Assert.True((bool) sent["success"]);
             WaitForStatus(configurator, "Connected");
             Assert.Equal(new[] { "lab", "office" }, client.Hosts.Driver.DeployedSites.OrderBy(site => site));
 
-            var configs = Call(configurator, "get-config")["configs"].ToDictionary(config => (string) config["type"]);
+            var configs = configurator.Call("get-config")["configs"].ToDictionary(config => (string) config["type"]);
             Assert.Equal("127.0.0.1", (string) configs["controllerurl"]["value"]);
             Assert.Equal("local", (string) configs["identityprovider"]["value"]);
             Assert.Equal("Username is set to 'alice' and password exists", (string) configs["credentials"]["response"]);
@@ -30,7 +29,7 @@ namespace Security.Tests.Service
 
             // request-reload signs in again with the stored configuration
             var logins = Logins(client);
-            Assert.True((bool) Call(configurator, "request-reload")["success"]);
+            Assert.True((bool) configurator.Call("request-reload")["success"]);
             TestClient.WaitFor(() => Logins(client) > logins, 60);
             WaitForStatus(configurator, "Connected");
 
@@ -39,18 +38,18 @@ namespace Security.Tests.Service
             TestClient.WaitFor(() => client.Hosts.Driver.DeployedSites.Count == 0, 60);
 
             // remove-config forgets everything; the service cannot sign in again
-            Assert.True((bool) Call(configurator, "remove-config")["success"]);
-            Assert.All(Call(configurator, "get-config")["configs"], config => Assert.False((bool) config["configured"]));
-            Assert.NotEqual("Connected", (string) Call(configurator, "get-status")["status"]);
+            Assert.True((bool) configurator.Call("remove-config")["success"]);
+            Assert.All(configurator.Call("get-config")["configs"], config => Assert.False((bool) config["configured"]));
+            Assert.NotEqual("Connected", (string) configurator.Call("get-status")["status"]);
         }
 
         [Fact]
         public void CertificateConfigSignsInByItself()
         {
             using var client = new TestClient("service");
-            using var configurator = client.ConnectConfigurator();
+            using var configurator = client.WaitForConfigurator();
 
-            var sent = Call(configurator, "send-config", new
+            var sent = configurator.Call("send-config", new
             {
                 controllerurl = client.ProfileUrl("certificate"),
                 authenticationCertificateName = client.Hosts.UserCertificatePath("grace"),
@@ -59,20 +58,13 @@ namespace Security.Tests.Service
             Assert.True((bool) sent["success"]);
             WaitForStatus(configurator, "Connected");
             Assert.Equal(new[] { "lab" }, client.Hosts.Driver.DeployedSites);
-            var certificate = Call(configurator, "get-config")["configs"].Single(config => (string) config["type"] == "authenticationcertificatepath");
+            var certificate = configurator.Call("get-config")["configs"].Single(config => (string) config["type"] == "authenticationcertificatepath");
             Assert.Contains("CN=grace", (string) certificate["value"]);
-        }
-
-        private static JToken Call(JsonRpc configurator, string method, object parameters = null)
-        {
-            return parameters == null
-                ? configurator.InvokeAsync<JToken>(method).Result
-                : configurator.InvokeWithParameterObjectAsync<JToken>(method, parameters).Result;
         }
 
         private static void WaitForStatus(JsonRpc configurator, string status)
         {
-            TestClient.WaitFor(() => (string) Call(configurator, "get-status")["status"] == status, 90);
+            TestClient.WaitFor(() => (string) configurator.Call("get-status")["status"] == status, 90);
         }
 
         private static int Logins(TestClient client)

@@ -1,0 +1,105 @@
+using System;
+using System.Linq;
+using System.Net.WebSockets;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Security.Tests.EndToEnd;
+using Security.Tests.Service;
+using StreamJsonRpc;
+using Xunit;
+
+namespace Security.Tests.Links
+{
+    /// <summary>
+    /// The UI link (websocket to EmpowerRpcService) and the configurator link (JSON lines to the headless service).
+    /// </summary>
+    public class LinkTests
+    {
+        [Fact]
+        public void UiLinkAnswersAFragmentedMultiLineCallAndClosesTheApp()
+        {
+            using var client = new TestClient();
+            ClientWebSocket socket = null;
+            TestClient.WaitFor(() => (socket = TryConnect(client.Options.UiPort)) != null);
+            using var _ = socket;
+
+            // one JSON-RPC message in two masked frames, with a raw line break inside the JSON
+            Send(socket, "{\"jsonrpc\":\"2.0\",\"id\":1,\n\"method\":\"ready\",", false);
+            Send(socket, "\"params\":{\"autoLogin\":false}}", true);
+            JObject answer = null, model = null;
+            while (answer == null || model == null)
+            {
+                var message = Receive(socket);
+                if ((string) message["method"] == "setModel")
+                {
+                    model = (JObject) message["params"];
+                }
+                else if ((int?) message["id"] == 1)
+                {
+                    answer = message;
+                }
+            }
+            Assert.Null(answer["error"]);
+            Assert.Equal("setup", (string) model["view"]);
+
+            // the server answers the close handshake, and losing the main UI connection quits the app
+            socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "done", CancellationToken.None).Wait(TimeSpan.FromSeconds(30));
+            Assert.Equal(WebSocketState.Closed, socket.State);
+            TestClient.WaitFor(() => client.Exited, 60);
+        }
+
+        [Fact]
+        public void ConfiguratorLinkAnswersGetConfigOnEveryConnection()
+        {
+            using var client = new TestClient("service");
+            for (var connection = 0; connection < 2; connection++)
+            {
+                using var configurator = client.WaitForConfigurator();
+                var configs = configurator.Call("get-config")["configs"];
+                Assert.Equal(new[] { "controllerurl", "identityprovider", "credentials", "authenticationcertificatepath" },
+                    configs.Select(config => (string) config["type"]));
+                Assert.Equal("Controller URL is not configured", (string) configs[0]["response"]);
+                var unknown = Assert.Throws<AggregateException>(() => configurator.InvokeAsync("no-such-method").Wait());
+                Assert.IsType<RemoteMethodNotFoundException>(unknown.InnerException);
+            }
+        }
+
+        private static ClientWebSocket TryConnect(int port)
+        {
+            var socket = new ClientWebSocket();
+            try
+            {
+                socket.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/"), CancellationToken.None).Wait();
+                return socket;
+            }
+            catch (AggregateException)
+            {
+                socket.Dispose();
+                return null;
+            }
+        }
+
+        private static void Send(ClientWebSocket socket, string text, bool endOfMessage)
+        {
+            socket.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, endOfMessage, CancellationToken.None).Wait();
+        }
+
+        private static JObject Receive(ClientWebSocket socket)
+        {
+            var buffer = new byte[1 << 20];
+            var count = 0;
+            WebSocketReceiveResult result;
+            do
+            {
+                var receive = socket.ReceiveAsync(new ArraySegment<byte>(buffer, count, buffer.Length - count), CancellationToken.None);
+                Assert.True(receive.Wait(TimeSpan.FromSeconds(60)), "No websocket frame.");
+                result = receive.Result;
+                count += result.Count;
+            }
+            while (!result.EndOfMessage);
+            Assert.Equal(WebSocketMessageType.Text, result.MessageType);
+            return JObject.Parse(Encoding.UTF8.GetString(buffer, 0, count));
+        }
+    }
+}
