@@ -1,0 +1,43 @@
+using System.Linq;
+using System.Net.Http;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Security.Tests.EndToEnd
+{
+    public class LiteModeTests
+    {
+        [Fact]
+        public void SitesComeUpThroughTheProxyEngineWithTheirControlChannelAndPacScript()
+        {
+            using var client = new TestClient("proxy");
+            var model = client.SignIn("local", "alice", "alice-pass");
+
+            Assert.All(model.SelectToken("viewData.sites").Children<JObject>(), site => Assert.True((bool) site["connected"]));
+            Assert.Contains(client.Hosts.Received("lab"), request => request.Method == "login" && request.ErrorCode == null);
+            Assert.Empty(client.Hosts.Driver.DeployedSites);
+
+            // a gateway's display-message reaches the site's control channel client and the UI model
+            Assert.NotEmpty(client.Hosts.Notify("lab", "display-message", new { message = "Lab closes at six", actionIdentifier = "lite-1" }));
+            client.Ui.WaitForModel(shown => TestClient.UserAction(shown, "displayMessage")?.ToString().Contains("Lab closes at six") == true);
+
+            // the PAC script, on the first free port of the ProxyVpnDevice's PAC range, sends the lab routes to the proxy
+            using var http = new HttpClient();
+            var scripts = Enumerable.Range(3198, 10).Select(port => Get(http, $"http://127.0.0.1:{port}/proxy.pac"));
+            Assert.Contains(scripts, script => script != null && script.Contains("PROXY localhost:3128")
+                                               && script.Contains("isInNet(ip, \"10.20.0.0\", \"255.255.0.0\")"));
+        }
+
+        private static string Get(HttpClient http, string url)
+        {
+            try
+            {
+                return http.GetStringAsync(url).Result;
+            }
+            catch (System.AggregateException)
+            {
+                return null;
+            }
+        }
+    }
+}
