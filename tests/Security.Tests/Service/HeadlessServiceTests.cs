@@ -27,19 +27,21 @@ namespace Security.Tests.Service
             Assert.Equal("Username is set to 'alice' and password exists", (string) configs["credentials"]["response"]);
             Assert.False((bool) configs["authenticationcertificatepath"]["configured"]);
 
+            // logout signs the service out (the driver loses its sites); it signs in again by itself
+            configurator.InvokeAsync("logout").Wait();
+            TestClient.WaitFor(() => client.Hosts.Driver.DeployedSites.Count == 0, 60);
+            WaitForStatus(configurator, "Connected");
+
             // request-reload signs in again with the stored configuration
             var logins = Logins(client);
             Assert.True((bool) configurator.Call("request-reload")["success"]);
             TestClient.WaitFor(() => Logins(client) > logins, 60);
             WaitForStatus(configurator, "Connected");
 
-            // logout signs the service out: the driver loses its sites
-            configurator.InvokeAsync("logout").Wait();
-            TestClient.WaitFor(() => client.Hosts.Driver.DeployedSites.Count == 0, 60);
-
-            // remove-config forgets everything; the service cannot sign in again
+            // remove-config on the connected service forgets everything and signs it out for good
             Assert.True((bool) configurator.Call("remove-config")["success"]);
             Assert.All(configurator.Call("get-config")["configs"], config => Assert.False((bool) config["configured"]));
+            TestClient.WaitFor(() => client.Hosts.Driver.DeployedSites.Count == 0, 60);
             Assert.NotEqual("Connected", (string) configurator.Call("get-status")["status"]);
         }
 

@@ -266,7 +266,7 @@ namespace Shared.Client.Logic.Profile
 
         public void ClearRememberMe()
         {
-            var selectedIdentityProvider = SelectedProfile.IdentityProvider;
+            var selectedIdentityProvider = SelectedProfile?.IdentityProvider;
 
             if (selectedIdentityProvider is IRememberMe rememberMe)
             {
