@@ -49,7 +49,15 @@ namespace Shared.Client.Logic.IdentityProviders.Handler
 
             StartServer();
             Log.Info($"Opening the identity provider page of '{_provider.Name}'.");
-            ProcessExecution.OpenUrl(_provider.IdentityProviderUrl);
+            try
+            {
+                ProcessExecution.OpenUrl(_provider.IdentityProviderUrl);
+            }
+            catch (ErrorMessageException)
+            {
+                // the local consumer still takes the response of a page opened by other means
+                Log.Warn($"No browser could be started; open '{_provider.IdentityProviderUrl}' to sign in.");
+            }
         }
 
         public void Retry(SamlProvider provider)
