@@ -21,7 +21,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.JsonRpc
 			{
 				return _jsonResult.Result;
 			}
-			throw _jsonError;
+			throw new LocalRpcException(_jsonError.Message) { ErrorCode = _jsonError.ErrorCode };
 		}
 
 		private EmpowerJsonRpcResult(RemoteInvocationException error)

@@ -1,0 +1,79 @@
+using System;
+using Hosts;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Security.Tests.EndToEnd
+{
+    /// <summary>On-boarding MFA of the users of the "mfa" identity provider, one per kind.</summary>
+    public class OnBoardingTests
+    {
+        [Fact]
+        public void TotpSeedIsShownCanBeCanceledAndSignsInWithItsCode()
+        {
+            using var client = new TestClient();
+            AskCredentials(client, "bob", "mfaCode");
+            Assert.Equal("credentials", TestClient.LoginType(Call(client, "cancelLogin")));
+
+            var secret = (string) AskCredentials(client, "bob", "mfaCode").SelectToken("viewData.mfa.otpSecret");
+            Call(client, "loginMfaCode", new { pin = Totp.Code(secret, DateTime.UtcNow) }, "connected");
+        }
+
+        [Fact]
+        public void RadiusChallengeSignsInWithTheCodeSent()
+        {
+            using var client = new TestClient();
+            var challenge = AskCredentials(client, "carol", "mfaCode");
+            Assert.Equal("Enter the code sent to your phone.", (string) challenge.SelectToken("viewData.mfa.otpMessage"));
+            Call(client, "loginMfaCode", new { pin = client.Hosts.RadiusCode("carol") }, "connected");
+        }
+
+        [Fact]
+        public void PushIsSentAtOnceAndAgainOnRequest()
+        {
+            using var client = new TestClient();
+            AskCredentials(client, "dave", "mfaPush");
+            TestClient.WaitFor(() => client.Hosts.AnswerPush("dave", false));
+            client.Ui.WaitForModel(m => m.SelectToken("viewData.login.externalErrorMessage") != null);
+            Assert.False(client.Hosts.AnswerPush("dave", true));
+
+            Assert.True((bool) client.Ui.Call("loginMfaPush"));
+            TestClient.WaitFor(() => client.Hosts.AnswerPush("dave", true));
+            client.Ui.WaitForModel(m => (string) m["view"] == "connected");
+        }
+
+        [Fact]
+        public void Fido2KeyAsksForItsPinAndSignsIn()
+        {
+            var earlier = Environment.GetEnvironmentVariable("SECURITY_FIDO2_PIN");
+            Environment.SetEnvironmentVariable("SECURITY_FIDO2_PIN", "4711");
+            try
+            {
+                using var client = new TestClient();
+                AskCredentials(client, "erin", "mfaFido2");
+                Call(client, "loginMfaFido2", null, "mfaFido2Pin");
+                Call(client, "loginMfaFido2Pin", new { pin = "4711" }, "connected");
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("SECURITY_FIDO2_PIN", earlier);
+            }
+        }
+
+        private static JObject AskCredentials(TestClient client, string user, string mfaView)
+        {
+            if (client.Ui == null)
+            {
+                client.SetUp("mfa", "credentials");
+            }
+            return Call(client, "loginCredentials", new { username = user, password = user + "-pass" }, mfaView);
+        }
+
+        /// <summary>Calls a login method and waits for the view (login type, or "connected") it leads to.</summary>
+        private static JObject Call(TestClient client, string method, object parameters = null, string view = "credentials")
+        {
+            Assert.True((bool) client.Ui.Call(method, parameters));
+            return client.Ui.WaitForModel(m => (view == "connected" ? (string) m["view"] : TestClient.LoginType(m)) == view);
+        }
+    }
+}
