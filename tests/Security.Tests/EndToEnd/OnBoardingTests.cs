@@ -12,10 +12,11 @@ namespace Security.Tests.EndToEnd
         public void TotpSeedIsShownCanBeCanceledAndSignsInWithItsCode()
         {
             using var client = new TestClient();
-            AskCredentials(client, "bob", "mfaCode");
-            Assert.Equal("credentials", TestClient.LoginType(Call(client, "cancelLogin")));
+            client.SetUp("mfa", "credentials");
+            SignIn(client, "bob", "mfaCode");
+            Call(client, "cancelLogin", null, "credentials");
 
-            var secret = (string) AskCredentials(client, "bob", "mfaCode").SelectToken("viewData.mfa.otpSecret");
+            var secret = (string) SignIn(client, "bob", "mfaCode").SelectToken("viewData.mfa.otpSecret");
             Call(client, "loginMfaCode", new { pin = Totp.Code(secret, DateTime.UtcNow) }, "connected");
         }
 
@@ -23,7 +24,8 @@ namespace Security.Tests.EndToEnd
         public void RadiusChallengeSignsInWithTheCodeSent()
         {
             using var client = new TestClient();
-            var challenge = AskCredentials(client, "carol", "mfaCode");
+            client.SetUp("mfa", "credentials");
+            var challenge = SignIn(client, "carol", "mfaCode");
             Assert.Equal("Enter the code sent to your phone.", (string) challenge.SelectToken("viewData.mfa.otpMessage"));
             Call(client, "loginMfaCode", new { pin = client.Hosts.RadiusCode("carol") }, "connected");
         }
@@ -32,10 +34,11 @@ namespace Security.Tests.EndToEnd
         public void PushIsSentAtOnceAndAgainOnRequest()
         {
             using var client = new TestClient();
-            AskCredentials(client, "dave", "mfaPush");
+            client.SetUp("mfa", "credentials");
+            SignIn(client, "dave", "mfaPush");
             TestClient.WaitFor(() => client.Hosts.AnswerPush("dave", false));
             client.Ui.WaitForModel(m => m.SelectToken("viewData.login.externalErrorMessage") != null);
-            Assert.False(client.Hosts.AnswerPush("dave", true));
+            Assert.False(client.Hosts.AnswerPush("dave", true)); // no new push until the user asks for one
 
             Assert.True((bool) client.Ui.Call("loginMfaPush"));
             TestClient.WaitFor(() => client.Hosts.AnswerPush("dave", true));
@@ -50,7 +53,8 @@ namespace Security.Tests.EndToEnd
             try
             {
                 using var client = new TestClient();
-                AskCredentials(client, "erin", "mfaFido2");
+                client.SetUp("mfa", "credentials");
+                SignIn(client, "erin", "mfaFido2");
                 Call(client, "loginMfaFido2", null, "mfaFido2Pin");
                 Call(client, "loginMfaFido2Pin", new { pin = "4711" }, "connected");
             }
@@ -60,17 +64,11 @@ namespace Security.Tests.EndToEnd
             }
         }
 
-        private static JObject AskCredentials(TestClient client, string user, string mfaView)
-        {
-            if (client.Ui == null)
-            {
-                client.SetUp("mfa", "credentials");
-            }
-            return Call(client, "loginCredentials", new { username = user, password = user + "-pass" }, mfaView);
-        }
+        private static JObject SignIn(TestClient client, string user, string mfaView) =>
+            Call(client, "loginCredentials", new { username = user, password = user + "-pass" }, mfaView);
 
         /// <summary>Calls a login method and waits for the view (login type, or "connected") it leads to.</summary>
-        private static JObject Call(TestClient client, string method, object parameters = null, string view = "credentials")
+        private static JObject Call(TestClient client, string method, object parameters, string view)
         {
             Assert.True((bool) client.Ui.Call(method, parameters));
             return client.Ui.WaitForModel(m => (view == "connected" ? (string) m["view"] : TestClient.LoginType(m)) == view);
