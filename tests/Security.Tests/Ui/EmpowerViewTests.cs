@@ -154,7 +154,7 @@ namespace Security.Tests.Ui
         {
             using var ui = new EmpowerModel();
             var incoming = new EmpowerIncomingContractLogic(ui.Empower);
-            int ErrorCode(Func<object> call) => Assert.Throws<RemoteInvocationException>(call).ErrorCode;
+            int ErrorCode(Func<object> call) => Assert.Throws<LocalRpcException>(call).ErrorCode;
             object LoginAlice() => incoming.ContractResponse(new LoginCredentialsContractLogic(
                 new LoginCredentialsContract { Username = "alice", Password = "alice-pass", RememberMe = true }));
             object Reason(string id) => incoming.ContractResponse(new RespondReasonContractLogic(new RespondReasonContract { Id = id, Reason = "Audit" }));
