@@ -1,11 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
-using System.Net;
-using System.Net.Http;
-using System.Text.RegularExpressions;
 using System.Threading;
-using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Shared.Client.App;
 using Shared.Client.App.Interfaces;
@@ -54,36 +49,18 @@ namespace Security.Tests.EndToEnd
         }
 
         [Fact]
-        public async Task SamlSignsInWithTheResponsePostedToTheLocalConsumer()
+        public void SamlSignsInWithTheResponsePostedToTheLocalConsumer()
         {
             using var client = new TestClient();
             client.SetUp("saml", "saml");
             Assert.True((bool) client.Ui.Call("loginSaml"));
 
             // What the browser would do: sign in at the identity provider's page and post its form to the local consumer.
-            using var http = new HttpClient();
-            var signedIn = await http.PostAsync($"http://127.0.0.1:{client.Hosts.HttpPort}/idp/saml", Form(("username", "sam"), ("password", "sam-pass")));
-            var page = await signedIn.Content.ReadAsStringAsync();
-            var consumer = WebUtility.HtmlDecode(Regex.Match(page, "action=\"([^\"]+)\"").Groups[1].Value);
-            var response = WebUtility.HtmlDecode(Regex.Match(page, "name=\"SAMLResponse\" value=\"([^\"]+)\"").Groups[1].Value);
-            TestClient.WaitFor(() =>
-            {
-                try
-                {
-                    return http.PostAsync(consumer, Form(("SAMLResponse", response))).Result.IsSuccessStatusCode;
-                }
-                catch (AggregateException)
-                {
-                    return false;
-                }
-            });
+            client.Hosts.PostSamlResponse("saml", "sam", "sam-pass");
 
             var model = client.Ui.WaitForModel(m => (string) m["view"] == "connected");
             Assert.Equal("sam", (string) model.SelectToken("sessionDetails.username"));
         }
-
-        private static FormUrlEncodedContent Form(params (string Name, string Value)[] fields) =>
-            new FormUrlEncodedContent(fields.Select(field => new KeyValuePair<string, string>(field.Name, field.Value)));
 
         /// <summary>Another run of the program, as Main joins it, over the data folder of a client whose program has exited.</summary>
         private sealed class NextRun : IDisposable

@@ -10,27 +10,6 @@ using Xunit;
 
 namespace Security.Tests.EndToEnd
 {
-    /// <summary>One client with alice signed in (local provider), shared by the tests of a class.</summary>
-    public sealed class AliceSession : IDisposable
-    {
-        public TestClient Client { get; } = new TestClient();
-
-        public AliceSession()
-        {
-            try
-            {
-                Client.SignIn("local", "alice", "alice-pass");
-            }
-            catch
-            {
-                Client.Dispose();
-                throw;
-            }
-        }
-
-        public void Dispose() => Client.Dispose();
-    }
-
     /// <summary>The jobs of a connected session (jobs.md J24, J32–J37, J40, J41, J44, J47), on alice's session.</summary>
     public class SessionTests : IClassFixture<AliceSession>
     {
