@@ -297,7 +297,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
 			}
 
 			Log.Warn($"API requires main connection");
-			throw new RemoteInvocationException("API can only be called from main connection", -10, (object) null);
+			throw new LocalRpcException("API can only be called from main connection") { ErrorCode = -10 };
 		}
 	}
 }
