@@ -107,10 +107,15 @@ namespace Hosts
         public void Dispose()
         {
             _listener.Stop();
-            foreach (var client in _clients.Keys)
-            {
-                client.Close();
-            }
+            DropConnections();
+        }
+
+        /// <summary>Closes the open keep-alive connections, as a restarted or idle-timing-out server does.</summary>
+        public int DropConnections()
+        {
+            var clients = _clients.Keys.ToList();
+            clients.ForEach(client => client.Close());
+            return clients.Count;
         }
 
         private void AcceptLoop()

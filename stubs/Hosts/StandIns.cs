@@ -24,6 +24,7 @@ namespace Hosts
         private readonly X509Certificate2 _serverCertificate;
         private readonly List<Gateway> _gateways = new List<Gateway>();
         private readonly List<ControlRequest> _received = new List<ControlRequest>();
+        private readonly HttpHost _controller;
 
         private StandIns(string configPath, string stateDir, bool freePorts, int driverPort)
         {
@@ -56,7 +57,8 @@ namespace Hosts
             var http = Run(new HttpHost("http", Config.HttpPort, null, page.Handle));
             page.Port = HttpPort = http.Port;
             var controller = new Controller(Config, Ca, Tokens, _mfa, page);
-            ControllerPort = Run(new HttpHost("controller", Config.ControllerPort, _serverCertificate, controller.Handle)).Port;
+            _controller = Run(new HttpHost("controller", Config.ControllerPort, _serverCertificate, controller.Handle));
+            ControllerPort = _controller.Port;
             ProfileUrls = Config.IdentityProviders.ToDictionary(provider => provider.Name, provider => ProfileUrl(provider.Name));
             foreach (var site in Config.Sites)
             {
@@ -255,6 +257,8 @@ namespace Hosts
             });
             AddCommand("revoke <token id|user> — revokes a token or every token of a user", words =>
                 $"{Tokens.Revoke(words[0])} token(s) revoked.\n");
+            AddCommand("drop-connections — the controller closes its open connections", _ =>
+                $"{_controller.DropConnections()} controller connection(s) closed.\n");
             AddCommand("reset <user> — forgets the user's MFA enrolment and on-boarding cookies", words =>
             {
                 _mfa.Reset(words[0]);

@@ -167,6 +167,16 @@ namespace Security.Tests.EndToEnd
         }
 
         [Fact]
+        public void TokensAreRenewedOnANewConnectionOnceTheControllerClosedItsOwn()
+        {
+            var claimsToken = Hosts.ClaimsTokenAt(Site);
+            var before = Hosts.Received(Site).Count;
+            Assert.DoesNotContain("0 controller", Hosts.RunCommand("drop-connections"));
+            Assert.NotEmpty(Hosts.Notify(Site, "token-renewal-notification", new { timeLeft = 30 }));
+            Hosts.WaitForNewClaimsToken(Site, before, "update-tokens", claimsToken);
+        }
+
+        [Fact]
         public void AChangedPasswordIsAskedForWhenTheTokensAreRenewed()
         {
             var claimsToken = Hosts.ClaimsTokenAt(Site);

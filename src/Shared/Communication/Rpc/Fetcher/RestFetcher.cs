@@ -67,9 +67,10 @@ namespace Shared.Communication.Rpc.Fetcher
 
         private T Request<T>(HttpMethod method, string path, object contract, string bearerToken, int extraTimeout = 0)
         {
-            if (_rest == null)
+            var reused = _rest != null;
+            if (!reused)
             {
-                throw new IOException("Not connected.");
+                Connect();
             }
 
             var headers = new HttpHeaderDictionary();
@@ -79,7 +80,17 @@ namespace Shared.Communication.Rpc.Fetcher
                 headers.Add("Authorization", "Bearer " + bearerToken);
             }
 
-            return _rest.Request<T>(method, path, contract, headers, extraTimeout);
+            try
+            {
+                return _rest.Request<T>(method, path, contract, headers, extraTimeout);
+            }
+            catch (IOException e) when (reused)
+            {
+                // the kept-alive connection has been closed by the other end: once more on a new one
+                Log.Info($"Connecting again: {e.Message}");
+                Connect();
+                return _rest.Request<T>(method, path, contract, headers, extraTimeout);
+            }
         }
 
         public void Dispose()
