@@ -46,6 +46,18 @@ namespace Security.Tests.Service
         }
 
         [Fact]
+        public void ANewConfigReplacesOneWhoseSignInFails()
+        {
+            using var client = new TestClient("service");
+            using var configurator = client.WaitForConfigurator();
+
+            configurator.Call("send-config", new { username = "alice", password = "wrong-pass", controllerurl = client.ProfileUrl("local") });
+            TestClient.WaitFor(() => configurator.Call("get-status")["errors"]?.ToString().Contains("Authentication failed") == true, 60);
+            configurator.Call("send-config", new { username = "alice", password = "alice-pass", controllerurl = client.ProfileUrl("local") });
+            WaitForStatus(configurator, "Connected");
+        }
+
+        [Fact]
         public void CertificateConfigSignsInByItself()
         {
             using var client = new TestClient("service");

@@ -369,6 +369,7 @@ namespace Shared.Client.Logic
             Log.Debug($"Discard state '{internalState.PrintClassName()}'");
             if (internalState is LoggingInState)
             {
+                _loginLogic.Dispose();
                 _loginLogic = null;
             }
 
