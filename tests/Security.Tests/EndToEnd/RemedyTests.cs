@@ -1,5 +1,7 @@
 using System;
+using System.Linq;
 using System.Text;
+using System.Threading;
 using Hosts;
 using Newtonsoft.Json.Linq;
 using Shared.Client.App.Interfaces;
@@ -84,6 +86,11 @@ namespace Security.Tests.EndToEnd
                 var before = Hosts.Received(Site).Count;
                 var action = _client.Remedy("otp-authentication office mfa totp Enter the code of your authenticator app", "mfaCode",
                     found => found["secret"] != null);
+                // a wrong code's error stays on the action until the next answer
+                Ui.Respond("respondMfaCode", new { id = (string) action["id"], pin = "000000" });
+                Ui.WaitForAction("mfaCode", found => (string) found["error"] != "");
+                Thread.Sleep(1000);
+                Assert.NotEqual("", (string) RemedySteps.Actions(Ui.Model).Single(found => found["id"].Equals(action["id"]))["error"]);
                 Ui.Respond("respondMfaCode", new { id = (string) action["id"], pin = Totp.Code((string) action["secret"], DateTime.UtcNow) });
                 Ui.WaitDone((string) action["id"]);
                 Hosts.WaitForRemedyClaim(Site, before, "otp", "totp");

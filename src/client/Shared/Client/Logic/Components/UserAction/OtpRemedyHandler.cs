@@ -101,7 +101,8 @@ namespace Shared.Client.Logic.Components.UserAction
         {
             var seedInformation = seed.ToInfoAction(action.Message);
             _seedInformation[seedInformation] = action;
-            RequestAction(seedInformation, null);
+            seedInformation.OnUserInput += () => Process(seedInformation);
+            Logic.RequestNewInput(seedInformation);
         }
 
         public void StartOtpTask(OtpAction action)
