@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -33,9 +34,13 @@ namespace Security.Tests.EndToEnd
     {
         public FrankSession() : base(client =>
         {
-            new FileCertificateStore(client.Options.DataFolder).Import(client.Hosts.UserCertificatePath("frank"), null);
+            // as the README tells a desktop user: .p12 files copied into the store; grace's needs a password and is left out
+            var store = Directory.CreateDirectory(Path.Combine(client.Options.DataFolder, "certificates")).FullName;
+            File.Copy(client.Hosts.UserCertificatePath("frank"), Path.Combine(store, "frank.p12"));
+            File.Copy(client.Hosts.UserCertificatePath("grace"), Path.Combine(store, "grace.p12"));
             var login = client.SetUp("certificate", "certificate");
-            client.Ui.Call("loginCertificate", new { thumbprint = (string) login.SelectToken("viewData.login.certificateLogin.certificates[0].thumbprint") });
+            var certificate = Assert.Single(login.SelectToken("viewData.login.certificateLogin.certificates"));
+            client.Ui.Call("loginCertificate", new { thumbprint = (string) certificate["thumbprint"] });
             return client.Ui.WaitForModel(model => (string) model["view"] == "connected");
         })
         {

@@ -9,8 +9,8 @@ using Shared.Debug;
 namespace Shared.Client.App.Interfaces
 {
     /// <summary>
-    /// Authentication certificates imported from PKCS#12 files, kept as '&lt;thumbprint&gt;.p12' (no password, mode 600)
-    /// in the 'certificates' folder of the data folder; signs with their RSA keys.
+    /// Authentication certificates: the PKCS#12 files without a password in the 'certificates' folder of the data folder
+    /// (imported ones are kept there as '&lt;thumbprint&gt;.p12', mode 600); signs with their RSA keys.
     /// </summary>
     public class FileCertificateStore : ISignableSecureCertificate
     {
@@ -44,14 +44,9 @@ namespace Shared.Client.App.Interfaces
 
         public List<SecureCertificate> FetchCertificates()
         {
-            if (!Directory.Exists(_folder))
+            return Readable().Select(certificate =>
             {
-                return new List<SecureCertificate>();
-            }
-
-            return Directory.GetFiles(_folder, "*.p12").OrderBy(path => path).Select(path =>
-            {
-                using (var certificate = X509CertificateLoader.LoadPkcs12FromFile(path, null))
+                using (certificate)
                 {
                     return new SecureCertificate(this)
                     {
@@ -92,13 +87,47 @@ namespace Shared.Client.App.Interfaces
 
         private X509Certificate2 Load(SecureCertificate certificate)
         {
-            var path = CertificatePath(certificate.Id);
-            if (!File.Exists(path))
+            X509Certificate2 found = null;
+            foreach (var stored in Readable())
             {
-                throw new CryptographicException($"Certificate '{certificate}' is not in the store.");
+                if (found == null && stored.Thumbprint == certificate.Id)
+                {
+                    found = stored;
+                }
+                else
+                {
+                    stored.Dispose();
+                }
             }
 
-            return X509CertificateLoader.LoadPkcs12FromFile(path, null);
+            return found ?? throw new CryptographicException($"Certificate '{certificate}' is not in the store.");
+        }
+
+        /// <summary>
+        /// The certificates of the folder's .p12 files that open without a password; the others are left out.
+        /// </summary>
+        private IEnumerable<X509Certificate2> Readable()
+        {
+            if (!Directory.Exists(_folder))
+            {
+                yield break;
+            }
+
+            foreach (var path in Directory.GetFiles(_folder, "*.p12").OrderBy(path => path))
+            {
+                X509Certificate2 certificate;
+                try
+                {
+                    certificate = X509CertificateLoader.LoadPkcs12FromFile(path, null);
+                }
+                catch (CryptographicException e)
+                {
+                    Log.Warn($"Authentication certificate file '{path}' left out: {e.Message}");
+                    continue;
+                }
+
+                yield return certificate;
+            }
         }
 
         private string CertificatePath(string thumbprint)
