@@ -35,14 +35,21 @@ namespace Shared.Client.App
             var options = new ProgramOptions { Mode = args[0] };
             for (var i = 1; i < args.Length; i += 2)
             {
-                switch (args[i])
+                try
                 {
-                    case "--data": options.DataFolder = args[i + 1]; break;
-                    case "--ui-port": options.UiPort = int.Parse(args[i + 1]); break;
-                    case "--config-port": options.ConfigPort = int.Parse(args[i + 1]); break;
-                    case "--driver-port": options.DriverPort = int.Parse(args[i + 1]); break;
-                    case "--log-level": options.LogLevel = Enum.Parse<LogLevel>(args[i + 1], true); break;
-                    default: return null;
+                    switch (args[i])
+                    {
+                        case "--data": options.DataFolder = args[i + 1]; break;
+                        case "--ui-port": options.UiPort = int.Parse(args[i + 1]); break;
+                        case "--config-port": options.ConfigPort = int.Parse(args[i + 1]); break;
+                        case "--driver-port": options.DriverPort = int.Parse(args[i + 1]); break;
+                        case "--log-level": options.LogLevel = Enum.Parse<LogLevel>(args[i + 1], true); break;
+                        default: return null;
+                    }
+                }
+                catch (Exception e) when (e is FormatException || e is OverflowException || e is ArgumentException)
+                {
+                    return null;
                 }
             }
 
