@@ -79,6 +79,7 @@ namespace Hosts
             _received = received;
             _listener = new TcpListener(IPAddress.Loopback, entry.Port);
             _listener.Start();
+            entry.Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
             new Thread(AcceptLoop) { IsBackground = true, Name = entry.Name }.Start();
         }
 

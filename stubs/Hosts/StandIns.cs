@@ -34,7 +34,7 @@ namespace Hosts
             {
                 Config.ControllerPort = 0;
                 Config.HttpPort = 0;
-                Config.Sites.SelectMany(site => site.Gateways).ToList().ForEach(gateway => gateway.Port = FreePort());
+                Config.Sites.SelectMany(site => site.Gateways).ToList().ForEach(gateway => gateway.Port = 0);
                 foreach (var provider in Config.IdentityProviders.Where(provider => provider.RedirectUrl != null))
                 {
                     provider.RedirectUrl = new UriBuilder(provider.RedirectUrl) { Port = FreePort() }.Uri.AbsoluteUri;
@@ -65,7 +65,7 @@ namespace Hosts
                 _gateways.AddRange(site.Gateways.Select(gateway =>
                     Run(new Gateway(site.Name, gateway, _serverCertificate, Ca, Tokens, Record))));
             }
-            Driver = Run(new VpnDriverDaemon(freePorts ? FreePort() : driverPort));
+            Driver = Run(new VpnDriverDaemon(freePorts ? 0 : driverPort));
             AddCommands();
             AddGatewayCommands();
         }

@@ -4,6 +4,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -13,7 +16,6 @@ using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Tokens.Contracts;
 using Shared.Debug;
 using Shared.Openssl;
-using Shared.Openssl.Server;
 using Shared.Utility.Json;
 using Shared.Vpn;
 using StreamJsonRpc;
@@ -26,16 +28,17 @@ namespace Hosts
         public const int ApiVersion = 1;
 
         private readonly object _lock = new object();
-        private readonly TcpSocketListener _listener;
+        private readonly TcpListener _listener;
         private JsonRpc _rpc;
         private TunDevice _deployed;
 
+        /// <param name="port">0: a free port, see <see cref="Port"/></param>
         public VpnDriverDaemon(int port)
         {
-            Port = port;
-            _listener = new TcpSocketListener(port, "driver", false);
-            _listener.OnConnectionOpen += OnConnectionOpen;
+            _listener = new TcpListener(IPAddress.Loopback, port);
             _listener.Start();
+            Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
+            new Thread(AcceptLoop) { IsBackground = true, Name = "driver" }.Start();
         }
 
         public int Port { get; }
@@ -69,12 +72,27 @@ namespace Hosts
 
         public void Dispose()
         {
-            _listener.Dispose();
+            _listener.Stop();
             lock (_lock)
             {
                 Stop(false);
                 _rpc?.Dispose();
                 _rpc = null;
+            }
+        }
+
+        private void AcceptLoop()
+        {
+            while (true)
+            {
+                try
+                {
+                    OnConnectionOpen(new SocketCommunication(_listener.AcceptSocket(), "driver"));
+                }
+                catch (Exception e) when (e is SocketException || e is ObjectDisposedException || e is InvalidOperationException)
+                {
+                    return;
+                }
             }
         }
 
