@@ -1,11 +1,14 @@
 using System;
 using System.IO;
+using System.Linq;
 using Shared.Client.App.Configuration;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic;
 using Shared.Client.Logic.Components.AutoUpdate;
+using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Service;
 using Shared.Debug;
 using Shared.FIDO2;
@@ -14,7 +17,7 @@ using Shared.Proxy;
 namespace Shared.Client.App
 {
     /// <summary>
-    /// Start options: MODE (client, service or proxy) and the folder and ports it uses.
+    /// Start options: MODE (client, service, proxy, plap or mobile) and the folder and ports it uses.
     /// </summary>
     public class ProgramOptions
     {
@@ -53,7 +56,7 @@ namespace Shared.Client.App
                 }
             }
 
-            return options.Mode == "client" || options.Mode == "service" || options.Mode == "proxy" ? options : null;
+            return new[] { "client", "service", "proxy", "plap", "mobile" }.Contains(options.Mode) ? options : null;
         }
     }
 
@@ -64,12 +67,12 @@ namespace Shared.Client.App
             var options = ProgramOptions.Parse(args);
             if (options == null)
             {
-                Console.Error.WriteLine("Usage: client|service|proxy [--data DIR] [--ui-port N] [--config-port N] [--driver-port N] [--log-level LEVEL]");
+                Console.Error.WriteLine("Usage: client|service|proxy|plap|mobile [--data DIR] [--ui-port N] [--config-port N] [--driver-port N] [--log-level LEVEL]");
                 return 2;
             }
 
             Log.SetLevel(options.LogLevel);
-            if (options.Mode == "service")
+            if (options.Mode == "service" || options.Mode == "plap")
             {
                 using var service = CreateService(options);
                 service.StartService(true);
@@ -84,7 +87,8 @@ namespace Shared.Client.App
         }
 
         /// <summary>
-        /// The desktop client (mode client) or the Lite client over the local proxy (mode proxy), served to the UI.
+        /// The desktop client (mode client), the Lite client over the local proxy (mode proxy) or the logic a phone app
+        /// hosts with its own tunnel driver (mode mobile: the driver link stands in for it), served to the UI.
         /// </summary>
         public static App CreateApp(ProgramOptions options)
         {
@@ -100,12 +104,16 @@ namespace Shared.Client.App
             var updateLogic = new OpenInstallerVersionUpdateLogic(settings);
             var logicFactory = lite
                 ? LogicFactory.Proxy(appConfig, new ProxyVpnDriver(new ProxyVpnDevice(new NullProxyAutoConfig())), actionCenter, updateLogic)
-                : new LogicFactory(appConfig, new TcpTextCommunicationFactory(options.DriverPort), actionCenter, updateLogic, clientType);
+                : options.Mode == "mobile"
+                    ? LogicFactory.Mobile(appConfig, new VpnDriver(new VpnDriverCommunication(new TcpTextCommunicationFactory(options.DriverPort))),
+                        actionCenter, new ProviderHandlerFactory(actionCenter))
+                    : new LogicFactory(appConfig, new TcpTextCommunicationFactory(options.DriverPort), actionCenter, updateLogic, clientType);
             return new App(logicFactory, new LocalServiceListenerFactory(options.UiPort, App.DefaultQuitOnConnectionLost, actionCenter));
         }
 
         /// <summary>
-        /// The headless service, configured over the configurator link.
+        /// The headless service (mode service), or the pre-logon sign-in (mode plap: the configurator link stands in for the
+        /// logon screen handing over what the user typed), configured over the configurator link.
         /// </summary>
         public static ServiceApp CreateService(ProgramOptions options)
         {
@@ -116,7 +124,7 @@ namespace Shared.Client.App
             var logicFactory = new LogicFactory(appConfig, new TcpTextCommunicationFactory(options.DriverPort), actionCenter,
                 new NullVersionUpdateLogic(), ClientType.Headless);
             return new ServiceApp(actionCenter, new TcpServerCommunicationFactory(options.ConfigPort),
-                new FileConfiguratorManager(settings, secureStorage), appConfig.PlatformTools, logicFactory);
+                new FileConfiguratorManager(settings, secureStorage), appConfig.PlatformTools, logicFactory, options.Mode == "plap");
         }
     }
 }

@@ -16,10 +16,10 @@ namespace Shared.Client.App
         private readonly ServiceListener _serviceListener;
         private readonly ServiceUiHandler _serviceUiHandler;
 
-        public ServiceApp(ActionCenter actionCenter, IServiceServerCommunicationFactory communicationServerFactory, IConfiguratorManager configurationManager, IPlatformTools platformTools, LogicFactory logicFactory)
-            : base(logicFactory, false)
+        public ServiceApp(ActionCenter actionCenter, IServiceServerCommunicationFactory communicationServerFactory, IConfiguratorManager configurationManager, IPlatformTools platformTools, LogicFactory logicFactory, bool isPlap = false)
+            : base(logicFactory, false, isPlap)
         {
-            _serviceUiHandler = new ServiceUiHandler(actionCenter, configurationManager, platformTools);
+            _serviceUiHandler = new ServiceUiHandler(actionCenter, configurationManager, platformTools, isPlap);
             
             _serviceListener = new ServiceListener(communicationServerFactory,
                                                    new HeadlessConnectionFactory(

@@ -44,7 +44,7 @@ namespace Security.Tests.EndToEnd
                 ConfigPort = FreePort(),
                 DriverPort = Hosts.DriverPort
             };
-            if (mode == "service")
+            if (mode == "service" || mode == "plap")
             {
                 var service = Program.CreateService(Options);
                 _program = service;

@@ -45,10 +45,13 @@ namespace Security.Tests.Service
             Assert.NotEqual("Connected", (string) configurator.Call("get-status")["status"]);
         }
 
-        [Fact]
-        public void ANewConfigReplacesOneWhoseSignInFails()
+        /// <summary>The service, and the pre-logon sign-in (plap) whose logon screen the configurator stands in for.</summary>
+        [Theory]
+        [InlineData("service")]
+        [InlineData("plap")]
+        public void ANewConfigReplacesOneWhoseSignInFails(string mode)
         {
-            using var client = new TestClient("service");
+            using var client = new TestClient(mode);
             using var configurator = client.WaitForConfigurator();
 
             configurator.Call("send-config", new { username = "alice", password = "wrong-pass", controllerurl = client.ProfileUrl("local") });

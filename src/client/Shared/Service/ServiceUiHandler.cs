@@ -19,6 +19,7 @@ namespace Shared.Service
         private readonly ActionCenter _actionCenter;
         private readonly IConfiguratorManager _configurationManager;
         private readonly IPlatformTools _platformTools;
+        private readonly bool _isPlap;
 
         private List<string> _lastErrors;
         private bool _newConfigReceived;
@@ -26,11 +27,12 @@ namespace Shared.Service
 
         private bool _stopRunning;
 
-        public ServiceUiHandler(ActionCenter actionCenter, IConfiguratorManager configurationManager, IPlatformTools platformTools)
+        public ServiceUiHandler(ActionCenter actionCenter, IConfiguratorManager configurationManager, IPlatformTools platformTools, bool isPlap = false)
         {
             _actionCenter = actionCenter;
             _configurationManager = configurationManager;
             _platformTools = platformTools;
+            _isPlap = isPlap;
 
             _actionCenter.OnPendingConsumerActionsUpdated += ConsumerActionsUpdated;
             _actionCenter.OnConnectionStatus += ConnectionStatusUpdated;
@@ -143,8 +145,15 @@ namespace Shared.Service
 
             try
             {
-                if (!seenIssues)
+                // PLAP: what the logon screen hands over answers the action, whatever the last attempt showed
+                if (!seenIssues || _isPlap && _newConfigReceived)
                 {
+                    if (_isPlap)
+                    {
+                        _newConfigReceived = false;
+                        loginAction.PlapResponse(_configurationManager);
+                        return;
+                    }
                     loginAction.ServiceResponse(_configurationManager);
                     return;
                 }
