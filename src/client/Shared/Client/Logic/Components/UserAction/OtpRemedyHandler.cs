@@ -64,6 +64,8 @@ namespace Shared.Client.Logic.Components.UserAction
         {
             if (action is OtpSeedInformationAction seedInformation)
             {
+                // the UI submits it on each update while it is pending: once is enough
+                seedInformation.ResetEvents();
                 Logic.RemoveRequest(seedInformation);
                 if (_seedInformation.Remove(seedInformation, out var seededAction))
                 {
@@ -101,7 +103,7 @@ namespace Shared.Client.Logic.Components.UserAction
         {
             var seedInformation = seed.ToInfoAction(action.Message);
             _seedInformation[seedInformation] = action;
-            seedInformation.OnUserInput += () => Process(seedInformation);
+            seedInformation.OnUserInput += () => Logic.EnqueueAction(seedInformation);
             Logic.RequestNewInput(seedInformation);
         }
 
