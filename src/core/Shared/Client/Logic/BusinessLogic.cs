@@ -319,8 +319,12 @@ namespace Shared.Client.Logic
                 _vpnDriverLogic = _vpnDriverLogicFactory.Create(_siteStatusProvider);
                 _vpnDriverLogic.OnVpnDriverSettingsChanged += HandleOnSessionDetailsChanged;
 
-                _userActionLifeCycleLogic = _userActionLogicFactory.Create(_loginData.IdentityProvider);
-                _userActionLifeCycleLogic.Consume(_loginData.Consumables);
+                // a client update download completes on its own thread (HandleUpdateStateChanged)
+                lock (_loginData.Consumables)
+                {
+                    _userActionLifeCycleLogic = _userActionLogicFactory.Create(_loginData.IdentityProvider);
+                    _userActionLifeCycleLogic.Consume(_loginData.Consumables);
+                }
 
                 _sitesLogic = _sitesLogicFactory.Create(_siteStatusProvider, _userActionLifeCycleLogic);
 
@@ -339,16 +343,19 @@ namespace Shared.Client.Logic
 
         private void HandleUpdateStateChanged(UpdateClientResult updateResult)
         {
-            _loginData.Consumables.RemoveAll(consumable => consumable is UpdateClientConsumable);
-            UpdateClientConsumable consumable = new UpdateClientConsumable(updateResult);
-
-            if (_userActionLifeCycleLogic == null)
+            lock (_loginData.Consumables)
             {
-                _loginData.Consumables.Add(consumable);
-                return;
-            }
+                _loginData.Consumables.RemoveAll(consumable => consumable is UpdateClientConsumable);
+                UpdateClientConsumable consumable = new UpdateClientConsumable(updateResult);
 
-            _userActionLifeCycleLogic?.Consume(consumable);
+                if (_userActionLifeCycleLogic == null)
+                {
+                    _loginData.Consumables.Add(consumable);
+                    return;
+                }
+
+                _userActionLifeCycleLogic?.Consume(consumable);
+            }
         }
 
 
