@@ -45,8 +45,10 @@ namespace Security.Tests.EndToEnd
             client.Ui.WaitForModel(m => (string) m["view"] == "connected");
         }
 
-        [Fact]
-        public void Fido2KeyAsksForItsPinAndSignsIn()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void Fido2KeyAsksForItsPinAndSignsIn(bool controllerAnswers)
         {
             var earlier = Environment.GetEnvironmentVariable("SECURITY_FIDO2_PIN");
             Environment.SetEnvironmentVariable("SECURITY_FIDO2_PIN", "4711");
@@ -56,7 +58,16 @@ namespace Security.Tests.EndToEnd
                 client.SetUp("mfa", "credentials");
                 SignIn(client, "erin", "mfaFido2");
                 Call(client, "loginMfaFido2", null, "mfaFido2Pin");
-                Call(client, "loginMfaFido2Pin", new { pin = "4711" }, "connected");
+                if (controllerAnswers)
+                {
+                    Call(client, "loginMfaFido2Pin", new { pin = "4711" }, "connected");
+                    return;
+                }
+
+                // the controller is gone when the key's answer is sent: back to the sign-in with the error
+                client.Hosts.Dispose();
+                var model = Call(client, "loginMfaFido2Pin", new { pin = "4711" }, "credentials");
+                Assert.NotNull(model.SelectToken("viewData.login.externalErrorMessage"));
             }
             finally
             {

@@ -12,6 +12,7 @@ using Shared.Client.Logic.Exceptions;
 using Shared.Client.Resources;
 using Shared.Debug;
 using Shared.FIDO2;
+using Shared.Http.Exceptions;
 
 namespace Shared.Client.Logic.Components.Login.Handler
 {
@@ -202,8 +203,11 @@ namespace Shared.Client.Logic.Components.Login.Handler
 				}
 				catch (ErrorMessageException e)
 				{
-					fido2Task.Canceled = true;
 					_backToLoginError = new ErrorMessage(e.Message);
+				}
+				catch (HttpPreconditionFailedException)
+				{
+					_backToLoginError = new ErrorMessage(DisplayMessages.OnBoardingFailedError);
 				}
 				finally
 				{
