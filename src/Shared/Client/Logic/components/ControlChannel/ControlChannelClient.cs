@@ -111,10 +111,10 @@ namespace Shared.Client.Logic.Components.ControlChannel
             contract.Version = _clientVersion;
             try
             {
-                using (var cancelationToken = CommunicationHelper.GetTimeoutTokenSource())
-                {
-                    return _rpc.InvokeWithParameterObjectAsync<T>(method, contract, cancelationToken.Token);
-                }
+                var cancelationToken = CommunicationHelper.GetTimeoutTokenSource();
+                var task = _rpc.InvokeWithParameterObjectAsync<T>(method, contract, cancelationToken.Token);
+                task.ContinueWith(_ => cancelationToken.Dispose(), TaskScheduler.Default);
+                return task;
             }
             catch (RpcException e)
             {

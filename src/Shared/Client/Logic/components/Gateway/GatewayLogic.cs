@@ -112,7 +112,7 @@ namespace Shared.Client.Logic.Components.Gateway
             }
 
             Log.Debug(_debugName.CreateCallerLog(
-                "New claims token [{claimsToken.Info.TokenId}] supplied. Will send it."));
+                $"New claims token [{claimsToken.Info.TokenId}] supplied. Will send it."));
 
             NewTokenArrived();
             _waitingClaimsTokenUpdate = false;
@@ -375,7 +375,7 @@ namespace Shared.Client.Logic.Components.Gateway
             if (_loginRequestHandler == null &&
                 !CreateLoginRequest(controlChannelClient, out _loginRequestHandler))
             {
-                return ProcessResult.Success;
+                return ProcessResult.Continue;
             }
 
             if (!_loginRequestHandler.ResultCollected())
