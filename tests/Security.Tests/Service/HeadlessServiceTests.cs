@@ -27,6 +27,11 @@ namespace Security.Tests.Service
             Assert.Equal("Username is set to 'alice' and password exists", (string) configs["credentials"]["response"]);
             Assert.False((bool) configs["authenticationcertificatepath"]["configured"]);
 
+            // credentials alone keep the controller URL and identity provider that are set
+            sent = configurator.Call("send-config", new { username = "alice", password = "alice-pass" });
+            Assert.All(sent["results"], result => Assert.True((bool) result["success"], (string) result["response"]));
+            WaitForStatus(configurator, "Connected");
+
             // logout signs the service out (the driver loses its sites); it signs in again by itself
             configurator.InvokeAsync("logout").Wait();
             TestClient.WaitFor(() => client.Hosts.Driver.DeployedSites.Count == 0, 60);

@@ -16,7 +16,7 @@ namespace Shared.Service.Configurator
 
         public static ConfiguratorParams ParseFromContract(ConfigurationContract contract, string currentControllerUrl)
         {
-            var controllerUrl = contract.ControllerUrl ?? currentControllerUrl;
+            var controllerUrl = contract.ControllerUrl;
             return new ConfiguratorParams
             {
                 ControllerUrl = controllerUrl,
