@@ -1,5 +1,12 @@
+using System;
+using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
+using Shared.Client.App.Interfaces;
+using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.Profile;
+using Shared.Client.Tokens;
 using Xunit;
 
 namespace Security.Tests.EndToEnd
@@ -39,6 +46,28 @@ namespace Security.Tests.EndToEnd
             Assert.True((bool) ui.Call("removeProfile", new { profile = saml }));
             ui.WaitForModel(m => Profiles(m).SequenceEqual(new[] { local }));
             Assert.True((bool) ui.Call("validateUrl", new { url = client.ProfileUrl("saml") }));
+        }
+
+        [Fact]
+        public void ANewProfileThatCannotBeStoredBesideAnUnreadableOneIsNotTakenAsStored()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "security-tests-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                var storage = new FileSecureStorage(folder);
+                storage.StoreProfile("1", "{\"name\":\"old\",\"controllerUrl\":\"not a url\"}");
+                storage.StoreCredentials(new Credentials("alice", "alice-pass"));
+                var setup = new Setup(new FileSettingsManager(folder), storage);
+
+                Assert.ThrowsAny<FormatException>(() => setup.StoreProfile("127.0.0.1-local",
+                    new ControllerUrl(new Uri("https://127.0.0.1:27200")), new CredentialProvider("local", "local", false, new Credentials()), null));
+                Assert.Equal(new[] { "1" }, storage.FetchProfileIds());
+                Assert.NotNull(storage.FetchCredentials());
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
         }
 
         private static string SelectedProfile(JObject model) => (string) model.SelectToken("appSettings.selectedProfile");

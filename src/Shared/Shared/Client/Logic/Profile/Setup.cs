@@ -193,6 +193,7 @@ namespace Shared.Client.Logic.Profile
             catch (Exception ex) when (ex is ArgumentNullException || ex is FormatException || ex is UrlException)
             {
                 Log.Error($"Restore invalid profile. {ex.Message}.");
+                throw;
             }
         }
 
