@@ -207,10 +207,10 @@ namespace Shared.Client.Logic.Profile
             if (!existingProfiles.Any(TestExistance) || tryNumber > 8)
                 return;
 
-            if (Regex.IsMatch(newProfile.Name, @".*\-[0-9]$"))
+            if (tryNumber > 0 && Regex.IsMatch(newProfile.Name, @".*\-[0-9]$"))
             {
-                newProfile.Name = newProfile.Name.Replace(
-                        $"-{tryNumber}",
+                newProfile.Name = Regex.Replace(newProfile.Name,
+                        $"-{tryNumber}$",
                         $"-{tryNumber + 1}"
                     )
                     ;
@@ -256,7 +256,7 @@ namespace Shared.Client.Logic.Profile
             foreach (var profile in profiles)
             {
                 if (profile.ControllerUrl.Url.Equals(controllerUrl) &&
-                    profile.IdentityProvider.Name == identityProviderName)
+                    profile.IdentityProvider?.Name == identityProviderName)
                 {
                     return profile;
                 }
