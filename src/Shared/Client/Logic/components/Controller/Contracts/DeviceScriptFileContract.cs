@@ -20,7 +20,7 @@ namespace Shared.Client.Logic.Components.Controller.Contracts
         }
     }
 
-    [CollectionDataContract]
+    [DataContract]
     public class DeviceScriptFilesContract
     {
         [DataMember(Name = "data")]

@@ -4,7 +4,7 @@ using Shared.Extensions;
 
 namespace Shared.Client.Logic.Components.Controller.Contracts
 {
-    [CollectionDataContract]
+    [DataContract]
     public class ProviderNamesContract
     {
         [DataMember(Name = "data")]
