@@ -49,7 +49,7 @@ namespace Shared.Client.Tokens
                 return false;
             }
 
-            return a.Tokens == b.Tokens;
+            return a.Equals(b);
         }
 
         public static bool operator !=(AuthorizationData a, AuthorizationData b)
@@ -59,7 +59,7 @@ namespace Shared.Client.Tokens
 
         protected bool Equals(AuthorizationData other)
         {
-            return Tokens.All(other.Tokens.Contains);
+            return Tokens.Count == other.Tokens.Count && Tokens.All(other.Tokens.Contains);
         }
 
         public override bool Equals(object obj)
@@ -84,7 +84,7 @@ namespace Shared.Client.Tokens
 
         public override int GetHashCode()
         {
-            return Tokens?.GetHashCode() ?? 0;
+            return Tokens?.Count ?? 0;
         }
     }
 }

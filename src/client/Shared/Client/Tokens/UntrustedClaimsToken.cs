@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Shared.Debug;
 using Shared.Extensions;
 
@@ -87,7 +88,7 @@ namespace Shared.Client.Tokens
 
         public override int GetHashCode()
         {
-            return Plain?.GetHashCode() ?? 0;
+            return Plain?.Keys.Aggregate(0, (hash, key) => hash ^ key.GetHashCode()) ?? 0;
         }
     }
 }
