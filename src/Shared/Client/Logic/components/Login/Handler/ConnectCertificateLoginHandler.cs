@@ -95,7 +95,10 @@ namespace Shared.Client.Logic.Components.Login.Handler
             {
                 LoginData.OnBoardingOtpMessage = e.OtpMessage;
 
-                _actionCenter.AppSettings.Setup.UpdateIdentityProvider(_provider);
+                if (!_settingsManager.IsService)
+                {
+                    _actionCenter.AppSettings.Setup.UpdateIdentityProvider(_provider);
+                }
                 try
                 {
                     LoginData.OnBoardingOtpSeed = InitializeOnBoardingOtpSeed();
