@@ -35,7 +35,7 @@ namespace Shared.Client.Logic.Provider
             get => _authorizationData;
             set
             {
-                EntitlementTokensValidity = TokenValidity.Valid;
+                EntitlementTokensValidity = value == null ? TokenValidity.Expired : TokenValidity.Valid;
                 _authorizationData = value;
                 NotifyOnEntitlementTokensUpdated(value);
             }
