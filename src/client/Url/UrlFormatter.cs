@@ -21,11 +21,11 @@ namespace Shared.Client.Url
                 return null;
             }
 
-            if (controllerUrl.StartsWith("evsatix://", StringComparison.Ordinal))
+            if (controllerUrl.StartsWith("evsatix://", StringComparison.OrdinalIgnoreCase))
             {
-                controllerUrl = controllerUrl.Replace("evsatix://", "https://");
+                controllerUrl = controllerUrl.Replace("evsatix://", "https://", StringComparison.OrdinalIgnoreCase);
             } 
-            else if (!controllerUrl.StartsWith("https://", StringComparison.Ordinal))
+            else if (!controllerUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
             {
                 controllerUrl = controllerUrl.Insert(0, "https://");
             }
