@@ -37,6 +37,7 @@ namespace Shared.Proxy
     private bool _redeploying;
     private bool _proxyRunning;
     private bool _keepConnecting = true;
+    private int _connectingSites;
     private const string _debugName = "VPN Proxy";
 
     public event OnProxySiteStatusChangedDelegate OnSiteStatusChanged;
@@ -213,7 +214,7 @@ namespace Shared.Proxy
     {
       if (deploymentJson == null || p12 == null || ca == null)
       {
-        Log.Warn("Got bad deployment " + deploymentJson + " " + p12 + " " + ca);
+        Log.Warn($"Got bad deployment: deployment {deploymentJson != null}, p12 {p12 != null}, ca {ca != null}");
         return;
       }
 
@@ -249,11 +250,13 @@ namespace Shared.Proxy
           @"""(claimsToken|entitlementToken|untrustedClaimsToken)""[^""]*""[^""]*""",
           @"""${1}"":""*""");
       var res = false;
-      lock (_vpnDeployment.Sites)
+      lock (_vpnProxySites)
       {
-        var proxySite = _vpnProxySites[contract.SiteId];
-        Log.Debug("SendToServer / " + proxySite.Name + " : " + logMessage);
-        res = proxySite.SendTo(Utility.Json.Serializer.ToJson(contract.Message), true);
+        if (_vpnProxySites.TryGetValue(contract.SiteId, out var proxySite))
+        {
+          Log.Debug("SendToServer / " + proxySite.Name + " : " + logMessage);
+          res = proxySite.SendTo(Utility.Json.Serializer.ToJson(contract.Message), true);
+        }
       }
 
       if (!res)
@@ -405,7 +408,7 @@ namespace Shared.Proxy
       do
       {
         lock (_vpnProxySites)
-          flag = _vpnProxySites.Count == 0;
+          flag = _vpnProxySites.Count == 0 && _connectingSites > 0;
         Thread.Sleep(500);
       } while (flag);
 
@@ -491,7 +494,12 @@ namespace Shared.Proxy
         Log.Info("Reconnecting to Site: '" + site.Name + "'");
       }
 
-      var thread = new Thread((ThreadStart) (() => ConnectSite(site)))
+      Interlocked.Increment(ref _connectingSites);
+      var thread = new Thread((ThreadStart) (() =>
+      {
+        ConnectSite(site);
+        Interlocked.Decrement(ref _connectingSites);
+      }))
       {
         IsBackground = true
       };

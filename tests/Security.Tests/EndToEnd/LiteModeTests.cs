@@ -1,6 +1,12 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using Shared.Client.Logic.Components.VpnDriver.Contracts;
+using Shared.Proxy;
 using Xunit;
 
 namespace Security.Tests.EndToEnd
@@ -26,6 +32,33 @@ namespace Security.Tests.EndToEnd
             var scripts = Enumerable.Range(3198, 10).Select(port => Get(http, $"http://127.0.0.1:{port}/proxy.pac"));
             Assert.Contains(scripts, script => script != null && script.Contains("PROXY localhost:3128")
                                                && script.Contains("isInNet(ip, \"10.20.0.0\", \"255.255.0.0\")"));
+        }
+
+        [Fact]
+        public void TheProxyDeviceLogsNoKeyOfABadDeploymentAndReturnsFromOneWithoutSites()
+        {
+            var device = new ProxyVpnDevice(null, "localhost", 3128, (ushort) TestClient.FreePort(), 1);
+            var errors = new List<string>();
+            device.OnControlChannelErrorReceived += errors.Add;
+            var log = new StringWriter();
+            var standardOutput = Console.Out;
+            Console.SetOut(log);
+            try
+            {
+                device.Deploy("{\"sites\":[]}", "p12 key material", null);
+            }
+            finally
+            {
+                Console.SetOut(standardOutput);
+            }
+            Assert.DoesNotContain("p12 key material", log.ToString());
+
+            // a control channel message for a site that runs no tunnel is answered as a control channel error
+            device.SendToServer(new VpnDriverControlChannelMessageContract { SiteId = "lab", Message = new JObject() });
+            Assert.Equal(new[] { "lab" }, errors);
+
+            Assert.True(Task.Run(() => device.Deploy("{\"sites\":[]}", "", "")).Wait(10000));
+            Assert.False(device.IsRedeploying);
         }
 
         private static string Get(HttpClient http, string url)
