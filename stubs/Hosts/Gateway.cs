@@ -1,7 +1,8 @@
 // Stands in for a Gateway of a site: a TLS listener on 127.0.0.1 that requires a client certificate issued by the
 // stand-in CA, speaks the tunnel framing of hosts.md 2.3 (IP packets dropped, PING answered, READY and RULES_IN_PLACE
-// after the first login) and the control channel (JSON-RPC 2.0 in control packets of subtype 7): it checks the tokens
-// of `login` and `update-tokens` against those the controller minted and pushes the notifications it is asked for.
+// after the first login) and the control channel (JSON-RPC 2.0 in control packets of subtype 7, in FRAGMENT packets when
+// too long for one): it checks the tokens of `login` and `update-tokens` against those the controller minted and pushes
+// the notifications it is asked for.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -59,6 +60,8 @@ namespace Hosts
         private const byte Pong = 3;
         private const byte RulesInPlace = 4;
         private const byte JsonRpc = 7;
+        private const byte Fragment = 8;
+        private const int FragmentDataLength = 0xFFFF - 6;
 
         private readonly GatewayEntry _entry;
         private readonly X509Certificate2 _certificate;
@@ -354,8 +357,7 @@ namespace Hosts
             var json = Encoding.UTF8.GetBytes(message.ToString(Formatting.None));
             if (json.Length + 1 > 0xFFFF)
             {
-                Log.Warn($"{Name}: control channel message of {json.Length} bytes is too long to send unfragmented.");
-                return false;
+                return SendFragments(session, json);
             }
             var packet = new byte[5 + json.Length];
             packet[0] = Control;
@@ -364,6 +366,37 @@ namespace Hosts
             packet[3] = (byte)(json.Length + 1);
             json.CopyTo(packet, 5);
             return Write(session, packet);
+        }
+
+        /// <summary>Sends an uncompressed message too long for one control packet in FRAGMENT packets (hosts.md 2.3):
+        /// [0xFA, 8, length of the rest][subtype 7][compression 0][u32 bytes left after this one][up to 65529 bytes].</summary>
+        private bool SendFragments(Session session, byte[] json)
+        {
+            lock (session)
+            {
+                for (var sent = 0; sent < json.Length;)
+                {
+                    var length = Math.Min(json.Length - sent, FragmentDataLength);
+                    var left = json.Length - sent - length;
+                    var packet = new byte[10 + length];
+                    packet[0] = Control;
+                    packet[1] = Fragment;
+                    packet[2] = (byte)((6 + length) >> 8);
+                    packet[3] = (byte)(6 + length);
+                    packet[4] = JsonRpc;
+                    packet[6] = (byte)(left >> 24);
+                    packet[7] = (byte)(left >> 16);
+                    packet[8] = (byte)(left >> 8);
+                    packet[9] = (byte)left;
+                    Array.Copy(json, sent, packet, 10, length);
+                    if (!Write(session, packet))
+                    {
+                        return false;
+                    }
+                    sent += length;
+                }
+                return true;
+            }
         }
 
         private bool Write(Session session, byte[] packet)

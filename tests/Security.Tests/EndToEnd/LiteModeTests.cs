@@ -27,6 +27,11 @@ namespace Security.Tests.EndToEnd
             Assert.NotEmpty(client.Hosts.Notify("lab", "display-message", new { message = "Lab closes at six", actionIdentifier = "lite-1" }));
             client.Ui.WaitForModel(shown => TestClient.UserAction(shown, "displayMessage")?.ToString().Contains("Lab closes at six") == true);
 
+            // a message too long for one control packet comes in fragments and reaches the UI whole
+            var longMessage = new string('x', 70000);
+            Assert.NotEmpty(client.Hosts.Notify("lab", "display-message", new { message = longMessage, actionIdentifier = "lite-2" }));
+            client.Ui.WaitForModel(shown => shown.SelectToken("viewData.userActions")?.ToString().Contains(longMessage) == true, 20);
+
             // the PAC script, on the first free port of the ProxyVpnDevice's PAC range, sends the lab routes to the proxy
             using var http = new HttpClient();
             var scripts = Enumerable.Range(3198, 10).Select(port => Get(http, $"http://127.0.0.1:{port}/proxy.pac"));

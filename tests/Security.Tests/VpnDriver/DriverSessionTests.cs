@@ -30,6 +30,11 @@ namespace Security.Tests.VpnDriver
                                                                           (string) request.Params["claimsToken"] != claimsToken);
             }
 
+            // a message too long for one control packet comes in fragments and reaches the UI whole
+            var longMessage = new string('x', 70000);
+            Assert.NotEmpty(client.Hosts.Notify("lab", "display-message", new { message = longMessage, actionIdentifier = "long-1" }));
+            client.Ui.WaitForModel(shown => shown.SelectToken("viewData.userActions")?.ToString().Contains(longMessage) == true, 20);
+
             client.Ui.Call("logout");
             TestClient.WaitFor(() => client.Hosts.Driver.DeployedSites.Count == 0);
         }

@@ -539,7 +539,7 @@ namespace Shared.Vpn
                 }
                 case VpnSubTypeFragment:
                 {
-                    if (dataLen <= CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + 1 /* minimum compression header*/)
+                    if (dataLen <= CTRL_FRAGMENT_HDR_SIZE /* no data */)
                     {
                         LogI($"Too short fragment");
                         _fragmentPacketPos = 0;
@@ -548,7 +548,7 @@ namespace Shared.Vpn
                     }
 
                     var thisLength = GetUInt32(packet, 6);
-                    var thisDataLen = (uint) (dataLen - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE);
+                    var thisDataLen = (uint) (dataLen - CTRL_FRAGMENT_HDR_SIZE);
                     if (_fragmentPacketPos == 0)
                     {
                         _fragmentSubtype = packet[CTRL_MSG_HDR_SIZE + 0];

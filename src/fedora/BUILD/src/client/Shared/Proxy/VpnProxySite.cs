@@ -621,7 +621,7 @@ namespace Shared.Proxy
                     break;
                 case VpnSubTypeFragment:
                     {
-                        if (hdrLen < 2 * CTRL_FRAGMENT_HDR_SIZE)
+                        if (hdrLen <= CTRL_FRAGMENT_HDR_SIZE)
                         {
                             Log.Debug(_debugName.CreateCallerLog("Too short fragment"));
                             fragmentPacketPos = 0;
@@ -630,7 +630,7 @@ namespace Shared.Proxy
                         }
 
                         uint fragmentHdrFirst = GetUInt32(packet, CTRL_FRAGMENT_HDR_SIZE);
-                        uint fragmentLength = (uint)(hdrLen - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE);
+                        uint fragmentLength = (uint)(hdrLen - CTRL_FRAGMENT_HDR_SIZE);
                         //  Record header for our buffer
                         if (fragmentPacketPos == 0)
                         {
