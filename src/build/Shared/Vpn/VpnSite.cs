@@ -810,7 +810,7 @@ namespace Shared.Vpn
 
                     // The remaining size of the packet excluding this fragment
                     fragmentBuf[4] = VpnSubTypeJsonRpc;
-                    fragmentBuf[5] = ZlibCompression; // the only supported compression yet 
+                    fragmentBuf[5] = packet[4]; // the compression of the whole message
                     var restSize = innerLen - i - fragmentLength;
                     fragmentBuf[6] = (byte) ((restSize >> 24) & 0xFF);
                     fragmentBuf[7] = (byte) ((restSize >> 16) & 0xFF);

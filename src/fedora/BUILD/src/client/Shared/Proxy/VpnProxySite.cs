@@ -803,7 +803,7 @@ namespace Shared.Proxy
                     fragPacket[2] = (byte)((fragLen + CTRL_FRAGMENT_HDR_SIZE) / 256);
                     fragPacket[3] = (byte)((fragLen + CTRL_FRAGMENT_HDR_SIZE) % 256);
                     fragPacket[4] = VpnSubTypeJsonRpc;
-                    fragPacket[5] = ZlibCompression;
+                    fragPacket[5] = packet[CTRL_MSG_HDR_SIZE];
                     int pLeft = msgLen - pos - fragLen;
                     fragPacket[6] = (byte)((pLeft & 0xff000000) >> 24);
                     fragPacket[7] = (byte)((pLeft & 0x00ff0000) >> 16);
