@@ -1,6 +1,12 @@
+using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using Security.Tests.EndToEnd;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Spa;
+using Shared.Openssl;
 using Shared.Utility.Json;
 using Shared.Vpn;
 using Xunit;
@@ -37,6 +43,47 @@ namespace Security.Tests.Native
             Assert.Equal(("::1", 9443), (vpnSite.Gateways[1].Hostname, vpnSite.Gateways[1].Port));
             Assert.Equal(new[] { "10.1.0.53" }, deployment.DnsServers);
             Assert.Equal(new[] { "corp.example" }, deployment.SearchDomains);
+        }
+
+        [Fact]
+        public void ASiteRunAgainEndsTheConnectionThreadItRanBefore()
+        {
+            // nothing listens on the gateway's port: each attempt fails at once and is tried again 10 s later
+            var gateway = new VpnGateway { Id = "gw-1", Protocol = "tls", Weight = 1, Address = $"127.0.0.1:{TestClient.FreePort()}" };
+            var site = new VpnSite("Site 1", "10.10.0.1", null, new List<string>(), new List<VpnGateway> { gateway }, new List<string>(), null, false);
+            var device = new FailedAttempts();
+            site.RunConnection(null, null, device);
+            TestClient.WaitFor(() => device.Threads.Count == 1);
+            site.RunConnection(null, null, device);
+            TestClient.WaitFor(() => device.Threads.Count == 2);
+            Thread.Sleep(11000);
+            site.Logout();
+
+            Assert.Single(device.Threads.Skip(1).Distinct());
+        }
+
+        /// <summary>Records the thread of each failed connection attempt.</summary>
+        private sealed class FailedAttempts : IVpnDevice
+        {
+            public ConcurrentQueue<int> Threads { get; } = new ConcurrentQueue<int>();
+
+            public void SetSiteStatus(string site, string gatewayId, string gatewayHost, string gatewayIp, VpnSiteStatus status, SslErrorCode error, int protocolVersion = 0)
+            {
+                if (error != SslErrorCode.NO_ERROR)
+                {
+                    Threads.Enqueue(Environment.CurrentManagedThreadId);
+                }
+            }
+
+            public bool WritePacket(byte[] packet, int len) => true;
+
+            public void SendTo(string site, string message)
+            {
+            }
+
+            public void Restart()
+            {
+            }
         }
     }
 }

@@ -54,6 +54,7 @@ namespace Shared.Vpn
         private bool _tunnelRulesReady;
         private int _protocolVersion;
         private bool _keepConnecting;
+        private int _connectionRun;
         private IVpnDevice _vpn;
 
         private byte[] _fragmentPacket;
@@ -282,14 +283,15 @@ namespace Shared.Vpn
                 CloseTunnel();
             }
 
-            _connectionThread = new Thread(() => { RunConnectionThread(p12, ca, vpn); });
+            var run = ++_connectionRun;
+            _connectionThread = new Thread(() => { RunConnectionThread(p12, ca, vpn, run); });
             _connectionThread.Start();
         }
 
-        private void RunConnectionThread(string p12, string ca, IVpnDevice vpn)
+        private void RunConnectionThread(string p12, string ca, IVpnDevice vpn, int run)
         {
             _keepConnecting = true;
-            while (_keepConnecting)
+            while (_keepConnecting && run == _connectionRun)
             {
                 LogD("Connect...");
 
