@@ -340,7 +340,7 @@ namespace Shared.Vpn
         {
             if (addr[0] == 255 || addr[0] == 0xfe && ((addr[1] & 0xc0) == 0x80))
                 return false;
-            if (addr[0] == 0x20 && (addr[1] == 0x1 || addr[1] == 0x2))
+            if (addr[0] == 0x20 && ((addr[1] == 0x1 && addr[2] == 0xd && addr[3] == 0xb8) || addr[1] == 0x2))
                 return false;
 
             int i;
