@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Threading;
 using Security.Tests.EndToEnd;
 using Shared.Client.Logic.Components.Sites.Types;
+using Shared.Client.Logic.Provider.Contracts;
 using Shared.Client.Spa;
 using Shared.Openssl;
 using Shared.Utility.Json;
@@ -28,10 +29,16 @@ namespace Security.Tests.Native
             var siteConfig = new SiteConfig(new List<Site> { site })
             {
                 DnsServers = new List<string> { "10.1.0.53" },
-                DnsSearchDomains = new List<string> { "corp.example" }
+                DnsSearchDomains = new List<string> { "corp.example" },
+                RingfenceRules = new List<RingfenceContract>
+                {
+                    new RingfenceContract { Name = "web", Action = "allow", Protocol = "tcp", Direction = "out",
+                        Hosts = new List<string> { "10.1.0.10" }, Ports = new List<string> { "443" } }
+                }
             };
+            var json = Serializer.ToJson(siteConfig);
 
-            var deployment = Serializer.ToObject<VpnDeployment>(Serializer.ToJson(siteConfig));
+            var deployment = Serializer.ToObject<VpnDeployment>(json);
 
             var vpnSite = Assert.Single(deployment.Sites);
             Assert.Equal("Site 1", vpnSite.Name);
@@ -45,6 +52,15 @@ namespace Security.Tests.Native
             Assert.Equal(("::1", 9443), (vpnSite.Gateways[1].Hostname, vpnSite.Gateways[1].Port));
             Assert.Equal(new[] { "10.1.0.53" }, deployment.DnsServers);
             Assert.Equal(new[] { "corp.example" }, deployment.SearchDomains);
+
+            // read twice, the site configuration and its sites are equal and hash alike; other excluded routes make another site
+            var readAgain = Serializer.ToObject<SiteConfig>(json);
+            Assert.True(readAgain == siteConfig);
+            Assert.Equal(siteConfig.GetHashCode(), readAgain.GetHashCode());
+            var siteReadAgain = Serializer.ToObject<VpnDeployment>(json).Sites[0];
+            Assert.Equal(vpnSite, siteReadAgain);
+            Assert.Equal(vpnSite.GetHashCode(), siteReadAgain.GetHashCode());
+            Assert.NotEqual(vpnSite, Serializer.ToObject<VpnDeployment>(json.Replace("10.1.2.0/24", "10.1.3.0/24")).Sites[0]);
         }
 
         [Fact]

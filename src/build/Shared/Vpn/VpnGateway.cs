@@ -44,5 +44,16 @@ namespace Shared.Vpn
         public uint AppsTotal { get; set; }
         public uint AppsUnhealthy { get; set; }
         public DateTime AppsHealthTime { get; set; }
+
+        public override bool Equals(object obj)
+        {
+            return obj is VpnGateway other && Id == other.Id && Protocol == other.Protocol && Weight == other.Weight &&
+                   Hostname == other.Hostname && Port == other.Port;
+        }
+
+        public override int GetHashCode()
+        {
+            return Id != null ? Id.GetHashCode() : 0;
+        }
     }
 }

@@ -733,8 +733,8 @@ namespace Shared.Vpn
         private bool Equals(VpnSite other)
         {
             return string.Equals(Name, other.Name) && string.Equals(Ip4, other.Ip4) && string.Equals(Ip6, other.Ip6) &&
-                   Equals(Routes, other.Routes) && Equals(Gateways, other.Gateways) &&
-                   Equals(SpaConfigWithMode, other.SpaConfigWithMode) &&
+                   Routes.ContentEquals(other.Routes) && Gateways.ContentEquals(other.Gateways) &&
+                   ExcludedRoutes.ContentEquals(other.ExcludedRoutes) && Equals(SpaConfigWithMode, other.SpaConfigWithMode) &&
                    EntitlementBasedRouting == other.EntitlementBasedRouting;
         }
 
@@ -753,8 +753,8 @@ namespace Shared.Vpn
                 var hashCode = (Name != null ? Name.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ (Ip4 != null ? Ip4.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ (Ip6 != null ? Ip6.GetHashCode() : 0);
-                hashCode = (hashCode * 397) ^ (Routes != null ? Routes.GetHashCode() : 0);
-                hashCode = (hashCode * 397) ^ (Gateways != null ? Gateways.GetHashCode() : 0);
+                hashCode = (hashCode * 397) ^ (Routes != null ? Routes.Count : 0);
+                hashCode = (hashCode * 397) ^ (Gateways != null ? Gateways.Count : 0);
                 hashCode = (hashCode * 397) ^ (SpaConfigWithMode != null ? SpaConfigWithMode.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ EntitlementBasedRouting.GetHashCode();
                 return hashCode;

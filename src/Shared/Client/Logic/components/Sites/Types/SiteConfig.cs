@@ -80,7 +80,7 @@ namespace Shared.Client.Logic.Components.Sites.Types
 
         protected bool Equals(SiteConfig other)
         {
-            return BlockLocalDnsRequests.Equals(other.BlockLocalDnsRequests) && Equals(RingfenceRules, other.RingfenceRules) &&
+            return BlockLocalDnsRequests.Equals(other.BlockLocalDnsRequests) && RingfenceRules.ContentEquals(other.RingfenceRules) &&
                    ClientCertificateP12 == other.ClientCertificateP12 &&
                    CaCert == other.CaCert &&
                    Sites.SequenceEqual(other.Sites) &&
@@ -119,13 +119,13 @@ namespace Shared.Client.Logic.Components.Sites.Types
             {
                 int hashCode = (ClientCertificateP12 != null ? ClientCertificateP12.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ (CaCert != null ? CaCert.GetHashCode() : 0);
-                hashCode = (hashCode * 397) ^ (Sites != null ? Sites.GetHashCode() : 0);
+                hashCode = (hashCode * 397) ^ (Sites != null ? Sites.Count : 0);
                 hashCode = (hashCode * 397) ^ (Id != null ? Id.GetHashCode() : 0);
-                hashCode = (hashCode * 397) ^ (DnsServers != null ? DnsServers.GetHashCode() : 0);
-                hashCode = (hashCode * 397) ^ (DnsSearchDomains != null ? DnsSearchDomains.GetHashCode() : 0);
-                hashCode = (hashCode * 397) ^ (Controllers != null ? Controllers.GetHashCode() : 0);
+                hashCode = (hashCode * 397) ^ (DnsServers != null ? DnsServers.Count : 0);
+                hashCode = (hashCode * 397) ^ (DnsSearchDomains != null ? DnsSearchDomains.Count : 0);
+                hashCode = (hashCode * 397) ^ (Controllers != null ? Controllers.Count : 0);
                 hashCode = (hashCode * 397) ^ BlockLocalDnsRequests.GetHashCode();
-                hashCode = (hashCode * 397) ^ (RingfenceRules != null ? RingfenceRules.GetHashCode() : 0);
+                hashCode = (hashCode * 397) ^ (RingfenceRules != null ? RingfenceRules.Count : 0);
                 hashCode = (hashCode * 397) ^ VerifyFirewall.GetHashCode();
                 hashCode = (hashCode * 397) ^ VerifyRoutes.GetHashCode();
                 return hashCode;

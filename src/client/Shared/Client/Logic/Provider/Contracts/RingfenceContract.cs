@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Shared.Extensions;
 
 namespace Shared.Client.Logic.Provider.Contracts
 {
@@ -22,7 +23,7 @@ namespace Shared.Client.Logic.Provider.Contracts
 
         private bool Equals(RingfenceContract other)
         {
-            return string.Equals(Name, other.Name) && string.Equals(Action, other.Action) && string.Equals(Protocol, other.Protocol) && string.Equals(Direction, other.Direction) && Equals(Hosts, other.Hosts) && Equals(Ports, other.Ports);
+            return string.Equals(Name, other.Name) && string.Equals(Action, other.Action) && string.Equals(Protocol, other.Protocol) && string.Equals(Direction, other.Direction) && Hosts.ContentEquals(other.Hosts) && Ports.ContentEquals(other.Ports);
         }
 
         public override bool Equals(object obj)
@@ -41,8 +42,8 @@ namespace Shared.Client.Logic.Provider.Contracts
                 hashCode = (hashCode * 397) ^ (Action != null ? Action.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ (Protocol != null ? Protocol.GetHashCode() : 0);
                 hashCode = (hashCode * 397) ^ (Direction != null ? Direction.GetHashCode() : 0);
-                hashCode = (hashCode * 397) ^ (Hosts != null ? Hosts.GetHashCode() : 0);
-                hashCode = (hashCode * 397) ^ (Ports != null ? Ports.GetHashCode() : 0);
+                hashCode = (hashCode * 397) ^ (Hosts != null ? Hosts.Count : 0);
+                hashCode = (hashCode * 397) ^ (Ports != null ? Ports.Count : 0);
                 return hashCode;
             }
         }
