@@ -312,7 +312,7 @@ namespace Shared.Proxy
         _ip4 = null;
         _ip6 = null;
         _keepConnecting = false;
-        lock (vpnDeployment?.Sites)
+        lock (_vpnProxySites)
         {
           Log.Debug("Sites Logout");
           foreach (var site in (vpnDeployment?.Sites ?? new List<VpnSite>()))
@@ -336,7 +336,8 @@ namespace Shared.Proxy
         lock (_sites)
         {
           _sites.Statuses.Clear();
-          _vpnProxySites.Clear();
+          lock (_vpnProxySites)
+            _vpnProxySites.Clear();
         }
       }
 
@@ -385,7 +386,8 @@ namespace Shared.Proxy
       if (_vpnProxySites.Count > 0)
       {
         SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
-        _vpnProxySites.Clear();
+        lock (_vpnProxySites)
+          _vpnProxySites.Clear();
       }
 
       foreach (VpnSite vpnSite in _vpnDeployment.Sites)
