@@ -53,7 +53,7 @@ namespace Shared.Proxy
       if (siteConfig.Sites.Count == 0)
       {
         UnDeploy();
-        _siteConfig = siteConfig;
+        _siteConfig = _deployedSiteConfig = siteConfig;
         return;
       }
 
