@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Text;
 using Hosts;
 using Newtonsoft.Json.Linq;
+using Shared.Client.App.Interfaces;
+using Shared.Client.Logic.Components.AutoUpdate.Types;
 using Shared.Client.Logic.Components.ControlChannel.Contracts;
 using StreamJsonRpc;
 using Xunit;
@@ -167,6 +170,32 @@ namespace Security.Tests.EndToEnd
             }
             Assert.False((bool) Settings()["hasPendingVersionUpdate"]);
             Ui.WaitForModel(m => Action(m, id) is JObject update && !(update.Value<bool?>("isInformed") ?? false));
+        }
+
+        [Fact]
+        public void ClientUpdateThatIsNotFoundEndsInAnError()
+        {
+            // The client update logic of Program.CreateApp on a data folder of its own, against the stand-ins' downloads.
+            var folder = Directory.CreateTempSubdirectory("security-update-").FullName;
+            try
+            {
+                var settings = new FileSettingsManager(folder);
+                var updateLogic = new OpenInstallerVersionUpdateLogic(settings);
+                var states = new BlockingCollection<UpdateClientState>();
+                updateLogic.UpdateStateChanged += result => states.Add(result.State);
+                UpdateClientState Next() => states.TryTake(out var state, 30000) ? state : throw new TimeoutException("no update state");
+                var downloads = $"http://127.0.0.1:{_client.Hosts.HttpPort}/downloads/";
+
+                // A 404 is no installer.
+                updateLogic.TriggerVersionUpdate(downloads + "no-such-update.sh");
+                Assert.Equal(new[] { UpdateClientState.Downloading, UpdateClientState.Error }, new[] { Next(), Next() });
+                Assert.False(File.Exists(Path.Combine(settings.InstallerDownloadTemporaryPath, "no-such-update.sh")));
+                Assert.False(settings.HasPendingVersionUpdate);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
         }
 
         [Fact]

@@ -39,6 +39,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate {
                 }
 
                 HttpResponseMessage response = await Client.GetAsync(url);
+                response.EnsureSuccessStatusCode();
                 using (FileStream fs = new FileStream(filePath, FileMode.CreateNew)) {
                     await response.Content.CopyToAsync(fs);
                 }
