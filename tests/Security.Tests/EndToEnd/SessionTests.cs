@@ -173,7 +173,7 @@ namespace Security.Tests.EndToEnd
         }
 
         [Fact]
-        public void ClientUpdateThatIsNotFoundEndsInAnError()
+        public void ClientUpdateThatIsNotFoundOrCannotBeSavedEndsInAnErrorAndTheNextDownloadRuns()
         {
             // The client update logic of Program.CreateApp on a data folder of its own, against the stand-ins' downloads.
             var folder = Directory.CreateTempSubdirectory("security-update-").FullName;
@@ -191,6 +191,16 @@ namespace Security.Tests.EndToEnd
                 Assert.Equal(new[] { UpdateClientState.Downloading, UpdateClientState.Error }, new[] { Next(), Next() });
                 Assert.False(File.Exists(Path.Combine(settings.InstallerDownloadTemporaryPath, "no-such-update.sh")));
                 Assert.False(settings.HasPendingVersionUpdate);
+
+                // No folder to save it in: an error, and the download after it still runs.
+                Directory.Delete(settings.InstallerDownloadTemporaryPath);
+                updateLogic.TriggerVersionUpdate(downloads + Config.ClientUpdate.Filename);
+                Assert.Equal(new[] { UpdateClientState.Downloading, UpdateClientState.Error }, new[] { Next(), Next() });
+                Directory.CreateDirectory(settings.InstallerDownloadTemporaryPath);
+                updateLogic.TriggerVersionUpdate(downloads + Config.ClientUpdate.Filename);
+                Assert.Equal(new[] { UpdateClientState.Downloading, UpdateClientState.Complete }, new[] { Next(), Next() });
+                Assert.Equal(Config.ClientUpdate.Content,
+                    File.ReadAllText(Path.Combine(settings.InstallerDownloadTemporaryPath, Config.ClientUpdate.Filename)));
             }
             finally
             {

@@ -46,7 +46,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate {
 
                 Log.Info("Download completed, file is in '" + filePath + "'");
                 OnDownloadCompleted?.Invoke(filePath);
-            } catch (HttpRequestException e) {
+            } catch (Exception e) {
                 this._downloading = false;
                 Log.Error("Error during file download. " + e.Message);
                 try {
