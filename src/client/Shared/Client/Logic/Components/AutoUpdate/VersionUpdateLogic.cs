@@ -42,6 +42,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate {
                     // no-op
                 }
 
+                UpdateStateChanged?.Invoke(new UpdateClientResult(UpdateClientState.Error));
                 return;
             }
 
