@@ -221,8 +221,15 @@ namespace Shared.Client.DeviceClaims
             // wait for all scripts to complete
             if (tasks.Count > 0)
             {
-                var done = Task.WaitAll(tasks.ToArray(), _scriptTimeout);
-                if (!done) Log.Warn($"Not all on-demand device scripts are complete after {_scriptTimeout} milliseconds.");
+                try
+                {
+                    var done = Task.WaitAll(tasks.ToArray(), _scriptTimeout);
+                    if (!done) Log.Warn($"Not all on-demand device scripts are complete after {_scriptTimeout} milliseconds.");
+                }
+                catch (AggregateException)
+                {
+                    // a script task that faulted or was canceled adds no claim (RunDeviceScript logs it); the others stay
+                }
             }
 
             return untrustedClaimsToken;
