@@ -658,7 +658,7 @@ namespace Shared.Client.Logic
         {
             if (!succeeded)
             {
-                _userActionLifeCycleLogic.Consume(new UnsupportedShortcutConsumable(source));
+                _userActionLifeCycleLogic?.Consume(new UnsupportedShortcutConsumable(source));
             }
         }
     }
