@@ -121,7 +121,7 @@ namespace Shared.Client.DeviceClaims {
                     }
                 }
             } catch (NetworkInformationException e) {
-                Log.Error("Unable to get client IPs for device claims: " + e.InnerException.Message);
+                Log.Error("Unable to get client IPs for device claims: " + (e.InnerException ?? e).Message);
             }
 
             return new ComparableList(clientIps.Distinct().ToList());
@@ -134,7 +134,7 @@ namespace Shared.Client.DeviceClaims {
                                   !(nic.NetworkInterfaceType == NetworkInterfaceType.Loopback))
                     .Select(nic => nic.GetPhysicalAddress().ToString()).Distinct().ToList());
             } catch (NetworkInformationException e) {
-                Log.Error("Unable to collect Mac address for device claims: " + e.InnerException.Message);
+                Log.Error("Unable to collect Mac address for device claims: " + (e.InnerException ?? e).Message);
             }
 
             return new ComparableList();
