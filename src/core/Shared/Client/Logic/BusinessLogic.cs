@@ -494,18 +494,20 @@ namespace Shared.Client.Logic
 
         private void UpdateToQueuedState()
         {
-            if (_queuedState == null)
+            IInternalState queuedState = _queuedState;
+            if (queuedState == null)
             {
                 return;
             }
-            Log.Debug($"Queued state '{_queuedState}']");
-            if (_queuedState is DisconnectingState)
+            Log.Debug($"Queued state '{queuedState}']");
+            if (queuedState is DisconnectingState)
             {
                 _actionCenterProvider.CleanUp();
             }
 
-            UpdateInternalState(_queuedState);
-            _queuedState = null;
+            UpdateInternalState(queuedState);
+            // a state queued by another thread meanwhile stays for the next loop
+            Interlocked.CompareExchange(ref _queuedState, null, queuedState);
         }
 
         private void HandleOnReady(ReadyParams readyParams)
