@@ -43,7 +43,8 @@ namespace Shared.Utility
                 StopScheduledUpdate();
                 _timer = new Timer();
                 _timer.Elapsed += NotifyTriggered;
-                _timer.Interval += _interval;
+                _timer.AutoReset = false;
+                _timer.Interval = _interval;
                 _timer.Enabled = true;
             }
         }
