@@ -43,7 +43,7 @@ namespace Shared.Utility
                 if (c == pairSeparator)
                 {
                     var start = index - skipChar - 1;
-                    pair = input.Substring(skipChar, start);
+                    pair = input.Substring(skipChar, start).TrimStart();
                     skipChar = index;
 
                     continue;

@@ -44,6 +44,9 @@ namespace Security.Tests.Tokens
             Assert.Equal(("claims-1", "alice", "CN=device-1,CN=alice,OU=local"), (token.Info.TokenId, token.Info.Username, token.Info.DistinguishedName));
             Assert.Equal(new DateTime(2030, 1, 2, 3, 4, 5, DateTimeKind.Utc), token.Info.ExpirationTime.ToUniversalTime());
             Assert.Equal(("claims-1", "alice"), (plain.Info.TokenId, plain.Info.Username));
+            var spaced = TokenParser.ParseClaimsToken(Jwt(new { alg = "RS256", typ = "JWT", zip = "DEF" },
+                Zlib(new { tokenId = "claims-2", distinguishedName = "OU=local, CN=device-1, CN=alice", expires = "2030-01-02T03:04:05Z" })));
+            Assert.Equal("alice", spaced.Info.Username);
             Assert.Throws<FormatException>(() => TokenParser.ParseClaimsToken("only.two"));
         }
 
