@@ -128,7 +128,7 @@ namespace Shared.Utility
 
             foreach (var di in dirInfo.GetDirectories())
             {
-                success = success && RemoveFolder(di.FullName);
+                success = RemoveFolder(di.FullName) && success;
                 try
                 {
                     di.Refresh();
