@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Shared.Extensions;
 
@@ -25,7 +26,10 @@ namespace Shared.Base.Types
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            var hash = 0;
+            foreach (var key in Keys)
+                hash ^= key.GetHashCode();
+            return hash;
         }
     }
     /// <summary>
@@ -52,7 +56,10 @@ namespace Shared.Base.Types
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            var hash = new HashCode();
+            foreach (var item in this)
+                hash.Add(item);
+            return hash.ToHashCode();
         }
     }
 }
