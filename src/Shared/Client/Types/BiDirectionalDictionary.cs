@@ -53,8 +53,8 @@ namespace Shared.Client.Types
             {
                 if (IdExists(id))
                     return;
-                _idToTObject.Add(id, tobject);
                 _tObjectoId.Add(tobject, id);
+                _idToTObject.Add(id, tobject);
             }
         }
 
