@@ -20,7 +20,7 @@ namespace Shared.Utility
                 UseShellExecute = false,
                 CreateNoWindow = true
             };
-            var proc = new Process { StartInfo = startInfo };
+            using var proc = new Process { StartInfo = startInfo };
             proc.Start();
 
             return proc.StandardOutput.ReadToEnd().TrimEnd(Environment.NewLine.ToCharArray());

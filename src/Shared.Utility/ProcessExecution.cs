@@ -71,6 +71,8 @@ namespace Shared.Utility
                 Log.Info($"'{path} {args}' finished with return code {process.ExitCode}. " +
                     "stdout: \"" + result.Replace(Environment.NewLine, "\\n").Trim() + "\", " +
                     "stderr: \"" + stderr.ToString().Trim() + "\"");
+                process.Dispose();
+                exitEvent.Dispose();
                 return result;
             }
 
