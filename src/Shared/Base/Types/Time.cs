@@ -30,7 +30,7 @@ namespace Shared.Base.Types
 
         public static implicit operator Time(double seconds)
         {
-            return new Time((float) seconds);
+            return new Time(seconds);
         }
 
         public static TimePassed operator +(Time lhs, Time rhs)
