@@ -36,7 +36,7 @@ namespace Shared.Utility.Version
 
 
             var attr = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>();
-            return new ApplicationVersion(assembly.FullName, attr?.InformationalVersion);
+            return new ApplicationVersion(assembly.GetName().Name, attr?.InformationalVersion);
         }
     }
 }
