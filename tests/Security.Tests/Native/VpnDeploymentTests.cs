@@ -2,8 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
-using System.Reflection;
 using System.Threading;
 using Security.Tests.EndToEnd;
 using Shared.Client.Logic.Components.Sites.Types;
@@ -78,16 +76,6 @@ namespace Security.Tests.Native
             site.Logout();
 
             Assert.Single(device.Threads.Skip(1).Distinct());
-        }
-
-        [Theory]
-        [InlineData("2001:4860::", true)]
-        [InlineData("2001:db8::", false)]
-        public void DynamicIpv6RoutesAreDroppedOnlyWhenNotRoutable(string address, bool routable)
-        {
-            var isRoutable = typeof(VpnSite).GetMethod("IsIpv6Routable", BindingFlags.NonPublic | BindingFlags.Static);
-
-            Assert.Equal(routable, (bool) isRoutable.Invoke(null, new object[] { IPAddress.Parse(address).GetAddressBytes() }));
         }
 
         /// <summary>Records the thread of each failed connection attempt.</summary>

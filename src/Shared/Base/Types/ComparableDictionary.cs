@@ -28,7 +28,9 @@ namespace Shared.Base.Types
         {
             var hash = 0;
             foreach (var key in Keys)
+            {
                 hash ^= key.GetHashCode();
+            }
             return hash;
         }
     }
@@ -58,7 +60,9 @@ namespace Shared.Base.Types
         {
             var hash = new HashCode();
             foreach (var item in this)
+            {
                 hash.Add(item);
+            }
             return hash.ToHashCode();
         }
     }
