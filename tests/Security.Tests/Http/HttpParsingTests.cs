@@ -92,6 +92,13 @@ namespace Security.Tests.Http
             Assert.Null(Feed("GET /saml/ HTTP/1.1\r\nHost: 127.0.0.1"));
             var get = Feed("\r\n\r\n");
             Assert.Equal((HttpMethod.Get, "/saml/", ""), (get.Method, get.Path.Uri, get.Body));
+
+            // a negative or oversized Content-Length is refused, not waited for
+            foreach (var length in new[] { "-1", "2000000000" })
+            {
+                Assert.Throws<ArgumentException>(() =>
+                    new HttpRequestReader().FeedData(Encoding.UTF8.GetBytes($"POST /saml HTTP/1.1\r\nContent-Length: {length}\r\n\r\n")));
+            }
         }
     }
 }

@@ -13,6 +13,8 @@ namespace Shared.Http.Server
             public HttpMethod Method { get; set; }
         }
 
+        private const int MaxPayloadLength = 10 * 1024 * 1024;
+
         private long _bufferPosition;
         private HttpRequestReaderState _state;
         private int _payloadLengthToWaitFor;
@@ -178,6 +180,10 @@ namespace Shared.Http.Server
                 {
                     // Get the payload size
                     _lastRequest.Headers.GetInt("Content-Length", out _payloadLengthToWaitFor);
+                    if (_payloadLengthToWaitFor < 0 || _payloadLengthToWaitFor > MaxPayloadLength)
+                    {
+                        throw new ArgumentException("Invalid Content-Length: " + _payloadLengthToWaitFor);
+                    }
                 }
                 else
                 {
