@@ -276,7 +276,7 @@ namespace Shared.Http
             byte[] data = new byte[_bufferPosition];
             Array.Copy(_buffer, data, _bufferPosition);
 
-            int i = Encoding.UTF8.GetString(data, 0, data.Length)
+            int i = Encoding.Latin1.GetString(data, 0, data.Length)
                 .IndexOf("\r\n\r\n", StringComparison.Ordinal);
             if (i != -1)
             {

@@ -27,7 +27,9 @@ namespace Security.Tests.Http
                 new[] { "HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: 17\r\n\r\n", "{\"greeting\":", "\"hi\"}" },
                 new[] { "HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n5\r\nHel", "lo\r\n7\r\n, world\r\n", "0\r\n\r\n" },
                 new[] { "HTTP/1.1 401 Unauthorized\r\nContent-Length: 26\r\n\r\n{\"message\":\"bad password\"}" },
-                new[] { "HTTP/1.1 303 See Other\r\nLocation: https://idp.example/sso?r=1\r\nContent-Length: 0\r\n\r\n" }
+                new[] { "HTTP/1.1 303 See Other\r\nLocation: https://idp.example/sso?r=1\r\nContent-Length: 0\r\n\r\n" },
+                // a non-ASCII header value
+                new[] { "HTTP/1.1 200 OK\r\nX-Site: Café\r\nContent-Length: 2\r\n\r\nhi" }
             };
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -53,7 +55,7 @@ namespace Security.Tests.Http
                     Assert.Contains("Host: 127.0.0.1", request);
                     foreach (var part in parts)
                     {
-                        socket.Send(Encoding.ASCII.GetBytes(part));
+                        socket.Send(Encoding.UTF8.GetBytes(part));
                         Thread.Sleep(50);
                     }
                 }
@@ -73,6 +75,7 @@ namespace Security.Tests.Http
             Assert.Equal((401, "Unauthorized", "{\"message\":\"bad password\"}"), (unauthorized.StatusCode, unauthorized.Message, unauthorized.Body));
             var seeOther = Assert.Throws<HttpSeeOtherException>(() => Get());
             Assert.Equal("https://idp.example/sso?r=1", seeOther.Location);
+            Assert.Equal("hi", Get().Body);
             await server.WaitAsync(TimeSpan.FromSeconds(30));
         }
 
@@ -92,6 +95,11 @@ namespace Security.Tests.Http
             Assert.Null(Feed("GET /saml/ HTTP/1.1\r\nHost: 127.0.0.1"));
             var get = Feed("\r\n\r\n");
             Assert.Equal((HttpMethod.Get, "/saml/", ""), (get.Method, get.Path.Uri, get.Body));
+
+            // a non-ASCII path: the header ends at its byte length, so the body and the next request stay whole
+            post = Feed("POST /café HTTP/1.1\r\nContent-Length: 3\r\n\r\nabcGET /saml HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
+            Assert.Equal(("/café", "abc"), (post.Path.Uri, post.Body));
+            Assert.Equal("/saml", Feed("").Path.Uri);
 
             // a negative or oversized Content-Length is refused, not waited for
             foreach (var length in new[] { "-1", "2000000000" })

@@ -163,7 +163,7 @@ namespace Shared.Http.Server
             byte[] data = new byte[_bufferPosition];
             Array.Copy(_buffer, data, _bufferPosition);
 
-            int i = Encoding.UTF8.GetString(data, 0, data.Length).IndexOf("\r\n\r\n", StringComparison.Ordinal);
+            int i = Encoding.Latin1.GetString(data, 0, data.Length).IndexOf("\r\n\r\n", StringComparison.Ordinal);
             if (i != -1)
             {
                 // We possibly have an entire header
