@@ -35,7 +35,7 @@ namespace Shared.Http
 
         public HttpResponse FeedData(byte[] data)
         {
-            if (_state == HttpReaderState.WaitingForHeader)
+            if (_state == HttpReaderState.WaitingForHeader && _bufferPosition == 0)
             {
                 data = SkipToStart(data);
             }
