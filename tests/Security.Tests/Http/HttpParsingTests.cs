@@ -28,9 +28,10 @@ namespace Security.Tests.Http
                 new[] { "HTTP/1.1 200 OK\r\nTransfer-Encoding: chunked\r\n\r\n5\r\nHel", "lo\r\n7\r\n, world\r\n", "0\r\n\r\n" },
                 new[] { "HTTP/1.1 401 Unauthorized\r\nContent-Length: 26\r\n\r\n{\"message\":\"bad password\"}" },
                 new[] { "HTTP/1.1 303 See Other\r\nLocation: https://idp.example/sso?r=1\r\nContent-Length: 0\r\n\r\n" },
-                // a non-ASCII header value, a read that starts inside the header with a line break
+                // a non-ASCII header value, a read that starts inside the header with a line break, header names in lower case
                 new[] { "HTTP/1.1 200 OK\r\nX-Site: Café\r\nContent-Length: 2\r\n\r\nhi" },
-                new[] { "HTTP/1.1 200 OK", "\r\nContent-Length: 2\r\n\r\nhi" }
+                new[] { "HTTP/1.1 200 OK", "\r\nContent-Length: 2\r\n\r\nhi" },
+                new[] { "HTTP/1.1 200 OK\r\ncontent-length: 2\r\n\r\nhi" }
             };
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -76,7 +77,7 @@ namespace Security.Tests.Http
             Assert.Equal((401, "Unauthorized", "{\"message\":\"bad password\"}"), (unauthorized.StatusCode, unauthorized.Message, unauthorized.Body));
             var seeOther = Assert.Throws<HttpSeeOtherException>(() => Get());
             Assert.Equal("https://idp.example/sso?r=1", seeOther.Location);
-            Assert.Equal(new[] { "hi", "hi" }, new[] { Get().Body, Get().Body });
+            Assert.Equal(new[] { "hi", "hi", "hi" }, new[] { Get().Body, Get().Body, Get().Body });
             await server.WaitAsync(TimeSpan.FromSeconds(30));
         }
 

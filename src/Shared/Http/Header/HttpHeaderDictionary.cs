@@ -1,10 +1,11 @@
+using System;
 using System.Collections.Generic;
 
 namespace Shared.Http.Header
 {
     public class HttpHeaderDictionary
     {
-        private readonly Dictionary<string, string> _headers = new Dictionary<string, string>();
+        private readonly Dictionary<string, string> _headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         public HttpHeaderDictionary()
         {
@@ -12,7 +13,7 @@ namespace Shared.Http.Header
 
         public HttpHeaderDictionary(HttpHeaderDictionary dictionary)
         {
-            _headers = new Dictionary<string, string>(dictionary._headers);
+            _headers = new Dictionary<string, string>(dictionary._headers, StringComparer.OrdinalIgnoreCase);
         }
 
         public Dictionary<string, string> Headers => _headers;
