@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Shared.Communication.Rest.Factory;
 using Shared.Http;
 using Shared.Http.Exceptions;
 using Shared.Http.Header;
@@ -109,6 +110,14 @@ namespace Security.Tests.Http
                 Assert.Throws<ArgumentException>(() =>
                     new HttpRequestReader().FeedData(Encoding.UTF8.GetBytes($"POST /saml HTTP/1.1\r\nContent-Length: {length}\r\n\r\n")));
             }
+        }
+
+        [Fact]
+        public void ReResolvedAddressesPutThePreviousAddressFirst()
+        {
+            var addresses = new[] { IPAddress.Parse("10.0.0.1"), IPAddress.Parse("10.0.0.2"), IPAddress.Parse("10.0.0.3") };
+            JsonRestConnectionFactory.PrioritizePreferredIp(IPAddress.Parse("10.0.0.3"), addresses);
+            Assert.Equal(new[] { "10.0.0.3", "10.0.0.1", "10.0.0.2" }, Array.ConvertAll(addresses, address => address.ToString()));
         }
     }
 }

@@ -42,8 +42,8 @@ namespace Shared.Communication.Rest.Factory
         {
             if (previousIP != null)
             {
-                var idx = Array.FindIndex(lookUpIPs, ip => ip == previousIP);
-                if (idx == -1 || lookUpIPs[0] == previousIP)
+                var idx = Array.FindIndex(lookUpIPs, ip => ip.Equals(previousIP));
+                if (idx == -1 || lookUpIPs[0].Equals(previousIP))
                 {
                     return;
                 }
