@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -100,6 +101,23 @@ namespace Security.Tests.Native
 
             var otherName = new OpenSslSocket(new Uri($"https://gateway.example:{port}/"), ca.ExportCertificatePem(), null);
             Assert.Throws<CertificateHostnameNotMatchedException>(() => otherName.Connect("127.0.0.1"));
+        }
+
+        [Fact]
+        public void SocketCommunicationConnectFailsOnARefusedOrUnansweredPort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start(0);
+            var port = ((IPEndPoint) listener.LocalEndpoint).Port;
+            using var queued = new TcpClient("127.0.0.1", port);
+
+            // the listener's queue is full and never taken from, so the next connect is not answered within 1 s
+            var unanswered = Task.Run(() => new SocketCommunication(new Uri($"http://127.0.0.1:{port}"), 1, "test").Connect());
+            Assert.True(Task.WhenAny(unanswered, Task.Delay(TimeSpan.FromSeconds(10))).Result == unanswered, "Connect outlasted its timeout.");
+            Assert.IsType<IOException>(unanswered.Exception?.InnerException);
+
+            listener.Stop();
+            Assert.Throws<IOException>(() => new SocketCommunication(new Uri($"http://127.0.0.1:{port}"), 10, "test").Connect());
         }
     }
 }

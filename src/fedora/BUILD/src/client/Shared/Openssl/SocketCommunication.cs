@@ -67,11 +67,15 @@ namespace Shared.Openssl
             var success = result.AsyncWaitHandle.WaitOne(_timeout);
             try
             {
-                _socket.EndConnect(result);
+                if (success)
+                {
+                    _socket.EndConnect(result);
+                }
             }
             catch (SocketException e1)
             {
                 Log.Debug("Connect [" + _debugName + "] Exception: " + e1.Message);
+                success = false;
             }
 
             if (!success)
