@@ -3,9 +3,11 @@ using System.Linq;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Security.Tests.EndToEnd;
 using Security.Tests.Service;
+using Shared.Base.Stream;
 using StreamJsonRpc;
 using Xunit;
 
@@ -63,6 +65,23 @@ namespace Security.Tests.Links
                 var unknown = Assert.Throws<AggregateException>(() => configurator.InvokeAsync("no-such-method").Wait());
                 Assert.IsType<RemoteMethodNotFoundException>(unknown.InnerException);
             }
+        }
+
+        [Fact]
+        public void MessageQueueWaitsOnceEmptiedUntilTheNextMessageOrRelease()
+        {
+            using var queue = new MessageQueue<string>();
+            queue.Enqueue("first");
+            Assert.Equal("first", queue.Dequeue());
+
+            var next = Task.Run(queue.Dequeue);
+            Assert.False(next.Wait(TimeSpan.FromMilliseconds(300)));
+            queue.Enqueue("second");
+            Assert.Equal("second", next.Result);
+
+            var released = Task.Run(queue.Dequeue);
+            queue.Release();
+            Assert.Null(released.Result);
         }
 
         private static ClientWebSocket TryConnect(int port)

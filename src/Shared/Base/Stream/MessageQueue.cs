@@ -24,6 +24,10 @@ namespace Shared.Base.Stream
             {
                 _takeEvent.WaitOne();
             }
+            else
+            {
+                _takeEvent.Reset();
+            }
 
             T result;
             _queue.TryDequeue(out result);
