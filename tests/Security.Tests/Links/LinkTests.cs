@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
@@ -8,6 +10,7 @@ using Newtonsoft.Json.Linq;
 using Security.Tests.EndToEnd;
 using Security.Tests.Service;
 using Shared.Base.Stream;
+using Shared.Openssl;
 using StreamJsonRpc;
 using Xunit;
 
@@ -65,6 +68,36 @@ namespace Security.Tests.Links
                 var unknown = Assert.Throws<AggregateException>(() => configurator.InvokeAsync("no-such-method").Wait());
                 Assert.IsType<RemoteMethodNotFoundException>(unknown.InnerException);
             }
+        }
+
+        [Fact]
+        public void LineLinkKeepsACharacterSplitAcrossReadsAndFillsTheBufferWhereAsked()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint) listener.LocalEndpoint).Port;
+            var server = Task.Run(() =>
+            {
+                using var socket = listener.AcceptSocket();
+                listener.Stop();
+                var bytes = Encoding.UTF8.GetBytes("{\"site\":\"Café\"}\n[1,2,3,4,5]\n");
+                var split = Array.IndexOf(bytes, (byte) 0xC3) + 1;
+                socket.Send(bytes, 0, split, SocketFlags.None);
+                Thread.Sleep(100);
+                socket.Send(bytes, split, bytes.Length - split, SocketFlags.None);
+            });
+            var communication = new SocketCommunication(new Uri($"http://127.0.0.1:{port}"), 10, "test");
+            communication.Connect();
+            var link = new TextLineStreamToMessageCommunication(communication);
+            using var stream = link.AsStream();
+
+            Assert.Equal("{\"site\":\"Café\"}", link.ReadMessage());
+            var buffer = Encoding.ASCII.GetBytes("########");
+            Assert.Equal(4, stream.Read(buffer, 2, 4));
+            Assert.Equal("##[1,2##", Encoding.ASCII.GetString(buffer));
+            Assert.Equal(8, stream.Read(buffer, 0, 8));
+            Assert.Equal(",3,4,5]\n", Encoding.ASCII.GetString(buffer));
+            server.Wait(TimeSpan.FromSeconds(30));
         }
 
         [Fact]

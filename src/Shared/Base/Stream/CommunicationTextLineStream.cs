@@ -65,23 +65,23 @@ namespace Shared.Base.Stream
 
             Log.Trace($"{_debugName} received '{result}'");
 
-            var lengthIn = buffer.Length;
+            var lengthIn = count;
             if (utf8.GetMaxByteCount(result.Length) <= lengthIn ||
                 utf8.GetByteCount(result) <= lengthIn)
             {
                 _readBuffer = new byte[0];
-                return utf8.GetBytes(result, 0, result.Length, buffer, 0);
+                return utf8.GetBytes(result, 0, result.Length, buffer, offset);
             }
 
             var bytes = utf8.GetBytes(result);
-            Array.Copy(bytes, buffer, count);
+            Array.Copy(bytes, 0, buffer, offset, count);
 
             var restLength = bytes.Length - count;
             var extraBuffer = new byte[restLength];
             Array.Copy(bytes, count, extraBuffer, 0, restLength);
 
             _readBuffer = extraBuffer;
-            Array.Copy(bytes, buffer, count);
+            Array.Copy(bytes, 0, buffer, offset, count);
             return count;
         }
 

@@ -7,6 +7,7 @@ namespace Shared.Base.Stream
     public class TextLineStreamToMessageCommunication : ITextMessageCommunication
     {
         private readonly ICommunication _communication;
+        private readonly Decoder _decoder = Encoding.UTF8.GetDecoder();
 
         private string _textBuffer = string.Empty;
 
@@ -34,7 +35,9 @@ namespace Shared.Base.Stream
                 }
 
                 var bytes = _communication.Read(0);
-                _textBuffer += Encoding.UTF8.GetString(bytes, 0, bytes.Length);
+                var chars = new char[_decoder.GetCharCount(bytes, 0, bytes.Length)];
+                _decoder.GetChars(bytes, 0, bytes.Length, chars, 0);
+                _textBuffer += new string(chars);
             }
         }
 
