@@ -28,9 +28,12 @@ namespace Shared.Http.Server
         {
             _server.Dispose();
 
-            foreach (HttpServerConnection connection in _connections)
+            lock (_connections)
             {
-                connection.Dispose();
+                foreach (HttpServerConnection connection in _connections)
+                {
+                    connection.Dispose();
+                }
             }
         }
 
@@ -41,7 +44,10 @@ namespace Shared.Http.Server
                 using (var httpConnection = new HttpServerConnection(connection, _executor))
                 {
                     Debug.Log.Info("A new HTTP connection has been opened to the client.");
-                    _connections.Add(httpConnection);
+                    lock (_connections)
+                    {
+                        _connections.Add(httpConnection);
+                    }
                     httpConnection.Process();
                 }
             });
