@@ -40,8 +40,7 @@ namespace Shared.Http
             var headerDictionary = new HttpHeaderDictionary(dictionary);
             headerDictionary.Add("Host", _hostname.HostName);
             var header = HttpRequestHeader.Write(method, uri, headerDictionary);
-            var data = System.Text.Encoding.UTF8.GetBytes(header);
-            return data;
+            return System.Text.Encoding.UTF8.GetBytes(header);
         }
     }
 }

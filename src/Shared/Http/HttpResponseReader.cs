@@ -65,7 +65,7 @@ namespace Shared.Http
         private static byte[] SkipToStart(byte[] data)
         {
             // "\n" for the case of ubuntu 16.04
-            int zeroIndex = 0;
+            int startIndex = 0;
             foreach (byte b in data)
             {
                 if (b != 10 && b != 13)
@@ -73,21 +73,21 @@ namespace Shared.Http
                     // Only skip 10 and 13
                     break;
                 }
-                ++zeroIndex;
+                ++startIndex;
             }
 
-            if (zeroIndex == 0)
+            if (startIndex == 0)
             {
                 return data;
             }
 
-            if (zeroIndex == data.Length)
+            if (startIndex == data.Length)
             {
                 return new byte[0];
             }
 
-            var datablock = new byte[data.Length - zeroIndex];
-            Array.Copy(data, zeroIndex, datablock, 0, datablock.Length);
+            var datablock = new byte[data.Length - startIndex];
+            Array.Copy(data, startIndex, datablock, 0, datablock.Length);
 
             return datablock;
         }
@@ -106,23 +106,23 @@ namespace Shared.Http
 
             string chunkedData = Encoding.UTF8.GetString(data, 0, data.Length);
 
-            int startPostion = _chunkCount > 0 ? 2 : 0;
-            int actualStr = 0;
-            int i = chunkedData.IndexOf("\r\n", startPostion, StringComparison.Ordinal);
-            if (i == -1)
+            int startPosition = _chunkCount > 0 ? 2 : 0;
+            int sizeStart = 0;
+            int lineEnd = chunkedData.IndexOf("\r\n", startPosition, StringComparison.Ordinal);
+            if (lineEnd == -1)
             {
                 return null;
             }
 
             if (chunkedData.StartsWith("\r\n", StringComparison.Ordinal))
             {
-                actualStr = "\r\n".Length;
-                i = i - "\r\n".Length;
+                sizeStart = "\r\n".Length;
+                lineEnd = lineEnd - "\r\n".Length;
             }
 
-            int chunkSize = int.Parse(chunkedData.Substring(actualStr, i).Trim(),
+            int chunkSize = int.Parse(chunkedData.Substring(sizeStart, lineEnd).Trim(),
                 System.Globalization.NumberStyles.HexNumber);
-            SkipBuffer(i + 2 + startPostion);
+            SkipBuffer(lineEnd + 2 + startPosition);
             // 0 = done
             if (chunkSize == 0)
             {
@@ -226,9 +226,9 @@ namespace Shared.Http
 
             var dictionary = new HttpHeaderDictionary();
 
-            foreach (string lineraw in lines)
+            foreach (string rawLine in lines)
             {
-                string line = lineraw.Trim();
+                string line = rawLine.Trim();
 
                 if (line.Length == 0)
                 {
@@ -249,15 +249,13 @@ namespace Shared.Http
 
         private HttpResponse VerifyHeader(string headerString)
         {
-            string data = headerString;
+            int firstLinebreakIndex = headerString.IndexOf('\n');
 
-            int firstLinebreakIndex = data.IndexOf('\n');
-
-            string firstLine = data.Substring(0, firstLinebreakIndex);
+            string firstLine = headerString.Substring(0, firstLinebreakIndex);
             firstLine = firstLine.Trim();
 
             HttpHeaderDictionary dictionary =
-                ParseDictionary(data.Substring(firstLinebreakIndex + 1));
+                ParseDictionary(headerString.Substring(firstLinebreakIndex + 1));
 
             FirstLineInfo firstLineInfo = ParseFirstLine(firstLine);
 
@@ -276,19 +274,19 @@ namespace Shared.Http
             byte[] data = new byte[_bufferPosition];
             Array.Copy(_buffer, data, _bufferPosition);
 
-            int i = Encoding.Latin1.GetString(data, 0, data.Length)
+            int headerEnd = Encoding.Latin1.GetString(data, 0, data.Length)
                 .IndexOf("\r\n\r\n", StringComparison.Ordinal);
-            if (i != -1)
+            if (headerEnd != -1)
             {
                 _memoryStream = new MemoryStream();
                 // We possibly have an entire header
-                var headerData = new byte[i];
-                Array.Copy(data, headerData, i);
+                var headerData = new byte[headerEnd];
+                Array.Copy(data, headerData, headerEnd);
 
                 string headerString = Encoding.UTF8.GetString(headerData, 0, headerData.Length);
 
                 // Skip the number of bytes used.
-                SkipBuffer(i + 4);
+                SkipBuffer(headerEnd + 4);
 
                 _lastResponse = VerifyHeader(headerString);
 

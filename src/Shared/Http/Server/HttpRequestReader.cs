@@ -163,16 +163,16 @@ namespace Shared.Http.Server
             byte[] data = new byte[_bufferPosition];
             Array.Copy(_buffer, data, _bufferPosition);
 
-            int i = Encoding.Latin1.GetString(data, 0, data.Length).IndexOf("\r\n\r\n", StringComparison.Ordinal);
-            if (i != -1)
+            int headerEnd = Encoding.Latin1.GetString(data, 0, data.Length).IndexOf("\r\n\r\n", StringComparison.Ordinal);
+            if (headerEnd != -1)
             {
                 // We possibly have an entire header
-                var headerData = new byte[i];
-                Array.Copy(data, headerData, i);
+                var headerData = new byte[headerEnd];
+                Array.Copy(data, headerData, headerEnd);
 
                 string headerString = Encoding.UTF8.GetString(headerData, 0, headerData.Length);
                 // Skip the number of bytes used.
-                SkipBuffer(i + 4);
+                SkipBuffer(headerEnd + 4);
 
                 _lastRequest = VerifyHeader(headerString);
 
