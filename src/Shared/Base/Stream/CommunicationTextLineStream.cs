@@ -65,9 +65,8 @@ namespace Shared.Base.Stream
 
             Log.Trace($"{_debugName} received '{result}'");
 
-            var lengthIn = count;
-            if (utf8.GetMaxByteCount(result.Length) <= lengthIn ||
-                utf8.GetByteCount(result) <= lengthIn)
+            if (utf8.GetMaxByteCount(result.Length) <= count ||
+                utf8.GetByteCount(result) <= count)
             {
                 _readBuffer = new byte[0];
                 return utf8.GetBytes(result, 0, result.Length, buffer, offset);
@@ -81,7 +80,6 @@ namespace Shared.Base.Stream
             Array.Copy(bytes, count, extraBuffer, 0, restLength);
 
             _readBuffer = extraBuffer;
-            Array.Copy(bytes, 0, buffer, offset, count);
             return count;
         }
 

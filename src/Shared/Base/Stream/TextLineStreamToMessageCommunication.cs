@@ -18,8 +18,7 @@ namespace Shared.Base.Stream
 
         public void SendMessage(string message)
         {
-            byte[] msg = Encoding.UTF8.GetBytes(message);
-           _communication.Send(msg);
+            _communication.Send(Encoding.UTF8.GetBytes(message));
         }
 
         public string ReadMessage()

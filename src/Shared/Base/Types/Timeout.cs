@@ -63,10 +63,9 @@ namespace Shared.Base.Types
             }
 
             _forceTimeout = false;
-            var hasTimedOut = true;
             _errorTime = newTime;
 
-            return hasTimedOut;
+            return true;
         }
 
         public void Reset()
