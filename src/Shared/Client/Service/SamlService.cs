@@ -95,9 +95,9 @@ namespace Shared.Client.Service
 
         private static HttpHeaderDictionary GetContentTypeHeaders(string contentType = "text/html; charset=UTF-8")
         {
-            var returnMe = new HttpHeaderDictionary();
-            returnMe.Add("Content-Type", contentType);
-            return returnMe;
+            var headers = new HttpHeaderDictionary();
+            headers.Add("Content-Type", contentType);
+            return headers;
         }
 
         /// <summary>

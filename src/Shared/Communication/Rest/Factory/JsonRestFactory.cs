@@ -65,11 +65,11 @@ namespace Shared.Communication.Rest.Factory
             _ipPos++;
         }
 
-        public RestBase CreateRest(string p12, SpaConfig spa)
+        public RestBase CreateRest(string validationCertificate, SpaConfig spa)
         {
             var ipAddress = _lookUpIPs?[_ipPos].ToString();
 
-            return JsonRestFactory.CreateJsonRest(_uri, p12, spa, _connectionTimeout, ipAddress);
+            return JsonRestFactory.CreateJsonRest(_uri, validationCertificate, spa, _connectionTimeout, ipAddress);
         }
     }
 

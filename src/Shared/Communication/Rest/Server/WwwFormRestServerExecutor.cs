@@ -18,29 +18,29 @@ namespace Shared.Communication.Rest.Server
             Service = service;
         }
 
-        NameValueCollection ParseQueryString(string s)
+        NameValueCollection ParseQueryString(string query)
         {
-            var nvc = new NameValueCollection();
+            var collection = new NameValueCollection();
 
-            if (s.Contains("?"))
+            if (query.Contains("?"))
             {
-                s = s.Substring(s.IndexOf('?') + 1);
+                query = query.Substring(query.IndexOf('?') + 1);
             }
 
-            foreach (string vp in Regex.Split(s, "&"))
+            foreach (string pair in Regex.Split(query, "&"))
             {
-                string[] singlePair = Regex.Split(vp, "=");
-                if (singlePair.Length == 2)
+                string[] parts = Regex.Split(pair, "=");
+                if (parts.Length == 2)
                 {
-                    nvc.Add(singlePair[0], singlePair[1]);
+                    collection.Add(parts[0], parts[1]);
                 }
                 else
                 {
-                    nvc.Add(singlePair[0], string.Empty);
+                    collection.Add(parts[0], string.Empty);
                 }
             }
 
-            return nvc;
+            return collection;
         }
 
         protected override object CreateContract(HttpRequest request, Type contractType)
@@ -49,8 +49,8 @@ namespace Shared.Communication.Rest.Server
             var nameValueCollection = ParseQueryString(request.Body);
             foreach (var key in nameValueCollection.AllKeys)
             {
-                var p = contractType.GetProperty(key, BindingFlags.Public | BindingFlags.Instance);
-                p?.SetValue(contract, nameValueCollection[key], null);
+                var property = contractType.GetProperty(key, BindingFlags.Public | BindingFlags.Instance);
+                property?.SetValue(contract, nameValueCollection[key], null);
             }
             return contract;
         }
