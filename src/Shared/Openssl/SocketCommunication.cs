@@ -72,9 +72,9 @@ namespace Shared.Openssl
                     _socket.EndConnect(result);
                 }
             }
-            catch (SocketException e1)
+            catch (SocketException e)
             {
-                Log.Debug("Connect [" + _debugName + "] Exception: " + e1.Message);
+                Log.Debug("Connect [" + _debugName + "] Exception: " + e.Message);
                 success = false;
             }
 

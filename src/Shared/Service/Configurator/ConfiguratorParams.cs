@@ -16,10 +16,9 @@ namespace Shared.Service.Configurator
 
         public static ConfiguratorParams ParseFromContract(ConfigurationContract contract, string currentControllerUrl)
         {
-            var controllerUrl = contract.ControllerUrl;
             return new ConfiguratorParams
             {
-                ControllerUrl = controllerUrl,
+                ControllerUrl = contract.ControllerUrl,
                 Password = contract.Password,
                 Username = contract.Username,
                 AuthenticationCertificatePath = contract.AuthenticationCertificatePath,
