@@ -10,7 +10,7 @@ namespace Shared.Utility
         ///     Execute console script, it will hang until finish and return the script return.
         /// </summary>
         /// <returns>
-        ///     Return the stantart output
+        ///     Return the standard output
         /// </returns>
         public static string Execute(string shellExecutor, string arguments)
         {
@@ -29,14 +29,14 @@ namespace Shared.Utility
         public static string ExecuteShell(string arguments)
         {
             var shellExecutor = "/bin/sh";
-            var bashArgumentsFormatter = "-c";
+            var commandOption = "-c";
             if (PlatformInformation.DetectOs() == Shared.Debug.OperatingSystem.Windows)
             {
                 shellExecutor = "cmd.exe";
-                bashArgumentsFormatter = "/C";
+                commandOption = "/C";
             }
             
-            return Execute(shellExecutor, $"{bashArgumentsFormatter} \"{arguments}\"");
+            return Execute(shellExecutor, $"{commandOption} \"{arguments}\"");
         }
     }
 }

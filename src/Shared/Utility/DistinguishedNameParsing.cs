@@ -24,8 +24,8 @@ namespace Shared.Utility
             const char pairSeparator = '=';
             const char nameSeparator = ',';
 
-            var pair = "";
-            var skipChar = 0;
+            var key = "";
+            var tokenStart = 0;
 
             var index = 0;
             var pairs = new List<KeyValuePair<string, string>>();
@@ -42,26 +42,26 @@ namespace Shared.Utility
 
                 if (c == pairSeparator)
                 {
-                    var start = index - skipChar - 1;
-                    pair = input.Substring(skipChar, start).TrimStart();
-                    skipChar = index;
+                    var keyLength = index - tokenStart - 1;
+                    key = input.Substring(tokenStart, keyLength).TrimStart();
+                    tokenStart = index;
 
                     continue;
                 }
 
                 if (c != nameSeparator) continue;
 
-                var curStart = index - skipChar - 1;
-                var value = input.Substring(skipChar, curStart);
+                var valueLength = index - tokenStart - 1;
+                var value = input.Substring(tokenStart, valueLength);
 
-                pairs.Add(new KeyValuePair<string, string>(pair, value));
+                pairs.Add(new KeyValuePair<string, string>(key, value));
 
-                skipChar = index;
+                tokenStart = index;
             }
 
-            var val = input.Substring(skipChar);
+            var lastValue = input.Substring(tokenStart);
 
-            pairs.Add(new KeyValuePair<string, string>(pair, val));
+            pairs.Add(new KeyValuePair<string, string>(key, lastValue));
 
             return pairs;
         }

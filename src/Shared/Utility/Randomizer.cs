@@ -6,14 +6,14 @@ namespace Shared.Utility
     {
         public static void Randomize<T>(T[] items)
         {
-            Random rnd = new Random();
+            Random random = new Random();
 
             for (var i = items.Length - 1; i > 0; i--)
             {
-                var rand = rnd.Next((i + 1));
+                var swapIndex = random.Next(i + 1);
 
-                var temp = items[rand];
-                items[rand] = items[i];
+                var temp = items[swapIndex];
+                items[swapIndex] = items[i];
                 items[i] = temp;
             }
         }

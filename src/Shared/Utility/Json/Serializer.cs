@@ -66,17 +66,17 @@ namespace Shared.Utility.Json
             return container.ToObject<T>();
         }
 
-        public static object SingleOrArrayHack(object s)
+        public static object SingleOrArrayHack(object value)
         {
-            if (s is JArray a)
-                return a.ToObject<object[]>();
-            return s;
+            if (value is JArray jArray)
+                return jArray.ToObject<object[]>();
+            return value;
         }
 
-        public static object GetPropertyValue(object s, string propertyName)
+        public static object GetPropertyValue(object json, string propertyName)
         {
             object value = null;
-            if (s is JObject jObject)
+            if (json is JObject jObject)
             {
                 value = jObject.GetValue(propertyName);
                 if (value == null && propertyName.Contains("_"))
@@ -85,8 +85,8 @@ namespace Shared.Utility.Json
                     value = jObject.GetValue(replacedKey);
                 }
 
-                if (value is JValue v)
-                    value = v.Value;
+                if (value is JValue jValue)
+                    value = jValue.Value;
             }
 
             return value;
