@@ -1,4 +1,4 @@
-// Stands in for the Controller's REST API (API version 4, DESIGN.md section 3, hosts.md section 1): identity providers,
+// Stands in for the Controller's REST API (API version 4): identity providers,
 // sign-in with passwords, SAML responses or signed data, MFA on-boarding and OTP remedies, claims and entitlement
 // tokens, VPN certificates signed by its CA, and device scripts.
 using System;

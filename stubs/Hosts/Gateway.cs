@@ -1,5 +1,5 @@
 // Stands in for a Gateway of a site: a TLS listener on 127.0.0.1 that requires a client certificate issued by the
-// stand-in CA, speaks the tunnel framing of hosts.md 2.3 (IP packets dropped, PING answered, READY and RULES_IN_PLACE
+// stand-in CA, speaks the tunnel framing (IP packets dropped, PING answered, READY and RULES_IN_PLACE
 // after the first login) and the control channel (JSON-RPC 2.0 in control packets of subtype 7, in FRAGMENT packets when
 // too long for one): it checks the tokens of `login` and `update-tokens` against those the controller minted and pushes
 // the notifications it is asked for.
@@ -368,7 +368,7 @@ namespace Hosts
             return Write(session, packet);
         }
 
-        /// <summary>Sends an uncompressed message too long for one control packet in FRAGMENT packets (hosts.md 2.3):
+        /// <summary>Sends an uncompressed message too long for one control packet in FRAGMENT packets:
         /// [0xFA, 8, length of the rest][subtype 7][compression 0][u32 bytes left after this one][up to 65529 bytes].</summary>
         private bool SendFragments(Session session, byte[] json)
         {

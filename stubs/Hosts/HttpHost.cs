@@ -1,6 +1,6 @@
 // HTTP/1.1 server of the stand-ins (controller REST over TLS, identity-provider page and downloads in plain HTTP):
 // keep-alive connections on 127.0.0.1, requests read with the project's HttpRequestReader, responses with the exact
-// status line and Content-Length the client's strict reader needs (hosts.md 1.1).
+// status line and Content-Length the client's strict reader needs.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 // Stands in for the controller's token service: mints claims and entitlement tokens the way the client's TokenParser
-// reads them (hosts.md 1.4) and keeps every token it minted, so the gateway stand-ins can check the tokens they are
+// reads them and keeps every token it minted, so the gateway stand-ins can check the tokens they are
 // sent (unknown, expired or revoked).
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Stands in for the VPN driver daemon: the driver link of DESIGN.md section 3 (newline-delimited JSON-RPC 2.0 on
+// Stands in for the VPN driver daemon: the driver link (newline-delimited JSON-RPC 2.0 on
 // 127.0.0.1:<driver port>, one client at a time). A deploy runs each site with the project's own VpnSite into a
 // stand-in TUN device that drops IP packets, reports site status and relays the control channel to the client.
 using System;
