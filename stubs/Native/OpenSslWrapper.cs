@@ -239,10 +239,10 @@ namespace Shared.Openssl
                 using (var zlib = new ZLibStream(new MemoryStream(src, srcOffset, srcLen), CompressionMode.Decompress))
                 {
                     var total = 0;
-                    int n;
-                    while ((n = zlib.Read(dst, total, Math.Min(dstLen, dst.Length) - total)) > 0)
+                    int read;
+                    while ((read = zlib.Read(dst, total, Math.Min(dstLen, dst.Length) - total)) > 0)
                     {
-                        total += n;
+                        total += read;
                     }
                     // Output that does not fit is an error, not a truncated message.
                     return zlib.ReadByte() == -1 ? total : -1;
@@ -446,10 +446,10 @@ namespace Shared.Openssl
                 {
                     if (_receivedCount == 0)
                     {
-                        var res = Fill(timeoutSec > 0 ? timeoutSec * 1000 : Timeout.Infinite);
-                        if (res <= 0)
+                        var filled = Fill(timeoutSec > 0 ? timeoutSec * 1000 : Timeout.Infinite);
+                        if (filled <= 0)
                         {
-                            return res;
+                            return filled;
                         }
                     }
                     var count = Math.Min(len, _receivedCount);
@@ -485,12 +485,12 @@ namespace Shared.Openssl
                         {
                             return -2;
                         }
-                        var res = Fill(remaining);
-                        if (res == -2)
+                        var filled = Fill(remaining);
+                        if (filled == -2)
                         {
                             return -2;
                         }
-                        if (res <= 0)
+                        if (filled <= 0)
                         {
                             return -1;
                         }
@@ -536,19 +536,19 @@ namespace Shared.Openssl
                     {
                         return -2;
                     }
-                    var n = _pendingRead.Result;
+                    var read = _pendingRead.Result;
                     _pendingRead = null;
-                    if (n <= 0)
+                    if (read <= 0)
                     {
                         return 0;
                     }
-                    if (_receivedCount + n > _received.Length)
+                    if (_receivedCount + read > _received.Length)
                     {
-                        Array.Resize(ref _received, Math.Max(2 * _received.Length, _receivedCount + n));
+                        Array.Resize(ref _received, Math.Max(2 * _received.Length, _receivedCount + read));
                     }
-                    Buffer.BlockCopy(_chunk, 0, _received, _receivedCount, n);
-                    _receivedCount += n;
-                    return n;
+                    Buffer.BlockCopy(_chunk, 0, _received, _receivedCount, read);
+                    _receivedCount += read;
+                    return read;
                 }
                 catch (Exception)
                 {

@@ -386,12 +386,12 @@ namespace Shared.Proxy
                         var buffer = new byte[4096];
                         while (!head.ToString().Contains("\r\n\r\n") && head.Length < 65536)
                         {
-                            var n = stream.Read(buffer, 0, buffer.Length);
-                            if (n <= 0)
+                            var read = stream.Read(buffer, 0, buffer.Length);
+                            if (read <= 0)
                             {
                                 break;
                             }
-                            head.Append(Encoding.ASCII.GetString(buffer, 0, n));
+                            head.Append(Encoding.ASCII.GetString(buffer, 0, read));
                         }
                         var isGet = head.ToString().StartsWith("GET ");
                         var body = Encoding.UTF8.GetBytes(isGet ? PacScript() : "");
@@ -455,12 +455,12 @@ namespace Shared.Proxy
                 var buffer = new byte[MaxUnitSize];
                 while (!gateway.Deleted)
                 {
-                    var n = OpenSslWrapper.shim_read_packet(gateway.Tunnel, buffer, buffer.Length, 1);
-                    if (n == -2)
+                    var length = OpenSslWrapper.shim_read_packet(gateway.Tunnel, buffer, buffer.Length, 1);
+                    if (length == -2)
                     {
                         continue;
                     }
-                    if (n < 0)
+                    if (length < 0)
                     {
                         if (!gateway.Deleted)
                         {
@@ -471,14 +471,14 @@ namespace Shared.Proxy
                     }
                     if (buffer[0] != 0xFA)
                     {
-                        Write(Debug.LogLevel.Trace, $"IP packet of {n} bytes from '{gateway.Name}' dropped");
+                        Write(Debug.LogLevel.Trace, $"IP packet of {length} bytes from '{gateway.Name}' dropped");
                         continue;
                     }
-                    var packet = Marshal.AllocHGlobal(n);
+                    var packet = Marshal.AllocHGlobal(length);
                     try
                     {
-                        Marshal.Copy(buffer, 0, packet, n);
-                        gateway.CtrlCallback?.Invoke(gateway.Id, packet, n, gateway.CtrlParam);
+                        Marshal.Copy(buffer, 0, packet, length);
+                        gateway.CtrlCallback?.Invoke(gateway.Id, packet, length, gateway.CtrlParam);
                     }
                     catch (Exception e)
                     {
