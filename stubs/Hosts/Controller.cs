@@ -249,8 +249,8 @@ namespace Hosts
 
         private HttpReply SignCertificate(MintedToken claims, HttpRequest request)
         {
-            var text = Body<PublicKeyContract>(request).PublicKey ?? "";
-            var der = Convert.FromBase64String(string.Concat(text.Split('\n').Where(line => !line.StartsWith("-----"))));
+            var pem = Body<PublicKeyContract>(request).PublicKey ?? "";
+            var der = Convert.FromBase64String(string.Concat(pem.Split('\n').Where(line => !line.StartsWith("-----"))));
             var publicKey = PublicKey.CreateFromSubjectPublicKeyInfo(der, out _);
             var subject = TokenRegistry.DistinguishedName(claims.DeviceId, claims.Username, claims.Provider);
             using var certificate = _ca.IssueClientCertificate(subject, publicKey);

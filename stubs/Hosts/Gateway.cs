@@ -266,10 +266,10 @@ namespace Hosts
             if (method == "login" || method == "update-tokens")
             {
                 var parameters = message["params"] as JObject ?? new JObject();
-                var error = CheckTokens(session, method == "login", parameters, out var text);
+                var error = CheckTokens(session, method == "login", parameters, out var outcome);
                 var wasReady = session.Ready;
                 _received(new ControlRequest { Site = Site, Gateway = Name, Method = method, Params = parameters, ErrorCode = error });
-                Log.Info($"{Name}: {method} (id {id}) of {session.Username ?? "unknown user"}: {text}");
+                Log.Info($"{Name}: {method} (id {id}) of {session.Username ?? "unknown user"}: {outcome}");
                 if (error == null)
                 {
                     reply["result"] = true;
@@ -277,7 +277,7 @@ namespace Hosts
                 }
                 else
                 {
-                    reply["error"] = new JObject { ["code"] = error, ["message"] = text };
+                    reply["error"] = new JObject { ["code"] = error, ["message"] = outcome };
                 }
                 Send(session, reply);
                 if (!wasReady && session.Ready)
@@ -293,11 +293,11 @@ namespace Hosts
 
         /// <summary>Checks the tokens of a login (all needed) or update-tokens (those sent, the session's for the rest);
         /// null when they are valid (the session then takes them), else the error code.</summary>
-        private int? CheckTokens(Session session, bool login, JObject parameters, out string text)
+        private int? CheckTokens(Session session, bool login, JObject parameters, out string outcome)
         {
             if (!login && !session.LoggedIn)
             {
-                text = "no session; log in first";
+                outcome = "no session; log in first";
                 return NoSession;
             }
             var claimsToken = (string)parameters["claimsToken"] ?? (login ? null : session.ClaimsToken);
@@ -305,7 +305,7 @@ namespace Hosts
             var untrusted = (string)parameters["untrustedClaimsToken"];
             if (login && (claimsToken == null || entitlementToken == null))
             {
-                text = "the claims or entitlement token is missing";
+                outcome = "the claims or entitlement token is missing";
                 return claimsToken == null ? ClaimsTokenInvalid : EntitlementTokenInvalid;
             }
             var claims = _tokens.Find(claimsToken);
@@ -313,30 +313,30 @@ namespace Hosts
             switch (_tokens.CheckClaimsToken(claimsToken))
             {
                 case TokenStatus.Unknown:
-                    text = "the claims token is not one the controller minted";
+                    outcome = "the claims token is not one the controller minted";
                     return ClaimsTokenInvalid;
                 case TokenStatus.Expired:
-                    text = "the claims token has expired";
+                    outcome = "the claims token has expired";
                     return ClaimsTokenExpired;
                 case TokenStatus.Revoked:
-                    text = "the claims token has been revoked";
+                    outcome = "the claims token has been revoked";
                     return ClaimsTokenRevoked;
             }
             switch (_tokens.CheckEntitlementToken(entitlementToken, Site))
             {
                 case TokenStatus.Unknown:
-                    text = $"the entitlement token is not one the controller minted for site {Site}";
+                    outcome = $"the entitlement token is not one the controller minted for site {Site}";
                     return EntitlementTokenInvalid;
                 case TokenStatus.Expired:
-                    text = "the entitlement token has expired";
+                    outcome = "the entitlement token has expired";
                     return EntitlementTokenExpired;
                 case TokenStatus.Revoked:
-                    text = "the entitlement token has been revoked";
+                    outcome = "the entitlement token has been revoked";
                     return EntitlementTokenRevoked;
             }
             if (!string.Equals(claims.Username, entitlement.Username, StringComparison.OrdinalIgnoreCase))
             {
-                text = $"the entitlement token is {entitlement.Username}'s, the claims token {claims.Username}'s";
+                outcome = $"the entitlement token is {entitlement.Username}'s, the claims token {claims.Username}'s";
                 return EntitlementTokenInvalid;
             }
             if (untrusted != null || login)
@@ -348,7 +348,7 @@ namespace Hosts
             session.ClaimsTokenId = claims.Id;
             session.Username = claims.Username;
             session.LoggedIn = true;
-            text = $"tokens valid (claims token {claims.Id}, version {parameters["version"]?.ToString() ?? "none"})";
+            outcome = $"tokens valid (claims token {claims.Id}, version {parameters["version"]?.ToString() ?? "none"})";
             return null;
         }
 
