@@ -46,7 +46,7 @@ namespace Shared.Proxy
 
     public ProxyVpnDevice(IProxyAutoConfig proxyAutoConfig = null, string listenHost = "localhost", ushort listenPort = 3128, ushort listenPacScriptPort = 3198, sbyte maxListenPorts = 10)
     {
-      GCHandle gcHandle = GCHandle.Alloc((object) this);
+      GCHandle gcHandle = GCHandle.Alloc(this);
       _proxyPtr = SdpProxyWrapper.sdp_proxy_new();
       SdpProxyWrapper.sdp_proxy_set_listen_host(_proxyPtr, listenHost);
       SdpProxyWrapper.sdp_proxy_set_pac_listen_host(_proxyPtr, listenHost);
@@ -201,9 +201,7 @@ namespace Shared.Proxy
         foreach (var siteStatus in
                  Vpn.SiteConfigToDeploy.ConvertToSiteStatus(site, gatewayId, gatewayHost, gatewayIp, status, error, protocolVersion))
         {
-          var key = siteStatus.Key;
-          var value = siteStatus.Value;
-          _sites.Statuses[key] = value;
+          _sites.Statuses[siteStatus.Key] = siteStatus.Value;
         }
 
         OnSiteStatusChanged?.Invoke(_sites, _ip4, _ip6);
@@ -266,8 +264,8 @@ namespace Shared.Proxy
     public void SendTo(string site, string msg)
     {
       Log.Debug("SendTo reply " + msg);
-      object obj = JsonConvert.DeserializeObject(msg);
-      OnControlChannelMessageReceived?.Invoke(site, obj);
+      object message = JsonConvert.DeserializeObject(msg);
+      OnControlChannelMessageReceived?.Invoke(site, message);
     }
 
     public void Restart()
@@ -280,7 +278,7 @@ namespace Shared.Proxy
         _redeploying = true;
       }
 
-      var thread = new Thread((ThreadStart) (() =>
+      var thread = new Thread(() =>
       {
         try
         {
@@ -293,7 +291,7 @@ namespace Shared.Proxy
           lock (_redeployLock)
             _redeploying = false;
         }
-      }));
+      });
       thread.Start();
     }
 
@@ -348,12 +346,12 @@ namespace Shared.Proxy
     {
       lock (_sites)
       {
-        foreach (KeyValuePair<string, SiteStatus> statuse in _sites.Statuses)
+        foreach (KeyValuePair<string, SiteStatus> status in _sites.Statuses)
         {
-          statuse.Value.Host = null;
-          statuse.Value.Ip = null;
-          statuse.Value.Status = "disconnected";
-          statuse.Value.ErrorCode = 0;
+          status.Value.Host = null;
+          status.Value.Ip = null;
+          status.Value.Status = "disconnected";
+          status.Value.ErrorCode = 0;
         }
 
         OnSiteStatusChanged?.Invoke(_sites, _ip4, _ip6);
@@ -406,15 +404,15 @@ namespace Shared.Proxy
       }
 
       Log.Info("Allocated IPv4: " + _ip4 + " IPv6: " + _ip6);
-      bool flag;
+      bool stillConnecting;
       do
       {
         lock (_vpnProxySites)
-          flag = _vpnProxySites.Count == 0 && _connectingSites > 0;
+          stillConnecting = _vpnProxySites.Count == 0 && _connectingSites > 0;
         Thread.Sleep(500);
-      } while (flag);
+      } while (stillConnecting);
 
-      bool flag1 = false;
+      bool hasDnsServer = false;
       foreach (var dnsServer in _vpnDeployment.DnsServers ?? new List<string>())
       {
         // Only use IPV4 name servers
@@ -422,47 +420,47 @@ namespace Shared.Proxy
         {
           SdpProxyWrapper.sdp_proxy_add_dns_server(_proxyPtr, dnsServer);
           Log.Info("DNS Server: " + dnsServer);
-          flag1 = true;
+          hasDnsServer = true;
         }
       }
 
-      if (flag1)
+      if (hasDnsServer)
       {
         var isCustomDnsRewrite = false;
-        foreach (var str in _vpnDeployment.SearchDomains ?? new List<string>())
+        foreach (var searchDomainEntry in _vpnDeployment.SearchDomains ?? new List<string>())
         {
-          var searchDomain = str;
-          if (str.StartsWith("dns.server."))
+          var searchDomain = searchDomainEntry;
+          if (searchDomainEntry.StartsWith("dns.server."))
           {
             isCustomDnsRewrite = true;
             var searchDomainNameStartIdx = "dns.server.".Length;
-            if (str.IndexOf(':', searchDomainNameStartIdx) == -1)
+            if (searchDomainEntry.IndexOf(':', searchDomainNameStartIdx) == -1)
             {
               var dotCount = 0;
               var searchDomainNameEndIdx = searchDomainNameStartIdx;
               while (dotCount < 4 &&
-                     (searchDomainNameEndIdx = str.IndexOf('.', searchDomainNameEndIdx + 1)) != -1)
+                     (searchDomainNameEndIdx = searchDomainEntry.IndexOf('.', searchDomainNameEndIdx + 1)) != -1)
               {
                 ++dotCount;
               }
 
-              searchDomain = str.Substring(searchDomainNameEndIdx + 1);
-              Log.Info("DNS Server: " + str.Substring(searchDomainNameStartIdx, searchDomainNameEndIdx - searchDomainNameStartIdx) +
+              searchDomain = searchDomainEntry.Substring(searchDomainNameEndIdx + 1);
+              Log.Info("DNS Server: " + searchDomainEntry.Substring(searchDomainNameStartIdx, searchDomainNameEndIdx - searchDomainNameStartIdx) +
                        " will be used for DNS Search Domain: " + searchDomain);
             }
             else
             {
-              var idx = str.IndexOf('.', searchDomainNameStartIdx);
+              var idx = searchDomainEntry.IndexOf('.', searchDomainNameStartIdx);
               if (idx != -1)
               {
-                searchDomain = str.Substring(idx + 1);
-                Log.Info("DNS Server: " + str.Substring(searchDomainNameStartIdx, idx - searchDomainNameStartIdx) +
+                searchDomain = searchDomainEntry.Substring(idx + 1);
+                Log.Info("DNS Server: " + searchDomainEntry.Substring(searchDomainNameStartIdx, idx - searchDomainNameStartIdx) +
                          " will be used for DNS Search Domain: " + searchDomain);
               }
               else
               {
                 searchDomain = string.Empty;
-                Log.Warn("Invalid DNS Search Domain: " + str);
+                Log.Warn("Invalid DNS Search Domain: " + searchDomainEntry);
               }
             }
           }
@@ -497,11 +495,11 @@ namespace Shared.Proxy
       }
 
       Interlocked.Increment(ref _connectingSites);
-      var thread = new Thread((ThreadStart) (() =>
+      var thread = new Thread(() =>
       {
         ConnectSite(site);
         Interlocked.Decrement(ref _connectingSites);
-      }))
+      })
       {
         IsBackground = true
       };
@@ -523,23 +521,23 @@ namespace Shared.Proxy
         if (err == SslErrorCode.OK)
         {
           Log.Info("Site '" + site.Name + "' connected. Registering in SdpProxy");
-          var gcHandle = GCHandle.Alloc(site);
-          var gcHandle1 = GCHandle.Alloc(this);
+          var siteHandle = GCHandle.Alloc(site);
+          var deviceHandle = GCHandle.Alloc(this);
           site.ProxySiteId = SdpProxyWrapper.sdp_proxy_add_gateway(
               _proxyPtr,
               site.Name ?? "", site.Ip4 ?? "", site.Ip6 ?? "",
               site.TunnelContext,
-              vpnCtrlCallback, GCHandle.ToIntPtr(gcHandle),
-              vpnCloseCallback, GCHandle.ToIntPtr(gcHandle1));
+              vpnCtrlCallback, GCHandle.ToIntPtr(siteHandle),
+              vpnCloseCallback, GCHandle.ToIntPtr(deviceHandle));
           Log.Info("Site '" + site.Name + "' registered in SdpProxy");
           lock (_vpnProxySites)
             _vpnProxySites[site.Name] = site;
           Log.Info("Registering routes for '" + site.Name + "'");
           foreach (var route in site.Routes)
           {
-            var strArray = route.Split('/');
-            if (strArray[0].IndexOf(':') == -1 && site.Ip4 != null ||
-                strArray[0].IndexOf(':') != -1 && site.Ip6 != null)
+            var routeParts = route.Split('/');
+            if (routeParts[0].IndexOf(':') == -1 && site.Ip4 != null ||
+                routeParts[0].IndexOf(':') != -1 && site.Ip6 != null)
             {
               AddSiteRoute(site.ProxySiteId, route);
               Log.Debug("Site '" + site.Name + "' Static route: " + route);
@@ -548,9 +546,9 @@ namespace Shared.Proxy
 
           foreach (var excludedRoute in site.ExcludedRoutes)
           {
-            var strArray = excludedRoute.Split('/');
-            if (strArray[0].IndexOf(':') == -1 && site.Ip4 != null ||
-                strArray[0].IndexOf(':') != -1 && site.Ip6 != null)
+            var routeParts = excludedRoute.Split('/');
+            if (routeParts[0].IndexOf(':') == -1 && site.Ip4 != null ||
+                routeParts[0].IndexOf(':') != -1 && site.Ip6 != null)
             {
               AddSiteExcludedRoute(site.ProxySiteId, excludedRoute);
               Log.Debug("Site '" + site.Name + "' Excluded route: " + excludedRoute);
@@ -559,9 +557,9 @@ namespace Shared.Proxy
 
           foreach (var dynamicRoute in site.DynamicRoutes)
           {
-            var strArray = dynamicRoute.Split('/');
-            if (strArray[0].IndexOf(':') == -1 && site.Ip4 != null ||
-                strArray[0].IndexOf(':') != -1 && site.Ip6 != null)
+            var routeParts = dynamicRoute.Split('/');
+            if (routeParts[0].IndexOf(':') == -1 && site.Ip4 != null ||
+                routeParts[0].IndexOf(':') != -1 && site.Ip6 != null)
             {
               AddSiteRoute(site.ProxySiteId, dynamicRoute);
               Log.Debug("Site '" + site.Name + "' Dynamic route: " + dynamicRoute);
@@ -581,34 +579,34 @@ namespace Shared.Proxy
       }
     }
 
-    public void AddSiteRoute(long siteId, string routeIp4)
+    public void AddSiteRoute(long siteId, string route)
     {
       if (_proxyPtr == IntPtr.Zero)
         return;
 
-      var strArray = routeIp4.Split('/');
-      Log.Debug($"Adding route {routeIp4} through site {siteId}");
-      SdpProxyWrapper.sdp_proxy_add_route(_proxyPtr, strArray[0], strArray[1], siteId);
+      var routeParts = route.Split('/');
+      Log.Debug($"Adding route {route} through site {siteId}");
+      SdpProxyWrapper.sdp_proxy_add_route(_proxyPtr, routeParts[0], routeParts[1], siteId);
     }
 
-    public void AddSiteExcludedRoute(long siteId, string routeIp4)
+    public void AddSiteExcludedRoute(long siteId, string route)
     {
       if (_proxyPtr == IntPtr.Zero)
         return;
 
-      var strArray = routeIp4.Split('/');
-      Log.Debug($"Adding Excluded route {routeIp4} through site {siteId}");
-      SdpProxyWrapper.sdp_proxy_add_excluded_route(_proxyPtr, strArray[0], strArray[1], siteId);
+      var routeParts = route.Split('/');
+      Log.Debug($"Adding Excluded route {route} through site {siteId}");
+      SdpProxyWrapper.sdp_proxy_add_excluded_route(_proxyPtr, routeParts[0], routeParts[1], siteId);
     }
 
-    public void RemoveSiteRoute(long siteId, string routeIp4)
+    public void RemoveSiteRoute(long siteId, string route)
     {
       if (_proxyPtr == IntPtr.Zero)
         return;
 
-      var strArray = routeIp4.Split('/');
-      Log.Debug($"Removing route {routeIp4} from site {siteId}");
-      SdpProxyWrapper.sdp_proxy_del_route(_proxyPtr, strArray[0], strArray[1], siteId);
+      var routeParts = route.Split('/');
+      Log.Debug($"Removing route {route} from site {siteId}");
+      SdpProxyWrapper.sdp_proxy_del_route(_proxyPtr, routeParts[0], routeParts[1], siteId);
     }
 
     private void SdpProxyLoop()
