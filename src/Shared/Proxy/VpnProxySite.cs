@@ -629,12 +629,12 @@ namespace Shared.Proxy
                             break;
                         }
 
-                        uint fragmentHdrFirst = GetUInt32(packet, CTRL_FRAGMENT_HDR_SIZE);
+                        uint fragmentRestLength = GetUInt32(packet, CTRL_FRAGMENT_HDR_SIZE);
                         uint fragmentLength = (uint)(hdrLen - CTRL_FRAGMENT_HDR_SIZE);
                         //  Record header for our buffer
                         if (fragmentPacketPos == 0)
                         {
-                            ulong totalLength = (ulong)fragmentHdrFirst + fragmentLength;
+                            ulong totalLength = (ulong)fragmentRestLength + fragmentLength;
                             if (totalLength > (ulong)(int.MaxValue - CTRL_MSG_HDR_SIZE - CTRL_COMPRESSION_HDR_SIZE))
                             {
                                 Log.Debug(_debugName.CreateCallerLog("Invalid fragment length"));
@@ -651,7 +651,7 @@ namespace Shared.Proxy
                         else
                         {
                             if (packet[CTRL_MSG_HDR_SIZE] != fragmentSubtype || packet[CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE] != fragmentCompression ||
-                                (ulong)(fragmentTotalLength - fragmentPacketPos) != ((ulong)fragmentHdrFirst + fragmentLength))
+                                (ulong)(fragmentTotalLength - fragmentPacketPos) != ((ulong)fragmentRestLength + fragmentLength))
                             {
                                 Log.Debug(_debugName.CreateCallerLog("Out of order fragment"));
                                 fragmentPacketPos = 0;

@@ -443,7 +443,7 @@ namespace Shared.Vpn
                     LogD("ROUTES");
                     if (EntitlementBasedRouting)
                     {
-                        var compression = dataLen > 0 ? packet[4] : (byte) 0;
+                        var compression = dataLen > 0 ? packet[4] : Uncompressed;
                         LogD("Compression: " + compression);
                         var srcPacket = packet;
                         var srcPos = CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE;
@@ -483,10 +483,10 @@ namespace Shared.Vpn
                             }
 
                             byte af = srcPacket[pos];
-                            int l = srcPacket[pos + 1];
+                            int prefixLen = srcPacket[pos + 1];
                             pos += 2;
                             string newRoute = null;
-                            if (af == IpRouteInet4 && l < 33)
+                            if (af == IpRouteInet4 && prefixLen < 33)
                             {
                                 if (pos + 4 > (srcLen + srcPos))
                                 {
@@ -497,11 +497,11 @@ namespace Shared.Vpn
 
                                 var addr = new byte[4];
                                 Array.Copy(srcPacket, pos, addr, 0, 4);
-                                if (Ip4 != null && l > 0 && IsIpV4Routable(addr))
-                                    newRoute = new IPAddress(addr)?.ToString() + "/" + l.ToString();
+                                if (Ip4 != null && prefixLen > 0 && IsIpV4Routable(addr))
+                                    newRoute = new IPAddress(addr).ToString() + "/" + prefixLen.ToString();
                                 pos += 4;
                             }
-                            else if (af == IpRouteInet6 && l < 129)
+                            else if (af == IpRouteInet6 && prefixLen < 129)
                             {
                                 if (pos + 16 > (srcLen + srcPos))
                                 {
@@ -512,8 +512,8 @@ namespace Shared.Vpn
 
                                 var addr = new byte[16];
                                 Array.Copy(srcPacket, pos, addr, 0, 16);
-                                if (Ip6 != null && l > 0 && IsIpv6Routable(addr))
-                                    newRoute = new IPAddress(addr)?.ToString() + "/" + l.ToString();
+                                if (Ip6 != null && prefixLen > 0 && IsIpv6Routable(addr))
+                                    newRoute = new IPAddress(addr).ToString() + "/" + prefixLen.ToString();
                                 pos += 16;
                             }
                             else
@@ -549,20 +549,20 @@ namespace Shared.Vpn
                         return true;
                     }
 
-                    var thisLength = GetUInt32(packet, 6);
+                    var restLength = GetUInt32(packet, 6);
                     var thisDataLen = (uint) (dataLen - CTRL_FRAGMENT_HDR_SIZE);
                     if (_fragmentPacketPos == 0)
                     {
                         _fragmentSubtype = packet[CTRL_MSG_HDR_SIZE + 0];
                         _fragmentCompression = packet[CTRL_MSG_HDR_SIZE + 1];
-                        _fragmentTotalLength = thisLength + thisDataLen;
+                        _fragmentTotalLength = restLength + thisDataLen;
                         _fragmentPacket = new byte[CTRL_MSG_HDR_SIZE + 1 /*compression*/ + _fragmentTotalLength];
                     }
                     else
                     {
                         if (packet[CTRL_MSG_HDR_SIZE + 0] != _fragmentSubtype ||
                             packet[CTRL_MSG_HDR_SIZE + 1] != _fragmentCompression ||
-                            _fragmentTotalLength - _fragmentPacketPos != thisLength + thisDataLen)
+                            _fragmentTotalLength - _fragmentPacketPos != restLength + thisDataLen)
                         {
                             LogI("Out of order fragment");
                             _fragmentPacketPos = 0;
