@@ -111,9 +111,9 @@ namespace Shared.Client.Logic.Components.ControlChannel
             contract.Version = _clientVersion;
             try
             {
-                var cancelationToken = CommunicationHelper.GetTimeoutTokenSource();
-                var task = _rpc.InvokeWithParameterObjectAsync<T>(method, contract, cancelationToken.Token);
-                task.ContinueWith(_ => cancelationToken.Dispose(), TaskScheduler.Default);
+                var timeoutSource = CommunicationHelper.GetTimeoutTokenSource();
+                var task = _rpc.InvokeWithParameterObjectAsync<T>(method, contract, timeoutSource.Token);
+                task.ContinueWith(_ => timeoutSource.Dispose(), TaskScheduler.Default);
                 return task;
             }
             catch (RpcException e)

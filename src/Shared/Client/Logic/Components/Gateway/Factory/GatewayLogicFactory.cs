@@ -64,7 +64,7 @@ namespace Shared.Client.Logic.Components.Gateway.Factory
             var increasingTimeout = TimeoutSettings.CreateBackoffTimeout();
 
             Log.Info(debugName.CreateCallerLog($"Connected on '{gatewayName}'"));
-            var gatewayLogic = new GatewayLogic(
+            return new GatewayLogic(
                 siteId,
                 gatewayName, 
                 debugName,
@@ -73,8 +73,6 @@ namespace Shared.Client.Logic.Components.Gateway.Factory
                 _untrustedTokenConsumer, 
                 clientAppSource,
                 increasingTimeout);
-
-            return gatewayLogic;
         }
     }
 }

@@ -39,13 +39,13 @@ namespace Shared.Client.Logic.Components.Sites.Types
         {
         }
 
-        public SiteConfig(List<Site> vpns)
+        public SiteConfig(List<Site> sites)
         {
             Id = "staticid";
             ClientCertificateP12 = "";
             CaCert = "";
 
-            Sites = vpns;
+            Sites = sites;
             DnsServers = new List<string>();
             DnsSearchDomains = new List<string>();
             Controllers = new List<string>();
