@@ -111,11 +111,11 @@ namespace Shared.Client.Logic.Components.Controller
             var authenticationResult = CoreApi.GetClaimsToken(provider,
                 _deviceInfo, _tokenProvider.ClaimsToken, onBoardingCookie);
 
-            var claimsToken = HandlePostAuthentication(authenticationResult, onBoardingKey);
+            var postAuthenticationResponse = HandlePostAuthentication(authenticationResult, onBoardingKey);
 
             provider.DiscardToken();
 
-            return claimsToken;
+            return postAuthenticationResponse;
         }
 
         public AuthorizationData UpdateEntitlementTokens()
