@@ -23,7 +23,7 @@ namespace Shared.Client.Logic.Components.Controller
 
         private readonly int _connectionTimeout;
 
-        private int ApiVersionInUse => 4;
+        private int ApiVersionInUse => ControllerFetcherFactory.SupportedApi;
 
         public bool IsInitialized => _implementation != null;
 
