@@ -25,7 +25,7 @@ namespace Shared.Client.Logic.Components.Controller
 
         private readonly ControllerUrl _controllerUrl;
         private readonly IdentityProvider _identityProvider;
-        private ControllerLogic.TokenUpdateStatus _tokenUpdateStatus;
+        private TokenUpdateStatus _tokenUpdateStatus;
         private readonly UserActionLifeCycleLogic _userActionLifeCycleLogic;
 
         private readonly ITokenProvider _tokenProvider;

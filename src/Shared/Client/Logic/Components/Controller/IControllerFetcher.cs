@@ -21,7 +21,7 @@ namespace Shared.Client.Logic.Components.Controller
         ClaimsToken GetEnterPasswordClaimsToken(ClaimsToken claimsToken, EnterPasswordInfo info);
         string SignVpnCertificate(ClaimsToken claimsToken, string publicKey);
         string GetCaCertificate();
-        string GetNextCaCertificate(Client.Tokens.ClaimsToken claimsToken);
+        string GetNextCaCertificate(ClaimsToken claimsToken);
         List<IdentityProvider> GetProviderNames();
         IdentityProvider GetProviderByName(string name);
         IdentityProvider GetProviderById(Guid id);
