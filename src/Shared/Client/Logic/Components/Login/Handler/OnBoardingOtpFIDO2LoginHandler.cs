@@ -76,7 +76,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
 				{
 					string fido2Result = null;
 					var challenge = (FIDO2Otp)LoginData.OnBoardingOtpSeed;
-					var error_code = FIDO2ErrorCode.NO_ERROR;
+					var lastErrorCode = FIDO2ErrorCode.NO_ERROR;
 					do
 					{
 						if (action.FIDO2PinRequired == true && action.Fido2Pin == null)
@@ -84,7 +84,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
 							var result = await AuthenticateOrRegisterAsync(challenge.IsRegistrationFlow, challenge.Challenge);
 							if (result.ErrorCode.error_code == FIDO2ErrorCode.FIDO_ERR_OPERATION_DENIED)
 							{
-								error_code = result.ErrorCode.error_code;
+								lastErrorCode = result.ErrorCode.error_code;
 								action.FIDO2PinRequired = false;
 								action.Processing = false;
 								RequestNewInput(action);
@@ -137,7 +137,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
 						{
 							if (fido2Error.IsPinInvalid())
 							{
-								error_code = fido2Error.error_code;
+								lastErrorCode = fido2Error.error_code;
 								action.Fido2Pin = null;
 								action.FIDO2PinRequired = true;
 								action.Processing = false;
@@ -151,13 +151,13 @@ namespace Shared.Client.Logic.Components.Login.Handler
 								}
 								RequestNewInput(action);
 							}
-							else if (error_code == fido2Error.error_code)
+							else if (lastErrorCode == fido2Error.error_code)
 							{
 								Thread.Sleep(500);
 							}
 							else
 							{
-								error_code = fido2Error.error_code;
+								lastErrorCode = fido2Error.error_code;
 								Log.Info($"FIDO2 Result: {fido2Error.error_code}");
 								if (fido2Error.ShouldRetry())
 								{
