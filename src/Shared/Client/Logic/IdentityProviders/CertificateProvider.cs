@@ -80,7 +80,7 @@ namespace Shared.Client.Logic.IdentityProviders
                     return;
                 }
                 
-                SecureCertificate.RequiresPin = !(value);
+                SecureCertificate.RequiresPin = !value;
             }
         }
         

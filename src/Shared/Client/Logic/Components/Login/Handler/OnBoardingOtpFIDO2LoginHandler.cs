@@ -79,7 +79,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
 					var lastErrorCode = FIDO2ErrorCode.NO_ERROR;
 					do
 					{
-						if (action.FIDO2PinRequired == true && action.Fido2Pin == null)
+						if (action.FIDO2PinRequired && action.Fido2Pin == null)
 						{
 							var result = await AuthenticateOrRegisterAsync(challenge.IsRegistrationFlow, challenge.Challenge);
 							if (result.ErrorCode.error_code == FIDO2ErrorCode.FIDO_ERR_OPERATION_DENIED)
