@@ -53,7 +53,7 @@ namespace Shared.Client.Logic.Profile
             _settingsManager = settingsManager;
             _currentSetup = new Setup(settingsManager, secureStorage);
             _controllerLoginApi = controllerLoginApi;
-            _headlessRetryTimeout = new TimeoutIncreasing((TimePassed) 1, (TimePassed) 30, Timeout.Behavior.Inactive);
+            _headlessRetryTimeout = new TimeoutIncreasing(1, 30, Timeout.Behavior.Inactive);
         }
 
         public Setup RetrieveSetup(Action<Exception> createProfileErrorHandler = null)
