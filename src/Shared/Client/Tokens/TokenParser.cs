@@ -34,10 +34,9 @@ namespace Shared.Client.Tokens
         /// <param name="untrustedClaimsToken">Untrusted claims token.</param>
         public static string CreateUntrustedClaimsToken(UntrustedClaimsToken untrustedClaimsToken)
         {
-            var claim = untrustedClaimsToken.Plain;
             var contract = new UntrustedClaimsTokenContract
             {
-                Plain = claim,
+                Plain = untrustedClaimsToken.Plain,
             };
             string serialized = Serializer.ToJson(contract);
             return Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(serialized));
@@ -120,12 +119,12 @@ namespace Shared.Client.Tokens
         public static ClaimsToken ParseClaimsToken(string encryptedClaimsToken)
         {
             var jwtHeader = ParseJwtHeader(encryptedClaimsToken);
-            var jwt = ParseJwtToBytes(encryptedClaimsToken);
+            var payload = ParseJwtToBytes(encryptedClaimsToken);
             var claimsTokenContract =
                 Serializer.ToObject<ClaimsTokenContract>((
                         jwtHeader.Zip == Zip.DEF 
-                        ? DecompressToken(jwt)
-                        : System.Text.Encoding.UTF8.GetString(jwt))
+                        ? DecompressToken(payload)
+                        : System.Text.Encoding.UTF8.GetString(payload))
                 );
             var convertedClaimsToken = ParseConvertedClaimsToken(claimsTokenContract);
 
@@ -137,11 +136,11 @@ namespace Shared.Client.Tokens
         /// returns a type-safe object
         /// </summary>
         /// <returns>The authorization data.</returns>
-        /// <param name="entitlementTokenContract">Entitlement token contract.</param>
-        public static AuthorizationData ParseAuthorizationData(AuthorizationResponseContract entitlementTokenContract)
+        /// <param name="authorizationResponseContract">Authorization response contract.</param>
+        public static AuthorizationData ParseAuthorizationData(AuthorizationResponseContract authorizationResponseContract)
         {
             List<EntitlementToken> entitlementTokens = new List<EntitlementToken>();
-            foreach (var siteInfoContract in entitlementTokenContract.Sites ?? new List<SiteInfoContract>())
+            foreach (var siteInfoContract in authorizationResponseContract.Sites ?? new List<SiteInfoContract>())
             {
                 var entitlementToken = ParseEntitlementToken(siteInfoContract);
                 if (entitlementToken != null)
@@ -150,9 +149,9 @@ namespace Shared.Client.Tokens
                 }
             }
 
-            var ringfenceRules = new List<RingfenceRuleContract>(entitlementTokenContract.RingfenceRules);
+            var ringfenceRules = new List<RingfenceRuleContract>(authorizationResponseContract.RingfenceRules);
             
-            if (entitlementTokenContract.DeviceRingfence && ringfenceRules.Count == 0)
+            if (authorizationResponseContract.DeviceRingfence && ringfenceRules.Count == 0)
             {
                 var basicRingFence = new RingfenceRuleContract
                 {
@@ -174,9 +173,9 @@ namespace Shared.Client.Tokens
                 entitlementTokens,
                 entitlementTokens.Select(token => token.SiteEntitlements).ToList(),
                 ringfenceRules, 
-                entitlementTokenContract.TamperProofing,
-                entitlementTokenContract.ClientUpdateUrl,
-                entitlementTokenContract.MessageOfTheDay);
+                authorizationResponseContract.TamperProofing,
+                authorizationResponseContract.ClientUpdateUrl,
+                authorizationResponseContract.MessageOfTheDay);
         }
 
         /// <summary>
