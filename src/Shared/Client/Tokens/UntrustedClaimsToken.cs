@@ -29,11 +29,9 @@ namespace Shared.Client.Tokens
 
         public void AddClaims(Dictionary<string, object> dict)
         {
-            foreach (var val in dict)
+            foreach (var claim in dict)
             {
-                var value = val.Value;
-                var claim = val.Key;
-                AddClaim(claim, value);
+                AddClaim(claim.Key, claim.Value);
             }
         }
 
