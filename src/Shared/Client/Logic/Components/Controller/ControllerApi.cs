@@ -121,19 +121,19 @@ namespace Shared.Client.Logic.Components.Controller
         public AuthorizationData UpdateEntitlementTokens()
         {
             Log.Info("Retrieving entitlement tokens.");
-            var entitlementTokens = CoreApi.Authorize(_tokenProvider.ClaimsToken, _untrustedClaimsHandler.UntrustedClaimsToken);
-            if (entitlementTokens.Tokens.Count > 0)
+            var authorizationData = CoreApi.Authorize(_tokenProvider.ClaimsToken, _untrustedClaimsHandler.UntrustedClaimsToken);
+            if (authorizationData.Tokens.Count > 0)
             {
-                Log.Info($"{entitlementTokens.Tokens.Count} new entitlement token(s) retrieved.");
-                foreach (var site in entitlementTokens.SiteEntitlements)
+                Log.Info($"{authorizationData.Tokens.Count} new entitlement token(s) retrieved.");
+                foreach (var site in authorizationData.SiteEntitlements)
                 {
                     Log.Info($"Entitlements for '{site.Name}': " + 
                         string.Join(", ", site.Entitlements.Select(e => e.Name)));
                 }
-                _tokenProvider.AuthorizationData = entitlementTokens;
+                _tokenProvider.AuthorizationData = authorizationData;
             }
 
-            return entitlementTokens;
+            return authorizationData;
         }
 
         /// <summary>

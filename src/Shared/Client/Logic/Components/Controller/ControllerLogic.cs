@@ -278,8 +278,8 @@ namespace Shared.Client.Logic.Components.Controller
             {
                 try
                 {
-                    var entitlementTokens = _controllerApi.UpdateEntitlementTokens();
-                    if (entitlementTokens.Tokens.Count == 0)
+                    var authorizationData = _controllerApi.UpdateEntitlementTokens();
+                    if (authorizationData.Tokens.Count == 0)
                     {
                         OnLogout?.Invoke(false, new ErrorMessage(DisplayMessages.NoEntitlementToken));
                         return;
