@@ -131,7 +131,7 @@ namespace Shared.Client.DeviceClaims {
             try {
                 return new ComparableList(NetworkInterface.GetAllNetworkInterfaces()
                     .Where(nic => !string.IsNullOrEmpty(nic.GetPhysicalAddress().ToString()) &&
-                                  !(nic.NetworkInterfaceType == NetworkInterfaceType.Loopback))
+                                  nic.NetworkInterfaceType != NetworkInterfaceType.Loopback)
                     .Select(nic => nic.GetPhysicalAddress().ToString()).Distinct().ToList());
             } catch (NetworkInformationException e) {
                 Log.Error("Unable to collect Mac address for device claims: " + (e.InnerException ?? e).Message);

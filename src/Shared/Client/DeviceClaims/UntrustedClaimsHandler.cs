@@ -205,8 +205,8 @@ namespace Shared.Client.DeviceClaims
                         continue;
                     }
 
-                    var scriptTasks2 = RunDeviceScript(untrustedClaimsToken, _scriptTimeout, onDemandClaim, scriptTasks, scriptName);
-                    tasks.AddRange(scriptTasks2);
+                    var scriptRunTasks = RunDeviceScript(untrustedClaimsToken, _scriptTimeout, onDemandClaim, scriptTasks, scriptName);
+                    tasks.AddRange(scriptRunTasks);
                 }
                 else
                 {
@@ -280,8 +280,7 @@ namespace Shared.Client.DeviceClaims
         private Task CreateDownloadScriptsTaskAsync(Dictionary<string, string> scriptsToDownload, Func<IEnumerable<string>, List<DeviceScriptFileContract>> downloadFunction)
         {
             var downloadTask = Task.Run(() => downloadFunction(scriptsToDownload.Keys));
-            var deviceScriptSaveTask = _deviceScriptHandler.SaveScriptsAsync(downloadTask);
-            return deviceScriptSaveTask;
+            return _deviceScriptHandler.SaveScriptsAsync(downloadTask);
         }
 
         private Dictionary<string, Task<string>> PrepareDeviceScripts(List<DeviceScriptChecksumContract> deviceScriptChecksums, Func<IEnumerable<string>, List<DeviceScriptFileContract>> downloadFunction)

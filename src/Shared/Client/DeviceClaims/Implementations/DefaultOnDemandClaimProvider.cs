@@ -79,11 +79,11 @@ namespace Shared.Client.DeviceClaims.Implementations {
                 return null;
             }
 
-            using (var shaM = new SHA512Managed())
+            using (var sha512 = new SHA512Managed())
             {
                 using (var file = File.OpenRead(ResolvePath(filePath)))
                 {
-                    return BitConverter.ToString(shaM.ComputeHash(file)).Replace("-", "").ToLower();
+                    return BitConverter.ToString(sha512.ComputeHash(file)).Replace("-", "").ToLower();
                 }
             }
         }

@@ -80,8 +80,8 @@ namespace Shared.Client.DeviceClaims.Implementations
                         .Select(x => Convert.ToByte(scriptChecksum.Substring(x, 2), 16))
                         .ToArray();
 
-                    var md5 = algorithm.ComputeHash(file);
-                    return md5.SequenceEqual(checksum);
+                    var hash = algorithm.ComputeHash(file);
+                    return hash.SequenceEqual(checksum);
                 }
             }
         }
@@ -144,8 +144,7 @@ namespace Shared.Client.DeviceClaims.Implementations
                         processStartInfo = extensionHandler.CreateProcessInfo(filePath, args);
                     }
 
-                    var result = ProcessExecution.RunProcessAndGetOutput(filePath, args, processStartInfo, timeout, () => extensionHandler?.BeforeProcessStart(), () => extensionHandler?.AfterProcessStart());
-                    return result;
+                    return ProcessExecution.RunProcessAndGetOutput(filePath, args, processStartInfo, timeout, () => extensionHandler?.BeforeProcessStart(), () => extensionHandler?.AfterProcessStart());
                 }
                 catch (AggregateException ex)
                 {
