@@ -73,10 +73,9 @@ namespace Shared.Client.Logic.Components.ClientApps {
         private void UpdateAppList() {
             var shortcutStore = AppShortcut.FromClientApps(_clientAppStore.GetStoredApps());
 
-            var newStore = shortcutStore;
-            newStore.Merge(_baseShortcutStore);
+            shortcutStore.Merge(_baseShortcutStore);
 
-            _actionCenter.AppShortcutStore = newStore;
+            _actionCenter.AppShortcutStore = shortcutStore;
         }
     }
 }

@@ -28,7 +28,7 @@ namespace Shared.Client.Logic.Components.UserAction
             switch (updateResult.State)
             {
                 case UpdateClientState.Complete when _updateClientAction == null:
-                    _startUpdating = updateResult.startUpdateAction;
+                    _startUpdating = updateResult.StartUpdateAction;
                     _updateClientAction = new NewClientUpdateAction
                     {
                         IsInformed = true,

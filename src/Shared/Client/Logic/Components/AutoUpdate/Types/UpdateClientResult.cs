@@ -2,7 +2,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate.Types {
     public class UpdateClientResult {
         public UpdateClientResult(StartUpdatingDelegate startUpdating, string updateLink, bool isRedHatSeven) {
             State = UpdateClientState.Complete;
-            this.startUpdateAction = startUpdating;
+            this.StartUpdateAction = startUpdating;
             UpdateLink = updateLink;
             IsRedHatSeven = isRedHatSeven;
         }
@@ -12,7 +12,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate.Types {
         }
 
         public UpdateClientState State { get; }
-        public StartUpdatingDelegate startUpdateAction { get; }
+        public StartUpdatingDelegate StartUpdateAction { get; }
         public string UpdateLink { get; }
         public bool IsRedHatSeven { get; }
     }

@@ -51,8 +51,7 @@ namespace Shared.Client.Logic.Components.ClientApps.Interaction {
 
         private void SetupUserActionAppInteraction(ClientAppRemedy clientAppRemedy,
             IUserActionEndListener userActionEndListener) {
-            string triggerLog = "Triggering Remedy Action " + clientAppRemedy.Type + " for the App Shortcut.";
-            Log.Info(triggerLog);
+            Log.Info("Triggering Remedy Action " + clientAppRemedy.Type + " for the App Shortcut.");
 
             var consumable = RemedyCreation.CreateConsumable(clientAppRemedy);
             _userActionInteractionProvider.CreateUserInteraction(consumable, userActionEndListener,
@@ -65,8 +64,8 @@ namespace Shared.Client.Logic.Components.ClientApps.Interaction {
 
         private IEnumerable<ClientAppRemedy> GetAvailableUserActions() {
             return _clientAppStoreFetcher.GetClientApp().Remedies
-                .Where((remedy =>
-                    remedy.Active && !_usedRemedies.ContainsKey(remedy.Params.ActionIdentifier))).ToList();
+                .Where(remedy =>
+                    remedy.Active && !_usedRemedies.ContainsKey(remedy.Params.ActionIdentifier)).ToList();
         }
     }
 }

@@ -23,7 +23,7 @@ namespace Shared.Client.Logic.Components.ClientApps.Remedies {
             }
 
             if (remedyType.Equals(RemedyType.Password)) {
-                return PasswordAuthentication(appRemedyParams);
+                return CreatePassword(appRemedyParams);
             }
 
             throw new InvalidDataException($"Could not parse remedy type '{clientAppRemedy.Type}'");
@@ -41,7 +41,7 @@ namespace Shared.Client.Logic.Components.ClientApps.Remedies {
             return new RemedyReason(appRemedyParams.Message, appRemedyParams.Properties, appRemedyParams.ActionIdentifier);
         }
 
-        private static RemedyEnterPassword PasswordAuthentication(ClientAppRemedyParams appRemedyParams) {
+        private static RemedyEnterPassword CreatePassword(ClientAppRemedyParams appRemedyParams) {
             return new RemedyEnterPassword(appRemedyParams.Message, appRemedyParams.Properties, appRemedyParams.ActionIdentifier);
         }
     }
