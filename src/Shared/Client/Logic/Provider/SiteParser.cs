@@ -21,8 +21,7 @@ namespace Shared.Client.Logic.Provider
                 .Select(gatewayInfo =>
                     new Gateway(gatewayInfo.Name, gatewayInfo.VpndUrl, gatewayInfo.VpnProtocol.ToString().ToLower(), gatewayInfo.Weight)).ToList();
             
-            var site = new Site(name, shortName, assignedIpV4, assignedIpV6, gateways, entitlementToken.SiteInfo.EntitlementBasedRouting, routes, excludedRoutes, spaConfigWithMode);
-            return site;
+            return new Site(name, shortName, assignedIpV4, assignedIpV6, gateways, entitlementToken.SiteInfo.EntitlementBasedRouting, routes, excludedRoutes, spaConfigWithMode);
         }
     }
 }

@@ -322,7 +322,7 @@ namespace Shared.Client.Logic.Provider
 			        }
 			    }
 
-			    var siteConfig = SiteConfig = new SiteConfig(sites)
+			    SiteConfig = new SiteConfig(sites)
 				{
 					CaCert = _certificateProvider.CaCertificate,
 					ClientCertificateP12 = _certificateProvider.VpnCertificate,
