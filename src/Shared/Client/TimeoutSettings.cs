@@ -20,7 +20,7 @@ namespace Shared.Client
         public int LogicTimeout;
 
         /// <summary>
-        /// Timeout for <c>Run</c> or <c>RunL</c> endpoint calls into the logic layer.
+        /// Timeout in milliseconds for running a device script.
         /// </summary>
         public int RunScriptTimeout;
 

@@ -39,11 +39,11 @@ namespace Shared.Client.Resources
 		{
 			LoadBundle();
 
-			var underscore = locale.IndexOf('-');
+			var hyphen = locale.IndexOf('-');
 			string localeLanguage = "";
-			if (underscore > 0)
+			if (hyphen > 0)
 			{
-				localeLanguage = locale.Substring(0, underscore);
+				localeLanguage = locale.Substring(0, hyphen);
 			}
 			else
 			{

@@ -6,12 +6,12 @@ namespace Shared.Client.Types
     public class BiDirectionalDictionary<TObject> : IDisposable
     {
         private readonly Dictionary<string, TObject> _idToTObject;
-        private readonly Dictionary<TObject, string> _tObjectoId;
+        private readonly Dictionary<TObject, string> _tObjectToId;
 
         public BiDirectionalDictionary()
         {
             _idToTObject = new Dictionary<string, TObject>();
-            _tObjectoId = new Dictionary<TObject, string>();
+            _tObjectToId = new Dictionary<TObject, string>();
         }
 
         public void Dispose()
@@ -22,7 +22,7 @@ namespace Shared.Client.Types
         public void Clear()
         {
             _idToTObject.Clear();
-            _tObjectoId.Clear();
+            _tObjectToId.Clear();
         }
 
         public bool GetObjectFromId(string id, out TObject tobject)
@@ -39,9 +39,9 @@ namespace Shared.Client.Types
         public bool GetIdFromObject(TObject tobject, out string id)
         {
             id = null;
-            if (_tObjectoId.ContainsKey(tobject))
+            if (_tObjectToId.ContainsKey(tobject))
             {
-                id = _tObjectoId[tobject];
+                id = _tObjectToId[tobject];
                 return true;
             }
             return false;
@@ -53,18 +53,18 @@ namespace Shared.Client.Types
             {
                 if (IdExists(id))
                     return;
-                _tObjectoId.Add(tobject, id);
+                _tObjectToId.Add(tobject, id);
                 _idToTObject.Add(id, tobject);
             }
         }
 
         public void DeleteObject(TObject tobject)
         {
-            if (_tObjectoId.ContainsKey(tobject))
+            if (_tObjectToId.ContainsKey(tobject))
             {
-                var id = _tObjectoId[tobject];
+                var id = _tObjectToId[tobject];
                 _idToTObject.Remove(id);
-                _tObjectoId.Remove(tobject);
+                _tObjectToId.Remove(tobject);
             }
         }
 
@@ -74,17 +74,17 @@ namespace Shared.Client.Types
             {
                 var tobject = _idToTObject[id];
                 _idToTObject.Remove(id);
-                _tObjectoId.Remove(tobject);
+                _tObjectToId.Remove(tobject);
             }
         }
 
         public void ReplaceObject(TObject tobject, string id)
         {
-            var tobject2 = _idToTObject[id];
+            var replacedObject = _idToTObject[id];
             _idToTObject.Remove(id);
-            _tObjectoId.Remove(tobject2);
+            _tObjectToId.Remove(replacedObject);
             _idToTObject.Add(id, tobject);
-            _tObjectoId.Add(tobject, id);
+            _tObjectToId.Add(tobject, id);
         }
 
         public bool IdExists(string id)
@@ -94,7 +94,7 @@ namespace Shared.Client.Types
 
         public bool ObjectExists(TObject tobject)
         {
-            return (_tObjectoId.ContainsKey(tobject));
+            return (_tObjectToId.ContainsKey(tobject));
         }
     }
 }
