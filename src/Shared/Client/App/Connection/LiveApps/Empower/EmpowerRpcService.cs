@@ -1,6 +1,7 @@
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.App.Connection.LiveApps.Empower.JsonRpc;
 using Shared.Debug;
 using StreamJsonRpc;
 
@@ -297,7 +298,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
 			}
 
 			Log.Warn($"API requires main connection");
-			throw new LocalRpcException("API can only be called from main connection") { ErrorCode = -10 };
+			throw new LocalRpcException("API can only be called from main connection") { ErrorCode = EmpowerJsonRpcReturnCodes.FunctionErrorReturnCode };
 		}
 	}
 }

@@ -3,6 +3,6 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.JsonRpc
     public static class EmpowerJsonRpcConstants
     {
         public const int JsonRpcTimeout = 30_000;
-        public const int WaitActionTimeout = 30_000 / 3; // JsonRpcTimeout / 3
+        public const int WaitActionTimeout = JsonRpcTimeout / 3;
     }
 }

@@ -21,7 +21,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic
             }
             catch (ErrorMessageException e)
             {
-                return EmpowerJsonRpcResult.CreateError(-10, e.Message);
+                return EmpowerJsonRpcResult.CreateError(EmpowerJsonRpcReturnCodes.FunctionErrorReturnCode, e.Message);
             }
         }
     }
