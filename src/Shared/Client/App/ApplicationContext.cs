@@ -59,7 +59,7 @@ namespace Shared.Client.App
 
         private static void SetShimLogging()
         {
-            var shimLogLevel = (int)Log.Level >= (int)LogLevel.Debug
+            var shimLogLevel = Log.Level >= LogLevel.Debug
                 ? OpenSslWrapper.ShimLogLevel.Debug
                 : OpenSslWrapper.ShimLogLevel.Default;
             OpenSslWrapper.set_log_callback(LogCallback, shimLogLevel);
