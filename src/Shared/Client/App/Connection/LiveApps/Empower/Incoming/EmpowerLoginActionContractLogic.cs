@@ -17,9 +17,9 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming
 		protected override EmpowerJsonRpcResult Process(TContract contract, IViewAction viewAction, EmpowerActionCenter empowerActionCenter)
 		{
 			TLoginActionType loginAction;
-			if (viewAction is TLoginActionType a)
+			if (viewAction is TLoginActionType matchingAction)
 			{
-				loginAction = a;
+				loginAction = matchingAction;
 			}
 			else
 			{
