@@ -117,16 +117,16 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing
 				return;
 			}
 
-			var appModel = CreateAppModel(action, _appModel);
+			var modelContract = CreateAppModel(action, _appModel);
 			lock (_modelLock)
 			{
-				if (CompareJson(appModel, _lastSetModelContract))
+				if (CompareJson(modelContract, _lastSetModelContract))
 				{
 					return;
 				}
 
-				_lastSetModelContract = appModel;
-				_contractSender.SendSetModel(appModel);
+				_lastSetModelContract = modelContract;
+				_contractSender.SendSetModel(modelContract);
 			}
 		}
 
@@ -174,15 +174,15 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing
 		public static SetupContract CreateSetupContract(EmpowerActionCenter empowerActionCenter)
 		{
 			var setup = empowerActionCenter.AppSettings.Setup;
-			var profileContract = setup.SelectedProfile;
-			var addProfileContract = profileContract?.CreateOutgoingContract();
+			var selectedProfile = setup.SelectedProfile;
+			var profileContract = selectedProfile?.CreateOutgoingContract();
 
 			return new SetupContract()
 			{
 				UserApproval = setup.UserApproval,
 				IsCreated = setup.Created,
 				DisplayName = setup.DisplayName,
-				SelectedProfile = addProfileContract
+				SelectedProfile = profileContract
 			};
 		}
 	}
