@@ -18,17 +18,17 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Types {
         public bool IsConnected;
         public List<ClientAppRemedy> Remedies;
 
-        public static AppShortcutStore FromClientApps(ConcurrentDictionary<string, IEnumerable<StoredClientApp>> sourceClientAppsEnumerable) {
+        public static AppShortcutStore FromClientApps(ConcurrentDictionary<string, IEnumerable<StoredClientApp>> sourceClientApps) {
             AppShortcutStore appShortcutStore = new AppShortcutStore();
-            foreach (var sourceApp in sourceClientAppsEnumerable) {
+            foreach (var sourceApp in sourceClientApps) {
                 appShortcutStore.Add(sourceApp.Key, FromClientApp(sourceApp.Value));
             }
 
             return appShortcutStore;
         }
 
-        private static List<AppShortcut> FromClientApp(IEnumerable<StoredClientApp> storedClientApp) {
-            return storedClientApp.Select(app => new AppShortcut {
+        private static List<AppShortcut> FromClientApp(IEnumerable<StoredClientApp> storedClientApps) {
+            return storedClientApps.Select(app => new AppShortcut {
                 Id = app.ClientApp.Id,
                 Name = app.ClientApp.DisplayName,
                 EntitlementName = app.ClientApp.EntitlementName,

@@ -52,8 +52,8 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View.Data {
             }
 
             if (action is PasswordExpirationAction expiresAction) {
-                if (DateTime.TryParse(expiresAction.ExpirationTimestamp, null, System.Globalization.DateTimeStyles.RoundtripKind, out var newDateTime)) {
-                    contract.ExpirationDays = Math.Ceiling((newDateTime.ToUniversalTime() - DateTime.UtcNow).TotalDays).ToString();
+                if (DateTime.TryParse(expiresAction.ExpirationTimestamp, null, System.Globalization.DateTimeStyles.RoundtripKind, out var expirationTime)) {
+                    contract.ExpirationDays = Math.Ceiling((expirationTime.ToUniversalTime() - DateTime.UtcNow).TotalDays).ToString();
                 } else {
                     Log.Error($"Could not parse datetime: {expiresAction.ExpirationTimestamp}");
                 }
