@@ -35,7 +35,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View.Data {
         private LoginViewContract CreateLoginContract(IViewAction viewAction) {
             string viewType = ViewFromAction(viewAction).Value;
             
-            LoginViewContract loginViewContract = new LoginViewContract {
+            return new LoginViewContract {
                 RememberMe = GetRememberMe(viewAction),
                 Type = viewType,
                 CertificateLogin = GetCertificateLogin(viewAction),
@@ -45,8 +45,6 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View.Data {
                 UseStoredCredentials = GetUseStoredCredentials(viewAction),
                 Username = GetUsername(viewAction)
             };
-            
-            return loginViewContract;
         }
 
         private static bool GetRememberMe(IViewAction viewAction) {
@@ -112,11 +110,11 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View.Data {
         
         private LoginView.ViewType ViewFromStoredConfig(IdentityProvider provider) {
             switch (provider) {
-                case CredentialProvider _credentialProvider:
+                case CredentialProvider _:
                     return ViewType.Credentials;
-                case CertificateProvider _certificateProvider:
+                case CertificateProvider _:
                     return ViewType.Certificate;
-                case SamlProvider _samlProvider:
+                case SamlProvider _:
                     return ViewType.Saml;
                 default:
                     return ViewType.Setup;
