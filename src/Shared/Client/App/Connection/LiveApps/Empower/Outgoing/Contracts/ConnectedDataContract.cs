@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts
 {
